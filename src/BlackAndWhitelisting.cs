@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using Welremex;
+
+/// <summary>
+/// Player allow and block lists, kept in memory and saved as text files.
+/// </summary>
+public static class BlackAndWhitelisting
+{
+	private static List<ulong> Whitelisted = new List<ulong>();
+
+	private static List<ulong> Blacklisted = new List<ulong>();
+
+	private const string whiteListDefault = "Add steam ID's to this text file to whitelist them into the server.\nIf there are no ID's in this file, whitelisting is turned off.\nID's are mostly 17 numbers long; they seem to start with a 7 often.\nYou can use a tool like steamidfinder to find the ID.\n";
+
+	private const string blackListDefault = "Add steam ID's to this text file to blacklist from joining the server.\nIf there are no ID's in this file, blacklisting is turned off.\nID's are mostly 17 numbers long; they seem to start with a 7 often.\nYou can use a tool like steamidfinder to find the ID.\n";
+
+	/// <summary>
+	/// Does nothing until a world name is set. Only lines that parse as ulong count, so the help
+	/// text is skipped. A missing file is created holding only that help text.
+	/// </summary>
+	public static void Reload()
+	{
+		if (ServerManager.WorldName == null)
+		{
+			return;
+		}
+		string text = "gamedata/savegames/whitelist.txt";
+		string text2 = "gamedata/savegames/blacklist.txt";
+		Whitelisted.Clear();
+		Blacklisted.Clear();
+		if (File.Exists(text))
+		{
+			string[] array = File.ReadAllLines(text);
+			for (int i = 0; i < array.Length; i++)
+			{
+				if (ulong.TryParse(array[i], out var result))
+				{
+					Whitelisted.Add(result);
+				}
+			}
+		}
+		else
+		{
+			File.WriteAllText(text, whiteListDefault);
+		}
+		if (File.Exists(text2))
+		{
+			string[] array = File.ReadAllLines(text2);
+			for (int i = 0; i < array.Length; i++)
+			{
+				if (ulong.TryParse(array[i], out var result2))
+				{
+					Blacklisted.Add(result2);
+				}
+			}
+		}
+		else
+		{
+			File.WriteAllText(text2, blackListDefault);
+		}
+	}
+
+	/// <summary>
+	/// The help header is written back out too; Reload ignores it because it won't parse.
+	/// </summary>
+	private static void WriteBlackList()
+	{
+		StringBuilder stringBuilder = new StringBuilder();
+		stringBuilder.Append(blackListDefault);
+		for (int i = 0; i < Blacklisted.Count; i++)
+		{
+			stringBuilder.AppendLine(Blacklisted[i].ToString());
+		}
+		File.WriteAllText("gamedata/savegames/blacklist.txt", stringBuilder.ToString());
+	}
+
+	private static void WriteWhiteList()
+	{
+		StringBuilder stringBuilder = new StringBuilder();
+		stringBuilder.Append(whiteListDefault);
+		for (int i = 0; i < Whitelisted.Count; i++)
+		{
+			stringBuilder.AppendLine(Whitelisted[i].ToString());
+		}
+		File.WriteAllText("gamedata/savegames/whitelist.txt", stringBuilder.ToString());
+	}
+
+	public static void AddBlackList(ulong ID)
+	{
+		if (!Blacklisted.Contains(ID))
+		{
+			Blacklisted.Add(ID);
+			WriteBlackList();
+		}
+	}
+
+	public static void AddWhiteList(ulong ID)
+	{
+		if (!Whitelisted.Contains(ID))
+		{
+			Whitelisted.Add(ID);
+			WriteWhiteList();
+		}
+	}
+
+	public static void RemoveBlackList(ulong ID)
+	{
+		if (Blacklisted.Remove(ID))
+		{
+			WriteBlackList();
+		}
+	}
+
+	public static void RemoveWhiteList(ulong ID)
+	{
+		if (Whitelisted.Remove(ID))
+		{
+			WriteWhiteList();
+		}
+	}
+
+	/// <summary>
+	/// An empty allow list lets everyone in.
+	/// </summary>
+	public static bool IsAllowedWhiteList(ulong ID)
+	{
+		if (Whitelisted.Count != 0 && !Whitelisted.Contains(ID))
+		{
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// An empty block list blocks no one.
+	/// </summary>
+	public static bool IsAllowedBlackList(ulong ID)
+	{
+		if (Blacklisted.Count != 0 && Blacklisted.Contains(ID))
+		{
+			return false;
+		}
+		return true;
+	}
+}

@@ -1,0 +1,338 @@
+using General.Networking;
+using Welremex;
+using NetworkMinerArea;
+using NetworkForesterArea;
+using NetworkFlaxFarmer;
+using NetworkWheatFarmer;
+using NPCMessageData;
+using Welremex.Chatting;
+using Game;
+
+/// <summary>
+/// I didn't feel the networking lib functionality was extensible enough.
+/// </summary>
+public static class NetworkWrapper
+{
+    #region variables
+
+    private static NetworkAbstracter instance;
+
+    #endregion
+
+    #region supporting
+
+    /// <summary> Turns a disconnect into a global event </summary>
+    public static void InvokePlayerDisconnect(NetworkID id)
+    {
+        instance.OnDisconnect(id);
+    }
+
+    /// <summary> Sets up a networking interface </summary>
+    /// <param name="type">Interface type</param>
+    public static void SetType(NetworkType type)
+    {
+        switch (type)
+        {
+            case NetworkType.SteamOnline:
+            case NetworkType.SteamLAN:
+                instance = new NetworkSteam();
+                break;
+            case NetworkType.LAN:
+                instance = new NetworkLocal();
+                break;
+            case NetworkType.Singleplayer:
+                instance = new NetworkSinglePlayer();
+                break;
+            default:
+                Log.WriteError("Trying to initialize network to some undefined state.");
+                break;
+        }
+    }
+
+    /// <summary> Shuts down the interface </summary>
+    public static void Close()
+    {
+        if (instance != null)
+        {
+            instance.Close();
+            instance = null;
+        }
+    }
+
+    /// <summary> Handles the individual message components </summary>
+    /// <param name="message">The message from an outside source to process</param>
+    public static void ProcessMessage(Message message)
+    {
+        using (ByteReader message2 = ByteReader.Get(message.Packet, 0))
+        {
+            ServerMessageType type = (ServerMessageType)message2.ReadU16();
+            ProcessMessage(type, message.Sender, message2);
+        }
+    }
+
+    public static void ProcessMessage(ServerMessageType type, NetworkID sender, ByteReader data)
+    {
+        switch (type)
+        {
+            //used as a mechanism to push all messages before it to the client, for ordering
+            case ServerMessageType.BufferFlush:
+                break;
+            case ServerMessageType.RequestChunkBox:
+                RequestChunkBox(sender, data, false);
+                break;
+            case ServerMessageType.RequestChunkBoxMasked:
+                RequestChunkBox(sender, data, true);
+                break;
+            case ServerMessageType.QuitServer:
+                General.Application.QueueKill();
+                break;
+            case ServerMessageType.RequestWorld:
+                using (ByteBuilder answer = ByteBuilder.Get())
+                {
+                    answer.Write((ushort)ClientMessageType.SetIndexLookup);
+                    ItemTypes.WriteIndexLookup(answer);
+                    Send(answer.ToArray(), sender);
+                }
+                    Send(World.GetData(sender), sender);
+                    BannerTracker.SendTo(sender);
+                    Players.SendNames(sender);
+                break;
+            case ServerMessageType.ChangeBlock:
+                ChangeBlock(data, sender);
+                break;
+            case ServerMessageType.UpdatePlayerPosition:
+                UpdatePlayer(data, sender);
+                break;
+            case ServerMessageType.HitNPC:
+                HitNPC(data, sender);
+                break;
+            case ServerMessageType.NewProjectile:
+                ShotProjectile(data);
+                break;
+            case ServerMessageType.AddLaborer:
+                Colony colony = Colony.Get(sender);
+                if(colony != null) { colony.TryAddLaborer(); }
+                break;
+            case ServerMessageType.RequestStockpile:
+                Stockpile.GetStockPile(sender).SendUpdate();
+                break;
+            case ServerMessageType.RequestInventory:
+                Send(Inventory.GetBytes(sender), sender);
+                break;
+            case ServerMessageType.SelectionMade:
+                ProcessSelection(data, sender);
+                break;
+            case ServerMessageType.ClientDisconnect:
+                ServerManager.Disconnect(sender);
+                break;
+            case ServerMessageType.SetInventory:
+                Inventory.Update(sender, data);
+                break;
+            case ServerMessageType.Chat:
+                Chat.Receive(sender, data);
+                break;
+            case ServerMessageType.RequestAreaData:
+                AreaClientTracker.SendData(sender);
+                break;
+            case ServerMessageType.SetName:
+                Players.SetName(sender, data);
+                using (ByteBuilder answer = ByteBuilder.Get())
+                {
+                    answer.Write((ushort)ClientMessageType.UpdatePlayerName);
+                    sender.GetBytes(answer);
+                        answer.Write(Players.GetPlayer(sender).Name);
+                    NetworkWrapper.SendToAllBut(answer.ToArray(), sender);
+                }
+                break;
+            case ServerMessageType.RequestBedCount:
+                BedBlockTracker.SendCount(sender);
+                break;
+            case ServerMessageType.RequestLaborerCount:
+                Colony.SendLaborerCount(sender);
+                break;
+			case ServerMessageType.RequestColonistCount:
+				Colony.SendColonistCount(sender);
+				break;
+			case ServerMessageType.RequestFoodUsage:
+				Colony.SendFoodUsage(sender);
+				break;
+            case ServerMessageType.StockpileAddItems:
+                Stockpile.GetStockPile(sender).ClientAdd(data);
+                break;
+            case ServerMessageType.StockpileAddItemsWithCallback:
+                Stockpile.GetStockPile(sender).ClientAddWithCallback(data);
+                break;
+            case ServerMessageType.StockpileGrabIndex:
+                Stockpile.GetStockPile(sender).ClientGrab(data);
+                break;
+            case ServerMessageType.RequestBakingLimits:
+                RecipeLimits.SendLimitsBaking(sender);
+                break;
+            case ServerMessageType.RequestCraftingLimits:
+                RecipeLimits.SendLimitsCrafting(sender);
+                break;
+            case ServerMessageType.RequestSmeltingLimits:
+                RecipeLimits.SendLimitsSmelting(sender);
+                break;
+            case ServerMessageType.RequestMintingLimits:
+                RecipeLimits.SendLimitsMinting(sender);
+                break;
+            case ServerMessageType.RequestShoppingLimits:
+                RecipeLimits.SendLimitsShopping(sender);
+                break;
+            case ServerMessageType.TakePlayerDamage:
+                Players.TakeHit(sender, data.ReadF32(), true);
+                break;
+            case ServerMessageType.OnPlayerDeath:
+                Players.OnDeath(sender);
+                break;
+            case ServerMessageType.OnPlayerDeathReset:
+                Players.OnDeathReset(sender);
+                break;
+            case ServerMessageType.SetCraftingLimit:
+                RecipeLimits.SetLimit(sender, data.ReadU16(), data.ReadS32());
+                break;
+            default:
+                Log.Write("Received unknown message of type (?) {0}; did nothing", type);
+                break;
+        }
+    }
+
+    private static void ProcessSelection(ByteReader data, NetworkID sender)
+    {
+        switch ((SelectionType)data.ReadU16())
+        {
+            case SelectionType.FlaxFarmer:
+                FlaxFarmerJobTracker.Add(data.ReadBounds(), sender);
+                break;
+            case SelectionType.FlaxFarmerDeletion:
+                FlaxFarmerJobTracker.Remove(data.ReadVector3Int());
+                break;
+            case SelectionType.WheatFarmer:
+                WheatFarmerJobTracker.Add(data.ReadBounds(), sender);
+                break;
+            case SelectionType.WheatFarmerDeletion:
+                WheatFarmerJobTracker.Remove(data.ReadVector3Int());
+                break;
+            case SelectionType.Forester:
+                ForesterAreaJobTracker.Add(data.ReadBounds(), sender);
+                break;
+            case SelectionType.ForesterDeletion:
+                ForesterAreaJobTracker.Remove(data.ReadVector3Int());
+                break;
+            case SelectionType.Miner:
+                MinerAreaJobTracker.Add(data.ReadBounds(), sender);
+                break;
+            case SelectionType.MinerDeletion:
+                MinerAreaJobTracker.Remove(data.ReadVector3Int());
+                break;
+            default:
+                break;
+        }
+    }
+
+    #endregion
+
+
+
+    #region interface
+
+    /// <summary> Sends a message to a player </summary>
+    public static void Send(byte[] data, Players.Player player)
+    {
+        if (instance != null && player.IsConnected)
+        {
+            instance.Send(data, player.ID);
+        }
+    }
+
+    /// <summary> Sends a message to a player </summary>
+    public static void Send(byte[] data, NetworkID owner)
+    {
+        Send(data, Players.GetPlayer(owner));
+    }
+
+    /// <summary> Sends message to all users </summary>
+    public static void SendToAll(byte[] data)
+    {
+        if (instance == null) { return; }
+        Players.SendToAll(data);
+    }
+
+    /// <summary> Send message to all users, besides the player given </summary>
+    /// <param name="data">Packet</param>
+    /// <param name="exception">Player</param>
+    public static void SendToAllBut(byte[] data, NetworkID exception)
+    {
+        if (instance == null) { return; }
+        Players.SendToAllBut(data, exception);
+    }
+
+    /// <summary> Processes incoming connections, recieves messages </summary>
+    public static void Update()
+    {
+        if (instance == null) { return; }
+
+        while (instance.MessagesInCount > 0)
+        {
+            ProcessMessage(instance.GetMessage());
+        }
+    }
+
+    #endregion
+
+    #region Message handling
+
+    private static void ChangeBlock(ByteReader data, NetworkID sender)
+    {
+        ServerManager.TrySetBlockUser(data.ReadVector3Int(), data.ReadU16(), sender);
+    }
+
+    private static void RequestChunkBox(NetworkID sender, ByteReader r, bool useMask)
+    {
+        Vector3Int start = r.ReadVector3Int();
+        Vector3Int end = r.ReadVector3Int();
+        Players.Player player = Players.GetPlayer(sender);
+        for (int i = start.x; i < end.x; i += 16)
+        {
+            for (int j = start.y; j < end.y; j += 16)
+            {
+                for (int k = start.z; k < end.z; k += 16)
+                {
+                    if (!useMask || r.ReadBool())
+                    {
+                        ChunkQueue.AddChunk(new ChunkToSend(new Vector3Int(i, j, k), player));
+                    }
+                }
+            }
+        }
+        ChunkQueue.PokeThread();
+    }
+
+    private static void HitNPC(ByteReader data, NetworkID sender)
+    {
+
+    }
+
+    private static void ShotProjectile(ByteReader data)
+    {
+        Arrow.New(data.ReadVector3Single(), data.ReadVector3Single());
+    }
+
+    private static void UpdatePlayer(ByteReader data, NetworkID sender)
+    {
+        UnityEngine.Vector3 newPos = data.ReadVector3Single();
+        float angle = data.ReadF32();
+        Players.GetPlayer(sender).Position = new Vector3Double(newPos);
+        using (ByteBuilder answer = ByteBuilder.Get())
+        {
+            answer.Write((ushort)ClientMessageType.UpdatePlayerPosition);
+            answer.Write(newPos);
+            answer.Write(angle);
+            sender.GetBytes(answer);
+            SendToAllBut(answer.ToArray(), sender);
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,393 @@
+using BlockTypes.Builtin;
+using ColonySurvival.Client;
+using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
+using ColonySurvival.Client.UI.Ingame;
+using ColonySurvival.Common;
+using ColonySurvival.Server;
+using ColonySurvival.Shared;
+using ColonySurvival.Shared.Components;
+using Welremex.AI.Areas;
+using Welremex.JSON;
+using Welremex.Mods.BaseGame.Server;
+using Welremex.Selecting;
+using Welremex.Tools;
+using Welremex.UI.Localization;
+using UnityEngine;
+
+namespace Welremex.Tools
+{
+    public static class ToolJobs
+    {
+        /// <summary>
+        /// Returns the tool to its start state: no area type, no corners and no selection object.
+        /// The selection object is dropped without being deactivated.
+        /// </summary>
+        public static void Reset()
+        {
+            ToolJobs.currentAreaType = AreaType.None;
+            ToolJobs.selectionMinimum = Vector3Int.invalidPos;
+            ToolJobs.selectionMaximum = Vector3Int.invalidPos;
+            ToolJobs.selection = null;
+            ToolJobs.isValid = false;
+        }
+
+        /// <summary>
+        /// A left click while a first corner is set only cancels the selection. Otherwise, clicking
+        /// an existing area opens its popup, and anything else opens the job tool popup.
+        /// </summary>
+        public static void OnLeftClick(bool didHitVoxel, Vector3Int locationAim, Vector3Int locationBuild)
+        {
+            if (ToolJobs.selectionMinimum.IsValid)
+            {
+                ToolJobs.ClearSelection();
+                return;
+            }
+            // Clicks within 0.25 s of the last clear are ignored. This stops one burst of clicks
+            // from cancelling a selection and then opening a popup.
+            if (Time.SecondsSinceStartDouble - ToolJobs.lastClear < 0.25)
+            {
+                return;
+            }
+            if (didHitVoxel)
+            {
+                if (AreaTracker.TryHighlightArea(locationAim))
+                {
+                    PopupAreaSelection.SetPosition(locationAim);
+                    ManagementObject.ActivatePopup("AreaSelection");
+                    return;
+                }
+                // Also tries the block one above the aimed one, so an area can be picked by aiming
+                // at the ground under it.
+                if (AreaTracker.TryHighlightArea(locationAim.Add(0, 1, 0)))
+                {
+                    PopupAreaSelection.SetPosition(locationAim.Add(0, 1, 0));
+                    ManagementObject.ActivatePopup("AreaSelection");
+                    return;
+                }
+            }
+            ManagementObject.ActivatePopup("ToolJob");
+        }
+
+        /// <summary>
+        /// Keeps the selection object and only hides it. CheckSelection creates it once and it is
+        /// reused after that.
+        /// </summary>
+        public static void ClearSelection()
+        {
+            ToolJobs.lastClear = Time.SecondsSinceStartDouble;
+            ToolJobs.isValid = false;
+            ToolJobs.selectionMinimum = Vector3Int.invalidPos;
+            ManagementObject.ShowSelectionSize(false);
+            if (ToolJobs.selection != null)
+            {
+                ToolJobs.selection.SetActive(false);
+            }
+        }
+
+        private static void CheckSelection()
+        {
+            if (ToolJobs.selection == null)
+            {
+                ToolJobs.selection = Selection.New(SelectionType.TwoD);
+            }
+        }
+
+        /// <summary>
+        /// x or z of 0 shows only the tool name. Otherwise it shows the size, the area and a
+        /// reason, e.g. 4 x 6 gives "4 x 6 (24)".
+        /// </summary>
+        private static void SetSelection(Color color, int x, int z, string text)
+        {
+            string text2;
+            switch (ToolJobs.currentAreaType)
+            {
+                case AreaType.Forestry:
+                    text2 = Locale.GetTranslation("popup.tooljob.forestertool");
+                    break;
+                case AreaType.WheatFarm:
+                    text2 = Locale.GetTranslation("popup.tooljob.wheatfarmertool");
+                    break;
+                case AreaType.Mine:
+                    text2 = Locale.GetTranslation("popup.tooljob.minertool");
+                    break;
+                case AreaType.FlaxFarm:
+                    text2 = Locale.GetTranslation("popup.tooljob.flaxfarmertool");
+                    break;
+                default:
+                    text2 = Locale.GetTranslation("popup.tooljob.notool");
+                    break;
+            }
+            if (ToolJobs.selection != null)
+            {
+                ToolJobs.selection.SetColor(color);
+            }
+            if (x * z == 0)
+            {
+                ManagementObject.SetSelectionText(text2);
+            }
+            else
+            {
+                ManagementObject.SetSelectionText(string.Format("{0}\n{1} x {2} ({3})\n{4}", new object[]
+                {
+                    text2,
+                    x,
+                    z,
+                    x * z,
+                    text
+                }));
+            }
+            ManagementObject.ShowSelectionSize(true);
+        }
+
+        /// <summary>
+        /// Recomputes the selection while the first corner is fixed and the aimed block is the
+        /// second corner. isValid becomes true only if every check below passes.
+        /// </summary>
+        public static void OnHover(Vector3Int location)
+        {
+            if (!ToolJobs.selectionMinimum.IsValid)
+            {
+                ToolJobs.SetSelection(Color.white, 0, 0, string.Empty);
+                return;
+            }
+            if (ToolJobs.currentAreaType != AreaType.None && ToolJobs.selectionMinimum.IsValid)
+            {
+                if (!location.IsValid)
+                {
+                    ManagementObject.ShowSelectionSize(false);
+                    return;
+                }
+                ToolJobs.CheckSelection();
+                Bounds bounds = default(Bounds);
+                ToolJobs.selectionMaximum = location;
+                // Min and Max let the two corners be picked in any order.
+                bounds.SetMinMax(Vector3Int.Min(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector, Vector3Int.Max(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector);
+                // Corners are inclusive block positions, so add one. From x 10 to x 14 the size is
+                // 4, which is 5 blocks wide.
+                int num = Mathf.RoundToInt(bounds.size.x) + 1;
+                int num2 = Mathf.RoundToInt(bounds.size.z) + 1;
+                if (ToolJobs.selection.SetBounds(bounds))
+                {
+                    // Reset before checking, so any early return leaves the selection unusable for
+                    // OnRightClick.
+                    ToolJobs.isValid = false;
+                    if (!ToolJobs.selection.Is2D)
+                    {
+                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notflat"));
+                        return;
+                    }
+                    // The area must be between 20 and 100 blocks inclusive. 4 x 5 and 10 x 10 are
+                    // accepted; 3 x 6 and 10 x 11 are not.
+                    if (num * num2 < 20)
+                    {
+                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toosmall"));
+                        return;
+                    }
+                    if (num * num2 > 100)
+                    {
+                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toolarge"));
+                        return;
+                    }
+                    if (AreaTracker.Intersects(bounds))
+                    {
+                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.coversarea"));
+                        return;
+                    }
+                    if ((ToolJobs.currentAreaType == AreaType.Forestry && num < 3) || num2 < 3)
+                    {
+                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toonarrow"));
+                        return;
+                    }
+                    Vector3Int vector3Int = new Vector3Int(bounds.min);
+                    Vector3Int vector3Int2 = new Vector3Int(bounds.max);
+                    // The layer below the selection must be fertile ground under every column. A
+                    // type of 0 there is reported as not flat, and any other infertile type as not
+                    // arable.
+                    int y = vector3Int.y - 1;
+                    for (int i = vector3Int.x; i <= vector3Int2.x; i++)
+                    {
+                        for (int j = vector3Int.z; j <= vector3Int2.z; j++)
+                        {
+                            ushort type;
+                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, y, j), out type) || !ItemTypes.IsFertile(type))
+                            {
+                                if (type != 0)
+                                {
+                                    ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notarable"));
+                                }
+                                else
+                                {
+                                    ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notflat"));
+                                }
+                                return;
+                            }
+                            // If a block type cannot be read, return without a new colour or text.
+                            // isValid stays false.
+                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, vector3Int.y, j), out type))
+                            {
+                                return;
+                            }
+                            bool isFree;
+                            // The selection layer itself may hold only air, or the crop stages of
+                            // the chosen farm type. Forestry needs air.
+                            switch (ToolJobs.currentAreaType)
+                            {
+                                case AreaType.Forestry:
+                                    isFree = type == 0;
+                                    break;
+                                case AreaType.WheatFarm:
+                                    isFree = type == 0 || type == BuiltinBlocks.WheatStage1 || type == BuiltinBlocks.WheatStage2 || type == BuiltinBlocks.WheatStage3;
+                                    break;
+                                case AreaType.FlaxFarm:
+                                    isFree = type == 0 || type == BuiltinBlocks.FlaxStage1 || type == BuiltinBlocks.FlaxStage2;
+                                    break;
+                                default:
+                                    return;
+                            }
+                            if (!isFree)
+                            {
+                                ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                return;
+                            }
+                            // The layer above the selection must be air in every column.
+                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, vector3Int.y + 1, j), out type))
+                            {
+                                return;
+                            }
+                            if (type != 0)
+                            {
+                                ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                return;
+                            }
+                        }
+                    }
+                    ToolJobs.SetSelection(Color.green, num, num2, string.Empty);
+                    ToolJobs.isValid = true;
+                }
+            }
+        }
+
+        public static void OnRightClick(Vector3Int locationBuild)
+        {
+            // True when right click was also handled on the previous rendered frame. A held button
+            // therefore acts only once, on its first frame.
+            bool flag = ToolJobs.LastHeldToolJobFrame + 1 == UnityEngine.Time.renderedFrameCount;
+            ToolJobs.LastHeldToolJobFrame = UnityEngine.Time.renderedFrameCount;
+            switch (ToolJobs.currentAreaType)
+            {
+                case AreaType.None:
+                    ManagementObject.ShowSelectionSize(false);
+                    ManagementObject.ActivatePopup("ToolJob");
+                    return;
+                case AreaType.Forestry:
+                case AreaType.WheatFarm:
+                case AreaType.FlaxFarm:
+                    {
+                        if (flag)
+                        {
+                            return;
+                        }
+                        ToolJobs.CheckSelection();
+                        // The first right click fixes one corner, and a second one on a valid
+                        // selection submits it. Position zero and positions inside existing areas
+                        // cannot start a selection.
+                        if (!ToolJobs.selectionMinimum.IsValid)
+                        {
+                            if (locationBuild.IsValid && locationBuild != Vector3Int.zero && !AreaTracker.IsArea(locationBuild))
+                            {
+                                ToolJobs.selectionMinimum = locationBuild;
+                                return;
+                            }
+                        }
+                        else if (ToolJobs.isValid)
+                        {
+                            Bounds bounds = default(Bounds);
+                            bounds.SetMinMax(Vector3Int.Min(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector, Vector3Int.Max(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector);
+                            SelectionType selectionType;
+                            switch (ToolJobs.currentAreaType)
+                            {
+                                case AreaType.Forestry:
+                                    selectionType = SelectionType.Forester;
+                                    break;
+                                case AreaType.WheatFarm:
+                                    selectionType = SelectionType.WheatFarmer;
+                                    break;
+                                case AreaType.FlaxFarm:
+                                    selectionType = SelectionType.FlaxFarmer;
+                                    break;
+                                default:
+                                    return;
+                            }
+                            using (ByteBuilder byteBuilder = ByteBuilder.Get())
+                            {
+                                // Message layout: ushort 10, then the selection type as a ushort,
+                                // then the bounds centre and size.
+                                byteBuilder.Write((ushort)10);
+                                byteBuilder.Write((ushort)selectionType);
+                                byteBuilder.Write(bounds.center);
+                                byteBuilder.Write(bounds.size);
+                                ClientWrapper.Send(byteBuilder.ToArray());
+                            }
+                            // Added locally at once, so AreaTracker.Intersects turns new
+                            // overlapping selections red.
+                            AreaTracker.Add(ToolJobs.currentAreaType, new Area(ToolJobs.currentAreaType, bounds));
+                            ToolJobs.ClearSelection();
+                            return;
+                        }
+                        break;
+                    }
+                case AreaType.Mine:
+                    if (flag)
+                    {
+                        return;
+                    }
+                    // A mine is a single block with zero-size bounds. It is placed only where the
+                    // build position has y equal to 1 and no area exists yet.
+                    if (locationBuild.y == 1 && !AreaTracker.IsArea(locationBuild))
+                    {
+                        Bounds bounds2 = new Bounds(locationBuild.Vector, Vector3.zero);
+                        using (ByteBuilder byteBuilder2 = ByteBuilder.Get())
+                        {
+                            byteBuilder2.Write((ushort)10);
+                            byteBuilder2.Write((ushort)SelectionType.Miner);
+                            byteBuilder2.Write(bounds2.center);
+                            byteBuilder2.Write(bounds2.size);
+                            ClientWrapper.Send(byteBuilder2.ToArray());
+                        }
+                        AreaTracker.Add(AreaType.Mine, new Area(AreaType.Mine, bounds2));
+                        ManagementObject.ShowSelectionSize(false);
+                        return;
+                    }
+                    ManagementObject.ShowSelectionSize(false);
+                    ManagementObject.ActivatePopup("ToolJob");
+                    return;
+                default:
+                    ManagementObject.ShowSelectionSize(false);
+                    ManagementObject.ActivatePopup("ToolJob");
+                    return;
+            }
+        }
+
+        /// <summary>
+        /// Changing the type does not clear a selection already in progress.
+        /// </summary>
+        public static void SetAreaType(AreaType type)
+        {
+            ToolJobs.currentAreaType = type;
+        }
+
+        private static AreaType currentAreaType = AreaType.None;
+
+        private static Vector3Int selectionMinimum = Vector3Int.invalidPos;
+
+        private static Vector3Int selectionMaximum = Vector3Int.invalidPos;
+
+        private static Selection selection;
+
+        private static bool isValid;
+
+        private static double lastClear = 0.0;
+
+        private static int LastHeldToolJobFrame = -1;
+    }
+}
