@@ -1,0 +1,75 @@
+using System;
+
+namespace Welremex
+{
+	/// <summary>
+	/// Thread safe log: every message goes to the console and to each added external log.
+	/// A message without arguments is taken as is, so braces in it need no escaping.
+	/// </summary>
+	public static class Log
+	{
+		private static readonly object addLock = new object();
+		// Replaced whole on add, so writers on other threads loop over a stable array.
+		private static Action<LogMessage>[] externalLogs = new Action<LogMessage>[0];
+		private static Action<LogExceptionMessage>[] externalExceptionLogs = new Action<LogExceptionMessage>[0];
+
+		public static void AddExternalLog(Action<LogMessage> log) {
+			lock (addLock) {
+				Action<LogMessage>[] logs = new Action<LogMessage>[externalLogs.Length + 1];
+				externalLogs.CopyTo(logs, 0);
+				logs[logs.Length - 1] = log;
+				externalLogs = logs;
+			}
+		}
+
+		public static void AddExternalExceptionLog(Action<LogExceptionMessage> log) {
+			lock (addLock) {
+				Action<LogExceptionMessage>[] logs = new Action<LogExceptionMessage>[externalExceptionLogs.Length + 1];
+				externalExceptionLogs.CopyTo(logs, 0);
+				logs[logs.Length - 1] = log;
+				externalExceptionLogs = logs;
+			}
+		}
+
+		public static void Write(string message, params object[] args) {
+			Send(LogType.Log, message, args);
+		}
+
+		public static void WriteWarning(string message, params object[] args) {
+			Send(LogType.Warning, message, args);
+		}
+
+		public static void WriteError(string message, params object[] args) {
+			Send(LogType.Error, message, args);
+		}
+
+		public static void WriteException(string message, Exception exception) {
+			Console.WriteLine("{0}\n{1}", message, exception);
+			Action<LogExceptionMessage>[] logs = externalExceptionLogs;
+			LogExceptionMessage logMessage = new LogExceptionMessage(message, exception);
+			for (int i = 0; i < logs.Length; i++) {
+				logs[i](logMessage);
+			}
+		}
+
+		private static void Send(LogType type, string message, object[] args) {
+			string text = args.Length == 0 ? message : string.Format(message, args);
+			switch (type) {
+				case LogType.Warning:
+					Console.WriteLine("Warning: " + text);
+					break;
+				case LogType.Error:
+					Console.WriteLine("Error: " + text);
+					break;
+				default:
+					Console.WriteLine(text);
+					break;
+			}
+			Action<LogMessage>[] logs = externalLogs;
+			LogMessage logMessage = new LogMessage(type, text);
+			for (int i = 0; i < logs.Length; i++) {
+				logs[i](logMessage);
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Welremex
+{
+	/// <summary> Severity of a LogMessage. </summary>
+	public enum LogType
+	{
+		Log,
+		Warning,
+		Error
+	}
+}
