@@ -2,9 +2,7 @@ using System.Linq;
 using BlockTypes.Builtin;
 using Welremex;
 using Welremex.JSON;
-using Recipes;
 using UnityEngine;
-using NetworkUtils;
 
 public static class AreaClientTracker
 {

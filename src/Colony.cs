@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Welremex;
 using Welremex.Chatting;
+using Welremex.Extensions;
 using NPC;
 
 /// <summary>
@@ -190,7 +191,7 @@ public class Colony
     }
     public void TryAddLaborer()
     {
-        // Without a banner there is no spawn point, so recruiting silently does nothing.
+        // The banner is the spawn point, so recruiting needs one.
         if (CheckBanner())
         {
             // Each follower needs a bed, so a new colonist needs more beds than current followers.
@@ -217,6 +218,10 @@ public class Colony
             NPCBase npc = new NPCBase(NPCType.Laborer, this.ownerBanner.KeyLocation.VectorD, this);
             this.followers.Add(npc);
             this.SendUpdate();
+        }
+        else
+        {
+            Chat.Send(this.owner.ID, "<color=red>Could not recruit a new colonist; place a banner first.</color>", ChatSenderType.Server);
         }
     }
     public NPCBase FindLaborer()

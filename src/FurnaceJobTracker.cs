@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using General;
-using ModLoader;
 using Welremex;
 using Welremex.JSON;
 

@@ -1,5 +1,4 @@
 using System.Net;
-using General.GameEvents;
 using General.Networking;
 using General.Networking.Statistics;
 using Welremex;
@@ -40,10 +39,10 @@ public class NetworkLocal : NetworkAbstracter {
 	}
 
 	private void OnDisconnect() {
-		// Only reloads the main menu while the connection is still meant to be open.
+		// Only disconnects the player while the connection is still meant to be open.
 		if (this.keepAlive) {
 			Log.WriteWarning("NetworkLocal lost connection in an unintended way (OnDisconnect).");
-			GameManager.ReloadToMainMenu();
+			ThreadManager.InvokeOnMainThread(() => ServerManager.Disconnect(NetworkID.LocalHost));
 		}
 	}
 

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using General.GameEvents;
 using General.Networking;
 using General.Networking.Statistics;
 using Welremex;
@@ -43,7 +42,7 @@ public class NetworkSinglePlayer : NetworkAbstracter {
 
 	public override void Close() {
 		// This is cleared first, so an OnDisconnect raised while the client is disposed doesn't
-		// reload the main menu.
+		// disconnect the player.
 		keepAlive = false;
 		if (this.client != null && client.IsConnected) {
 			using (ByteBuilder builder = ByteBuilder.Get()) {
@@ -65,7 +64,7 @@ public class NetworkSinglePlayer : NetworkAbstracter {
 		if (keepAlive) {
 			Log.WriteWarning("NetworkSingleplayer lost connection in an unintended way (OnDisconnect)");
 
-			GameManager.ReloadToMainMenu();
+			ThreadManager.InvokeOnMainThread(() => ServerManager.Disconnect(NetworkID.LocalHost));
 		}
 	}
 

@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using General.GameEvents;
 using General.Networking;
 using General.Networking.Statistics;
 using Welremex;
@@ -9,14 +9,14 @@ using Steamworks;
 using Application = General.Application;
 
 /// <summary>
-/// Steam P2P transport. The server is addressed by Steam ID, and the receive thread starts in the
-/// constructor.
+/// Steam P2P transport. A client addresses the server by Steam ID; the server (the constructor
+/// without arguments) addresses each player by theirs. The receive thread starts in the constructor.
 /// </summary>
 public class NetworkSteam : NetworkAbstracter {
     private ConnectionState gameServerConnection;
-    private const ushort GamePort = 42040;
-    private const ushort QueryPort = 42050;
-    private const ushort SteamPort = 42030;
+    public const ushort GamePort = 42040;
+    public const ushort QueryPort = 42050;
+    public const ushort SteamPort = 42030;
 
 	private readonly gameserveritem_t serverDescription;
 	private ulong serverID;
@@ -27,6 +27,25 @@ public class NetworkSteam : NetworkAbstracter {
 	/// Built once: a bare BufferFlush type with no payload.
 	/// </summary>
 	private readonly byte[] flushMessage = BitConverter.GetBytes((ushort)ServerMessageType.BufferFlush);
+
+	private readonly bool isServer;
+	/// <summary>
+	/// Server only: the players sent buffered messages since the last flush.
+	/// </summary>
+	private readonly HashSet<CSteamID> playersToFlush = new HashSet<CSteamID>();
+	private readonly byte[] flushMessagePlayer = BitConverter.GetBytes((ushort)ClientMessageType.BufferFlush);
+
+	/// <summary>
+	/// The server's transport: messages come from any player, each from their own NetworkID.
+	/// </summary>
+	public NetworkSteam() {
+		isServer = true;
+		gameServerConnection = ConnectionState.Authorized;
+
+		new Thread(ReceivePackets).Start();
+
+		Log.Write("Steam server listening on game port {0}", GamePort);
+	}
 
     public NetworkSteam(gameserveritem_t steamID) {
         this.serverDescription = steamID;
@@ -103,7 +122,38 @@ public class NetworkSteam : NetworkAbstracter {
 		this.Send(data, EP2PSend.k_EP2PSendReliableWithBuffering);
 	}
 
+	/// <summary>
+	/// Server: buffered like the client's sends; FlushBuffers pushes them out.
+	/// </summary>
+	public override void Send(byte[] data, NetworkID id) {
+		lock (playersToFlush) {
+			playersToFlush.Add(id.steamID);
+		}
+		SteamNetworking.SendP2PPacket(id.steamID, data, (uint)data.Length, EP2PSend.k_EP2PSendReliableWithBuffering, 0);
+	}
+
+	/// <summary>
+	/// Server: pushes out what is buffered for that player (the Disconnected message last), then
+	/// closes the session.
+	/// </summary>
+	public override void OnDisconnect(NetworkID id) {
+		bool buffered;
+		lock (playersToFlush) {
+			buffered = playersToFlush.Remove(id.steamID);
+		}
+		if (buffered) {
+			SteamNetworking.SendP2PPacket(id.steamID, flushMessagePlayer, (uint)flushMessagePlayer.Length, EP2PSend.k_EP2PSendReliable, 0);
+		}
+		SteamNetworking.CloseP2PSessionWithUser(id.steamID);
+	}
+
 	public override void Close() {
+		if (isServer) {
+			// The last buffered messages go out; None ends the receive thread.
+			FlushBuffers();
+			gameServerConnection = ConnectionState.None;
+			return;
+		}
         if (gameServerConnection != ConnectionState.None) {
             using (ByteBuilder builder = ByteBuilder.Get()) {
                 builder.Write((ushort)ServerMessageType.Dummy);
@@ -128,6 +178,15 @@ public class NetworkSteam : NetworkAbstracter {
 	}
 
     public void FlushBuffers() {
+		if (isServer) {
+			lock (playersToFlush) {
+				foreach (CSteamID player in playersToFlush) {
+					SteamNetworking.SendP2PPacket(player, flushMessagePlayer, (uint)flushMessagePlayer.Length, EP2PSend.k_EP2PSendReliable, 0);
+				}
+				playersToFlush.Clear();
+			}
+			return;
+		}
 		if (this.toFlushBuffer) {
 			Send(flushMessage, EP2PSend.k_EP2PSendReliable);
 			this.toFlushBuffer = false;

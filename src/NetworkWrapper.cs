@@ -1,12 +1,6 @@
 using General.Networking;
 using Welremex;
-using NetworkMinerArea;
-using NetworkForesterArea;
-using NetworkFlaxFarmer;
-using NetworkWheatFarmer;
-using NPCMessageData;
 using Welremex.Chatting;
-using Game;
 
 /// <summary>
 /// I didn't feel the networking lib functionality was extensible enough.
@@ -16,6 +10,9 @@ public static class NetworkWrapper
     #region variables
 
     private static NetworkAbstracter instance;
+
+    /// <summary> The transport SetType created, or null </summary>
+    public static NetworkAbstracter Instance { get { return instance; } }
 
     #endregion
 
@@ -41,7 +38,7 @@ public static class NetworkWrapper
                 instance = new NetworkLocal();
                 break;
             case NetworkType.Singleplayer:
-                instance = new NetworkSinglePlayer();
+                instance = new NetworkSinglePlayer(() => Players.Connect(NetworkID.LocalHost));
                 break;
             default:
                 Log.WriteError("Trying to initialize network to some undefined state.");
@@ -76,6 +73,9 @@ public static class NetworkWrapper
         {
             //used as a mechanism to push all messages before it to the client, for ordering
             case ServerMessageType.BufferFlush:
+                break;
+            case ServerMessageType.ConnectionRequest:
+                ConnectionRequest(sender);
                 break;
             case ServerMessageType.RequestChunkBox:
                 RequestChunkBox(sender, data, false);
@@ -282,6 +282,33 @@ public static class NetworkWrapper
     #endregion
 
     #region Message handling
+
+    /// <summary> A Steam player asks to join: the white- and blacklist and the player limit decide </summary>
+    private static void ConnectionRequest(NetworkID sender)
+    {
+        ulong steamID = sender.steamID.m_SteamID;
+        if (BlackAndWhitelisting.IsAllowedWhiteList(steamID) && BlackAndWhitelisting.IsAllowedBlackList(steamID)
+            && Players.CountConnected < ServerManager.ServerVariables.MaxPlayerCount)
+        {
+            Players.Connect(sender);
+            using (ByteBuilder answer = ByteBuilder.Get())
+            {
+                answer.Write((ushort)ClientMessageType.ConnectionAccepted);
+                Send(answer.ToArray(), sender);
+            }
+        }
+        else
+        {
+            Log.Write("Refused connection of {0}", sender.ToStringReadable());
+            // Not connected, so the answer goes to the transport directly.
+            using (ByteBuilder answer = ByteBuilder.Get())
+            {
+                answer.Write((ushort)NetworkMessageType.Disconnected);
+                instance.Send(answer.ToArray(), sender);
+            }
+            instance.OnDisconnect(sender);
+        }
+    }
 
     private static void ChangeBlock(ByteReader data, NetworkID sender)
     {

@@ -1,13 +1,12 @@
 using UnityEngine;
 using Welremex;
 using Welremex.Collections.Threadsafe;
-using Jobs;
 using System.Collections.Generic;
-using Gamemodes;
 using General.Settings;
 using System;
 using Permissions;
 using Welremex.Chatting;
+using Vector3Int = Welremex.Vector3Int;
 
 /// <summary>
 /// Tracks every player ever loaded, and separately the connected ones. Only the database dictionary

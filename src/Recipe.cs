@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Jobs;
 using Welremex.JSON;
-using Colony;
 using Permissions;
 
 public static class RecipeBaking

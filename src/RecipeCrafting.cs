@@ -1,6 +1,4 @@
-using Jobs;
 using Welremex.JSON;
-using Colony;
 using Permissions;
 
 public class RecipeCrafting : Recipe

@@ -1,7 +1,5 @@
 using Welremex;
 using Welremex.JSON;
-using BlockTypes;
-using ModLoaderInterfaces;
 
 
 public static class RecipeMinting

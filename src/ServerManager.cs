@@ -5,10 +5,8 @@ using Welremex.JSON;
 using General;
 using General.Networking;
 using General.Settings;
-using ModLoaderInterfaces;
 using Permissions;
 using Welremex;
-using TerrainGeneration;
 
 public static class ServerManager
 {
@@ -176,6 +174,8 @@ public static class ServerManager
 			// The owner is left out of the broadcast.
 			SendBlockChange (position, typeNew, owner);
 		}
+		// The neighbours hear of the change once it is written and sent.
+		ItemTypesServer.UpdateNear (position, type, typeNew);
 
 		return true;
 	}
@@ -208,6 +208,7 @@ public static class ServerManager
 			SendAudioToAllBut (position.Vector, audioKey, owner);
 		}
 		SendBlockChange (position, typeNew, owner);
+		ItemTypesServer.UpdateNear (position, type, typeNew);
 
 		return true;
 	}

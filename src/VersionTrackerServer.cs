@@ -8,7 +8,7 @@ public static class VersionTrackerServer
 
 	public static void CheckVersion()
 	{
-		// Saves from any version before the current one have the server settings file deleted, and
+		// Saves from before versions were tracked (0.0.0) have the server settings file deleted, and
 		// a note is added to the update log.
 		VersionTracker.RegisterUpdater(new VersionTracker.Version(0, 0, 0), CurrentVersion, delegate(JSONNode node)
 		{

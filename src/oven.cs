@@ -230,11 +230,11 @@ public class OvenJob : Job
 		else  
 			newBlockType = BuiltinBlocks.OvenLitZN;
 
-		ServerManager.TrySetBlock (position, newBlockType);
+		ServerManager.TrySetBlock (position, newBlockType, NetworkID.Invalid, true);
 	}
 
 	void SetToUnlit() {
-		ServerManager.TrySetBlock (position, blockType);
+		ServerManager.TrySetBlock (position, blockType, NetworkID.Invalid, true);
 	}
 
 	void SetPositionNPC()

@@ -385,7 +385,7 @@ namespace AI
                         // Tint brightness cycles with the heuristic: 128 % 128 = 0 gives 0.33, and
                         // 127 gives about 0.99.
                         float scalar = n.heuristic % 128f / 192f + 0.33f;
-                        l.DebugNodes(Color.yellow * scalar, 2.5f);
+                        l.DebugNodes(Color.yellow * scalar, 2.5f, 0f);
                     }
                 }
 
@@ -398,7 +398,7 @@ namespace AI
                         possibleByHeuristic.PeekAtIndex(i, out heur, out n);
                         DataList l = n.dataList;
                         float scalar = n.heuristic % 128f / 192f + 0.33f;
-                        l.DebugNodes(Color.red * scalar, 2.5f);
+                        l.DebugNodes(Color.red * scalar, 2.5f, 0f);
                     }
                 }
             }
@@ -560,12 +560,12 @@ namespace AI
             int evalCount = 0;
             if (startList == null)
             {
-                return new PathFindingResult(EPathFindingResult.PathStartUnloaded, start);
+                return new PathFindingResult(EPathFindingResult.StartNotLoaded, start);
             }
 
             if (goalList == null)
             {
-                return new PathFindingResult(EPathFindingResult.PathGoalUnloaded, goal);
+                return new PathFindingResult(EPathFindingResult.GoalNotLoaded, goal);
             }
 
 

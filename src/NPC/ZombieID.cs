@@ -1,7 +1,5 @@
 using Welremex;
 using Welremex.JSON;
-using Welremex.Mods.BaseGame.Objects;
-using Welremex.Mods.BaseGame.Statistics;
 
 namespace NPC
 {

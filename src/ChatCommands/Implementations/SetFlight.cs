@@ -38,7 +38,7 @@ namespace ChatCommands.Implementations
             }
 
             // Only enabling needs the permission; anyone may turn flight off without it.
-            if (flight && !Permissions.PermissionsManager.CheckAndWarnPermission(id, "setflight"))
+            if (flight && !global::Permissions.PermissionsManager.CheckAndWarnPermission(id, "setflight"))
             {
                 return true;
             }

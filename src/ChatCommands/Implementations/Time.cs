@@ -28,7 +28,7 @@ namespace ChatCommands.Implementations
                 case "add":
                     // The permission is checked before the argument count, so a caller without
                     // permission gets only the warning and never the help text.
-                    if (!Permissions.PermissionsManager.CheckAndWarnPermission(owner, "time.add"))
+                    if (!global::Permissions.PermissionsManager.CheckAndWarnPermission(owner, "time.add"))
                     {
                         return true;
                     }

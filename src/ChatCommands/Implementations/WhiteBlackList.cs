@@ -49,7 +49,7 @@ namespace ChatCommands.Implementations
             if (subItems.Length > 2)
             {
                 // The permission is checked only after confirming an ID was given.
-                if (!Permissions.PermissionsManager.CheckAndWarnPermission(id, "whitelist.add"))
+                if (!global::Permissions.PermissionsManager.CheckAndWarnPermission(id, "whitelist.add"))
                 {
                     return true;
                 }
@@ -94,7 +94,7 @@ namespace ChatCommands.Implementations
             var subItems = CommandManager.SplitCommand(chatItem, 3);
             if (subItems.Length > 2)
             {
-                if (!Permissions.PermissionsManager.CheckAndWarnPermission(id, "whitelist.remove"))
+                if (!global::Permissions.PermissionsManager.CheckAndWarnPermission(id, "whitelist.remove"))
                 {
                     return true;
                 }
@@ -134,7 +134,7 @@ namespace ChatCommands.Implementations
             var subItems = CommandManager.SplitCommand(chatItem, 3);
             if (subItems.Length > 2)
             {
-                if (!Permissions.PermissionsManager.CheckAndWarnPermission(id, "blacklist.add"))
+                if (!global::Permissions.PermissionsManager.CheckAndWarnPermission(id, "blacklist.add"))
                 {
                     return true;
                 }
@@ -187,7 +187,7 @@ namespace ChatCommands.Implementations
             var subItems = CommandManager.SplitCommand(chatItem, 3);
             if (subItems.Length > 2)
             {
-                if (!Permissions.PermissionsManager.CheckAndWarnPermission(id, "blacklist.remove"))
+                if (!global::Permissions.PermissionsManager.CheckAndWarnPermission(id, "blacklist.remove"))
                 {
                     return true;
                 }

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using General.Networking;
+using General.Settings;
+using Steamworks;
+using Welremex;
+using Welremex.JSON;
+using Xunit;
+
+namespace Server.Tests {
+	/// <summary> Records what the server sends instead of sending it. </summary>
+	class RecordingNetwork : NetworkAbstracter {
+		public readonly List<KeyValuePair<NetworkID, byte[]>> Sent = new List<KeyValuePair<NetworkID, byte[]>>();
+
+		public override void Send(byte[] data) {
+			Sent.Add(new KeyValuePair<NetworkID, byte[]>(NetworkID.Invalid, data));
+		}
+
+		public override void Send(byte[] data, NetworkID id) {
+			Sent.Add(new KeyValuePair<NetworkID, byte[]>(id, data));
+		}
+
+		public List<byte[]> To(NetworkID id, ushort type) {
+			var result = new List<byte[]>();
+			foreach (var item in Sent) {
+				if (item.Key == id && BitConverter.ToUInt16(item.Value, 0) == type) {
+					result.Add(item.Value);
+				}
+			}
+			return result;
+		}
+
+		/// <summary> The chat lines sent to id: type, sender type byte, then the string. </summary>
+		public List<string> ChatTo(NetworkID id) {
+			var lines = new List<string>();
+			foreach (byte[] packet in To(id, (ushort)ClientMessageType.Chat)) {
+				using (ByteReader reader = ByteReader.Get(packet, 3)) {
+					lines.Add(reader.ReadString());
+				}
+			}
+			return lines;
+		}
+	}
+
+	public class ChatCommandTests : IDisposable {
+		const string World = "chatcommandtests";
+		static readonly NetworkID Normal = new NetworkID(new CSteamID(0x0110000100000001UL));
+		static readonly NetworkID Other = new NetworkID(new CSteamID(0x0110000100000002UL));
+		readonly RecordingNetwork network = new RecordingNetwork();
+		readonly Dictionary<string, string> savedLists = new Dictionary<string, string>();
+
+		public ChatCommandTests() {
+			foreach (string list in new[] { "gamedata/savegames/whitelist.txt", "gamedata/savegames/blacklist.txt" }) {
+				savedLists[list] = File.Exists(list) ? File.ReadAllText(list) : null;
+			}
+			ServerManager.WorldName = World;
+			Directory.CreateDirectory("gamedata/savegames/" + World);
+			Permissions.PermissionsManager.Reload();
+			ChatCommands.CommandManager.Initialize();
+			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
+			foreach (NetworkID id in new[] { NetworkID.LocalHost, Normal, Other }) {
+				if (!Players.GetPlayer(id).IsConnected) {
+					Players.Connect(id);
+				}
+			}
+			Players.GetPlayer(Normal).Name = "Normal";
+			Players.GetPlayer(Other).Name = "Other";
+		}
+
+		public void Dispose() {
+			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			foreach (var list in savedLists) {
+				if (list.Value == null) {
+					File.Delete(list.Key);
+				} else {
+					File.WriteAllText(list.Key, list.Value);
+				}
+			}
+			Directory.Delete("gamedata/savegames/" + World, true);
+		}
+
+		bool Run(NetworkID id, string line) {
+			return ChatCommands.CommandManager.TryDoCommand(id, line);
+		}
+
+		[Fact]
+		public void SplitCommandWithALimitKeepsTheRestOfTheLine() {
+			Assert.Equal(new[] { "/addpermission", "time.add", "Some Name" }, ChatCommands.CommandManager.SplitCommand("/addpermission time.add Some Name", 3));
+			Assert.Equal(new[] { "/teleport", "1", "2", "3" }, ChatCommands.CommandManager.SplitCommand("/teleport 1  2 3"));
+		}
+
+		[Fact]
+		public void TimeAddMovesTheClockOnTwoHours() {
+			double before = TimeCycle.TotalTime;
+			Assert.True(Run(NetworkID.LocalHost, "/time add 2"));
+			Assert.InRange(TimeCycle.TotalTime - before, 2.0, 2.1);
+		}
+
+		[Fact]
+		public void TeleportSendsThePositionOrTheParseError() {
+			Assert.True(Run(NetworkID.LocalHost, "/teleport 1 2 3"));
+			byte[] packet = Assert.Single(network.To(NetworkID.LocalHost, 2));
+			Assert.Equal(new[] { 1.0, 2.0, 3.0 }, new[] { BitConverter.ToDouble(packet, 2), BitConverter.ToDouble(packet, 10), BitConverter.ToDouble(packet, 18) });
+
+			Assert.True(Run(NetworkID.LocalHost, "/teleport 1 x 3"));
+			Assert.Single(network.To(NetworkID.LocalHost, 2));
+			Assert.Contains("Failed to parse arguments as position", network.ChatTo(NetworkID.LocalHost));
+		}
+
+		[Fact]
+		public void SetFlightNeedsThePermission() {
+			Assert.True(Run(Normal, "/setflight true"));
+			Assert.Empty(network.To(Normal, 30));
+			Assert.Contains("<color=red>You do not have the permission [setflight] to do that.</color>", network.ChatTo(Normal));
+
+			Assert.True(Run(NetworkID.LocalHost, "/setflight true"));
+			byte[] packet = Assert.Single(network.To(NetworkID.LocalHost, 30));
+			Assert.Equal(1, packet[2]);
+		}
+
+		[Fact]
+		public void PrintBiomeSendsBiomeData() {
+			network.Sent.Clear();
+			Assert.True(Run(Normal, "/printbiome"));
+			Assert.Single(network.To(Normal, (ushort)ClientMessageType.ReceiveBiomeData));
+		}
+
+		[Fact]
+		public void ReloadVariablesServerReloadsAChangedSection() {
+			string file = "gamedata/savegames/" + World + "/test.json";
+			File.WriteAllText(file, "{ \"Section\": { \"Value\": 1 } }");
+			var variables = new TestVariables(file);
+			Assert.Equal(1, variables.Value);
+			File.WriteAllText(file, "{ \"Section\": { \"Value\": 5 } }");
+
+			Assert.True(Run(Normal, "/reloadvariablesserver"));
+			Assert.Equal(1, variables.Value);
+			Assert.True(Run(NetworkID.Server, "/reloadvariablesserver"));
+			Assert.Equal(5, variables.Value);
+		}
+
+		[AutoVariable]
+		class TestVariables : VariablesHelper {
+			public int Value;
+
+			public TestVariables(string file) : base(file, "Section") {
+			}
+		}
+
+		[Fact]
+		public void PermissionCommandsChangeAndSaveTheUsers() {
+			string users = "gamedata/savegames/" + World + "/permissionusers.json";
+			Assert.False(Permissions.PermissionsManager.HasPermission(Normal, "time.add"));
+
+			Assert.True(Run(Normal, "/addpermission time.add Normal"));
+			Assert.False(File.Exists(users));
+
+			Assert.True(Run(NetworkID.Server, "/addpermission time.add Normal"));
+			Assert.True(Permissions.PermissionsManager.HasPermission(Normal, "time.add"));
+			Assert.Contains("You gained permission [time.add]", network.ChatTo(Normal));
+			Assert.Contains("time.add", File.ReadAllText(users));
+
+			Assert.True(Run(NetworkID.Server, "/setgroup admin Normal"));
+			Assert.True(Permissions.PermissionsManager.HasPermission(Normal, "whitelist.add"));
+			Permissions.PermissionsManager.Reload();
+			Assert.True(Permissions.PermissionsManager.HasPermission(Normal, "whitelist.add"));
+
+			Assert.True(Run(NetworkID.Server, "/removepermission time.add Normal"));
+			Assert.True(Run(NetworkID.Server, "/removegroup admin Normal"));
+			Permissions.PermissionsManager.Reload();
+			Assert.False(Permissions.PermissionsManager.HasPermission(Normal, "time.add"));
+			Assert.False(Permissions.PermissionsManager.HasPermission(Normal, "whitelist.add"));
+		}
+
+		[Fact]
+		public void WhitelistAddAndBlacklistRemoveChangeTheListFiles() {
+			File.Delete("gamedata/savegames/whitelist.txt");
+			File.WriteAllText("gamedata/savegames/blacklist.txt", "76561197960265730\n");
+			BlackAndWhitelisting.Reload();
+			Assert.True(BlackAndWhitelisting.IsAllowedWhiteList(76561197960265731));
+			Assert.False(BlackAndWhitelisting.IsAllowedBlackList(76561197960265730));
+
+			Assert.True(Run(Normal, "/whitelist add 76561197960265729"));
+			Assert.True(BlackAndWhitelisting.IsAllowedWhiteList(76561197960265731));
+
+			Assert.True(Run(NetworkID.Server, "/whitelist add 76561197960265729"));
+			Assert.True(Run(NetworkID.Server, "/blacklist remove 76561197960265730"));
+			Assert.Contains("76561197960265729", File.ReadAllLines("gamedata/savegames/whitelist.txt"));
+			Assert.DoesNotContain("76561197960265730", File.ReadAllLines("gamedata/savegames/blacklist.txt"));
+			BlackAndWhitelisting.Reload();
+			Assert.False(BlackAndWhitelisting.IsAllowedWhiteList(76561197960265731));
+			Assert.True(BlackAndWhitelisting.IsAllowedBlackList(76561197960265730));
+		}
+
+		[Fact]
+		public void APlainChatLineReachesTheOtherPlayers() {
+			using (ByteBuilder builder = ByteBuilder.Get()) {
+				builder.Write("hello there");
+				using (ByteReader reader = ByteReader.Get(builder.ToArray(), 0)) {
+					Welremex.Chatting.Chat.Receive(Normal, reader);
+				}
+			}
+			Assert.Contains("Normal: hello there", network.ChatTo(Other));
+			Assert.Contains("Normal: hello there", network.ChatTo(NetworkID.LocalHost));
+		}
+	}
+}

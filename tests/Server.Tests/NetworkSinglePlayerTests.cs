@@ -1,0 +1,42 @@
+using System.Net;
+using System.Threading;
+using General.Networking;
+using Welremex.Threading;
+using Xunit;
+using TcpClient = Welremex.Networking.TcpClient;
+
+namespace Server.Tests {
+	public class NetworkSinglePlayerTests {
+		[Fact]
+		public void AcceptsOneConnectionAndItsMessagesComeFromLocalHost() {
+			int connections = 0;
+			var network = new NetworkSinglePlayer(() => connections++);
+			var client = new TcpClient(IPAddress.Loopback, 42060, null);
+			try {
+				Assert.True(client.IsConnected);
+				Assert.True(client.TrySendPacket(new byte[] { 7, 0, 42 }));
+				for (int i = 0; i < 1000 && (network.MessagesInCount == 0 || connections == 0); i++) {
+					ThreadManager.ExecuteMainThread();
+					Thread.Sleep(1);
+				}
+				Assert.Equal(1, connections);
+				Message message = network.GetMessage();
+				Assert.Equal(NetworkID.LocalHost, message.Sender);
+				Assert.Equal(new byte[] { 7, 0, 42 }, message.Packet);
+
+				// The listener stopped with the first connection.
+				Assert.False(new TcpClient(IPAddress.Loopback, 42060, null).IsConnected);
+
+				network.Send(new byte[] { 1, 2 });
+				for (int i = 0; i < 1000 && !client.PacketWaiting; i++) {
+					Thread.Sleep(1);
+				}
+				Assert.True(client.TryReadPacket(out byte[] data));
+				Assert.Equal(new byte[] { 1, 2 }, data);
+			} finally {
+				network.Close();
+				client.Dispose();
+			}
+		}
+	}
+}
