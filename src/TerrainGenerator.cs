@@ -7,7 +7,8 @@ using Welremex.Threading;
 
 /// <summary>
 /// Makes the world's terrain from the world's seed (WorldSettings.SeedA) with value noise: ground
-/// height, and temperature and rainfall that pick each column's biome and its trees. Chunks handed
+/// height, and temperature and rainfall that pick each column's biome and its trees, and patches of
+/// gold ore in the layer at y 0, the layer miners dig from. Chunks handed
 /// to QueueChunk are filled on the generator's own thread, trees included (Structures.AddToChunk).
 /// </summary>
 public static class TerrainGenerator
@@ -99,6 +100,7 @@ public static class TerrainGenerator
 	const int MinimumGround = 16;
 	const int GroundRange = 48;
 	const int DirtDepth = 3;
+	const double OreThreshold = 0.85;
 	const double BiomeDataIntervalSeconds = 10.0;
 
 	static int seed;
@@ -108,6 +110,7 @@ public static class TerrainGenerator
 	static ushort typeDirt;
 	static ushort typeGrass;
 	static ushort typeSand;
+	static ushort typeGoldOre;
 
 	static readonly Queue<Vector3Int> chunksToGenerate = new Queue<Vector3Int>();
 	static readonly HashSet<Players.Player> biomeTimers = new HashSet<Players.Player>();
@@ -123,6 +126,7 @@ public static class TerrainGenerator
 		typeDirt = ItemTypes.IndexLookup.GetIndex("dirt");
 		typeGrass = ItemTypes.IndexLookup.GetIndex("grass");
 		typeSand = ItemTypes.IndexLookup.GetIndex("sand");
+		typeGoldOre = ItemTypes.IndexLookup.GetIndex("goldore");
 		// Found before the thread starts, since Structures' tree cache serves one thread at a time.
 		spawnLocation = Structures.Trees.MoveUpToFreeSpace(new Vector3Int(0, GetHeight(0, 0), 0));
 		Thread thread = new Thread(Run);
@@ -239,7 +243,7 @@ public static class TerrainGenerator
 		}
 	}
 
-	/// <summary> Fills a chunk: infinite stone at and below y 0, stone, three layers of dirt and grass on top; sand in the desert. </summary>
+	/// <summary> Fills a chunk: infinite stone at and below y 0 (gold ore at y 0 where HasOre), stone, three layers of dirt and grass on top; sand in the desert. </summary>
 	static void Generate(Chunk chunk)
 	{
 		Vector3Int position = chunk.Position;
@@ -253,6 +257,8 @@ public static class TerrainGenerator
 					ushort type;
 					if (worldY > column.groundHeight) {
 						break;
+					} else if (worldY == 0 && HasOre(column.x, column.z)) {
+						type = typeGoldOre;
 					} else if (worldY <= 0) {
 						type = typeInfiniteStone;
 					} else if (worldY == column.groundHeight) {
@@ -276,6 +282,12 @@ public static class TerrainGenerator
 		results.rainfall = Fractal(seed + 2, x / 512.0, z / 512.0, 2);
 		results.treeRoll = Hash01(seed + 3, x, z);
 		return results;
+	}
+
+	/// <summary> Whether the column has gold ore at y 0: patches a few blocks wide, about one column in twenty. </summary>
+	static bool HasOre(int x, int z)
+	{
+		return Fractal(seed + 4, x / 8.0, z / 8.0, 1) > OreThreshold;
 	}
 
 	/// <summary> Octaves of value noise, each twice the frequency and half the weight of the last; from 0 to 1. </summary>

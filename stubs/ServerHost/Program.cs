@@ -32,7 +32,12 @@ namespace ServerHost {
 			reader.Start();
 			Run(() => {
 				while (typedLines.TryDequeue(out string line)) {
-					window.EnterText(line);
+					// As in Unity, an exception in a UI callback is logged and the frame loop goes on.
+					try {
+						window.EnterText(line);
+					} catch (Exception e) {
+						Console.Error.WriteLine("InterfaceScript.EnterText: {0}", e);
+					}
 				}
 				return windowClosed;
 			});
