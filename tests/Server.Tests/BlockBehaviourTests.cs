@@ -13,24 +13,13 @@ namespace Server.Tests {
 	/// keeps those chunks loaded.
 	/// </summary>
 	public class BlockBehaviourTests {
-		const string WorldName = "blockbehaviourtest";
 		static readonly NetworkID player = new NetworkID(new Steamworks.CSteamID(76561197960265729UL));
 		static bool playerConnected;
 
-		/// <summary> Starts the world once for the test run, unless another test already did, and connects a player. </summary>
+		/// <summary> Starts the test world, unless another test already did, and connects a player. </summary>
 		static void EnsureWorld() {
+			TestWorld.EnsureStarted();
 			lock (typeof(BlockBehaviourTests)) {
-				if (!World.Initialized) {
-					string folder = "gamedata/savegames/" + WorldName;
-					if (Directory.Exists(folder)) {
-						Directory.Delete(folder, true);
-					}
-					ServerOptions options = new ServerOptions();
-					options.worldName = WorldName;
-					options.seedA = 42;
-					options.initialSettingsType = "normal";
-					ServerManager.Initialize(options);
-				}
 				if (!playerConnected) {
 					Players.Connect(player);
 					playerConnected = true;
@@ -42,16 +31,6 @@ namespace Server.Tests {
 		static Vector3Int Area(int n) {
 			Vector3Int spawn = TerrainGenerator.GetSpawnLocation();
 			return new Vector3Int(spawn.x + 32 * n, spawn.y + 150, spawn.z).ToChunk().Add(4, 4, 4);
-		}
-
-		/// <summary> Waits until the chunk of position is loaded and readable. </summary>
-		static void Load(Vector3Int position) {
-			Stopwatch watch = Stopwatch.StartNew();
-			ushort type;
-			while (!World.TryGetTypeAt(position, out type)) {
-				Assert.True(watch.ElapsedMilliseconds < 30000, "chunk did not load");
-				Thread.Sleep(20);
-			}
 		}
 
 		static ushort TypeAt(Vector3Int position) {
@@ -79,7 +58,7 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int soil = Area(0);
 			Vector3Int crop = soil.Add(0, 1, 0);
-			Load(soil);
+			TestWorld.Load(soil);
 			Set(soil, BuiltinBlocks.Dirt);
 			// Growth counts only at night; the first update records the time.
 			MakeNight();
@@ -102,7 +81,7 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int soil = Area(1);
 			Vector3Int sapling = soil.Add(0, 1, 0);
-			Load(soil);
+			TestWorld.Load(soil);
 			Set(soil, BuiltinBlocks.Dirt);
 			Set(sapling, BuiltinBlocks.Sapling);
 			Assert.NotNull(UpdatableBlocks.BlockTracker.Get<UpdatableBlocks.Sapling>(sapling));
@@ -123,8 +102,8 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int logA = Area(2);
 			Vector3Int logB = logA.Add(10, 0, 0);
-			Load(logA);
-			Load(logB);
+			TestWorld.Load(logA);
+			TestWorld.Load(logB);
 			Set(logA, BuiltinBlocks.LogTemperate);
 			Set(logB, BuiltinBlocks.LogTemperate);
 			// A row of leaves from A towards B; the two nearest B stay held by it.
@@ -152,7 +131,7 @@ namespace Server.Tests {
 			ushort stone = Index("stone");
 			ushort water = Index("water");
 			Vector3Int floor = Area(3);
-			Load(floor);
+			TestWorld.Load(floor);
 			for (int x = -1; x <= 1; x++) {
 				Set(floor.Add(x, 0, 0), stone);
 			}
@@ -178,7 +157,7 @@ namespace Server.Tests {
 			ushort stone = Index("stone");
 			ushort torch = Index("torch");
 			Vector3Int below = Area(4);
-			Load(below);
+			TestWorld.Load(below);
 			Vector3Int torchA = below.Add(0, 1, 0);
 			Set(below, stone);
 			Set(torchA, torch);

@@ -45,7 +45,6 @@ namespace Server.Tests {
 	}
 
 	public class ChatCommandTests : IDisposable {
-		const string World = "chatcommandtests";
 		static readonly NetworkID Normal = new NetworkID(new CSteamID(0x0110000100000001UL));
 		static readonly NetworkID Other = new NetworkID(new CSteamID(0x0110000100000002UL));
 		readonly RecordingNetwork network = new RecordingNetwork();
@@ -55,8 +54,7 @@ namespace Server.Tests {
 			foreach (string list in new[] { "gamedata/savegames/whitelist.txt", "gamedata/savegames/blacklist.txt" }) {
 				savedLists[list] = File.Exists(list) ? File.ReadAllText(list) : null;
 			}
-			ServerManager.WorldName = World;
-			Directory.CreateDirectory("gamedata/savegames/" + World);
+			TestWorld.EnsureStarted();
 			Permissions.PermissionsManager.Reload();
 			ChatCommands.CommandManager.Initialize();
 			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
@@ -78,7 +76,6 @@ namespace Server.Tests {
 					File.WriteAllText(list.Key, list.Value);
 				}
 			}
-			Directory.Delete("gamedata/savegames/" + World, true);
 		}
 
 		bool Run(NetworkID id, string line) {
@@ -129,7 +126,7 @@ namespace Server.Tests {
 
 		[Fact]
 		public void ReloadVariablesServerReloadsAChangedSection() {
-			string file = "gamedata/savegames/" + World + "/test.json";
+			string file = "gamedata/savegames/" + ServerManager.WorldName + "/test.json";
 			File.WriteAllText(file, "{ \"Section\": { \"Value\": 1 } }");
 			var variables = new TestVariables(file);
 			Assert.Equal(1, variables.Value);
@@ -151,7 +148,7 @@ namespace Server.Tests {
 
 		[Fact]
 		public void PermissionCommandsChangeAndSaveTheUsers() {
-			string users = "gamedata/savegames/" + World + "/permissionusers.json";
+			string users = "gamedata/savegames/" + ServerManager.WorldName + "/permissionusers.json";
 			Assert.False(Permissions.PermissionsManager.HasPermission(Normal, "time.add"));
 
 			Assert.True(Run(Normal, "/addpermission time.add Normal"));

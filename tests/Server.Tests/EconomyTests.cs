@@ -18,24 +18,11 @@ namespace Server.Tests {
 	/// the sent messages recorded. Each test uses its own owner, as stockpiles and limits stay.
 	/// </summary>
 	public class EconomyTests : IDisposable {
-		const string WorldName = "economytest";
 		readonly RecordingNetwork network = new RecordingNetwork();
 		readonly List<NetworkID> connected = new List<NetworkID>();
 
 		public EconomyTests() {
-			lock (typeof(BlockBehaviourTests)) {
-				if (!World.Initialized) {
-					string folder = "gamedata/savegames/" + WorldName;
-					if (Directory.Exists(folder)) {
-						Directory.Delete(folder, true);
-					}
-					ServerOptions options = new ServerOptions();
-					options.worldName = WorldName;
-					options.seedA = 42;
-					options.initialSettingsType = "normal";
-					ServerManager.Initialize(options);
-				}
-			}
+			TestWorld.EnsureStarted();
 			ChatCommands.CommandManager.Initialize();
 			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
 		}
@@ -63,12 +50,7 @@ namespace Server.Tests {
 		/// <summary> Waits until the chunk of position is loaded; chunks load near a player, so owner stands there. </summary>
 		static void Load(NetworkID owner, Vector3Int position) {
 			Players.GetPlayer(owner).Position = position.VectorD;
-			Stopwatch watch = Stopwatch.StartNew();
-			ushort type;
-			while (!World.TryGetTypeAt(position, out type)) {
-				Assert.True(watch.ElapsedMilliseconds < 30000, "chunk did not load");
-				Thread.Sleep(20);
-			}
+			TestWorld.Load(position);
 		}
 
 		static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
@@ -255,7 +237,7 @@ namespace Server.Tests {
 
 			// A saver of its own world folder, so loading reads only this file; renamed to an
 			// unknown player, it loads as that player.
-			string world = WorldName + "saving";
+			string world = "economysaving";
 			string players = "gamedata/savegames/" + world + "/players/";
 			if (Directory.Exists(players)) {
 				Directory.Delete(players, true);

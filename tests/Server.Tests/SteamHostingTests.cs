@@ -38,11 +38,10 @@ namespace Server.Tests {
 			var tooMany = new NetworkID(new CSteamID(0x0110000100000014UL));
 			var network = new SessionRecordingNetwork();
 			string[] saved = Array.ConvertAll(Lists, list => File.Exists(list) ? File.ReadAllText(list) : null);
-			string worldName = ServerManager.WorldName;
 			int maxPlayers = ServerManager.ServerVariables.MaxPlayerCount;
 			FieldInfo instance = typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 			try {
-				ServerManager.WorldName = "steamhostingtests";
+				TestWorld.EnsureStarted();
 				File.WriteAllText(Lists[0], $"{allowed}\n{blacklisted}\n{tooMany}\n");
 				File.WriteAllText(Lists[1], $"{blacklisted}\n");
 				BlackAndWhitelisting.Reload();
@@ -71,7 +70,6 @@ namespace Server.Tests {
 					}
 				}
 				BlackAndWhitelisting.Reload();
-				ServerManager.WorldName = worldName;
 			}
 		}
 	}
