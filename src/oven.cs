@@ -86,6 +86,10 @@ public class OvenJob : Job
 
 	public override float TimeBetweenJobs { get { return 7f; } }
 	public override NPCType NeedsNPCType { get { return NPCType.Baker; } }
+	/// <summary> The recipes this block's NPC makes. </summary>
+	protected virtual RecipeFueled[] Recipes { get { return RecipeBaking.AllRecipes; } }
+	/// <summary> The block's types facing x+, x-, z+ and z-, unlit then lit. </summary>
+	protected virtual ushort[] Types { get { return new ushort[] { BuiltinBlocks.OvenUnlitXP, BuiltinBlocks.OvenUnlitXN, BuiltinBlocks.OvenUnlitZP, BuiltinBlocks.OvenUnlitZN, BuiltinBlocks.OvenLitXP, BuiltinBlocks.OvenLitXN, BuiltinBlocks.OvenLitZP, BuiltinBlocks.OvenLitZN }; } }
 	public override Vector3Int JobLocation { get { return positionNPC; } }
 	public override bool NeedsItems { get { return ShouldTakeItems; } }
 	public override JSONNode GetJSON() {
@@ -134,7 +138,7 @@ public class OvenJob : Job
 					OverrideCooldown (0.1);
 				}
 			} else { //havent baked a thing, lets try
-				Recipe.RecipeMatch<RecipeFueled> match = Recipe.MatchRecipe<RecipeFueled>(RecipeBaking.AllRecipes, usedNPC.Colony.UsedStockpile);
+				Recipe.RecipeMatch<RecipeFueled> match = Recipe.MatchRecipe<RecipeFueled>(Recipes, usedNPC.Colony.UsedStockpile);
 				switch (match.MatchType) {
 				case Recipe.RecipeMatchType.AllDone: //we cant do shit
 				case Recipe.RecipeMatchType.FoundMissingRequirements: //we cant do shit but theres some other shit we can do what the shit dude
@@ -178,7 +182,7 @@ public class OvenJob : Job
 			ShouldTakeItems = false;
 			stateNPC.JobIsDone = true;
 
-			Recipe.RecipeMatch<RecipeFueled> match = Recipe.MatchRecipe<RecipeFueled>(RecipeBaking.AllRecipes, usedNPC.Colony.UsedStockpile);
+			Recipe.RecipeMatch<RecipeFueled> match = Recipe.MatchRecipe<RecipeFueled>(Recipes, usedNPC.Colony.UsedStockpile);
 			switch (match.MatchType) {
 			case Recipe.RecipeMatchType.AllDone: //we cant do shit
 				OverrideCooldown (0.5);
@@ -219,16 +223,17 @@ public class OvenJob : Job
 
 	void SetToLit() {
 		ushort newBlockType;
+		ushort[] types = Types;
 		
 		// Any type not matched here is treated as ZN.
-		if (this.blockType == BuiltinBlocks.OvenUnlitXP)
-			newBlockType = BuiltinBlocks.OvenLitXP;
-		else if (this.blockType == BuiltinBlocks.OvenUnlitXN)
-			newBlockType = BuiltinBlocks.OvenLitXN;
-		else if (this.blockType == BuiltinBlocks.OvenUnlitZP)
-			newBlockType = BuiltinBlocks.OvenLitZP;
+		if (this.blockType == types[0])
+			newBlockType = types[4];
+		else if (this.blockType == types[1])
+			newBlockType = types[5];
+		else if (this.blockType == types[2])
+			newBlockType = types[6];
 		else  
-			newBlockType = BuiltinBlocks.OvenLitZN;
+			newBlockType = types[7];
 
 		ServerManager.TrySetBlock (position, newBlockType, NetworkID.Invalid, true);
 	}
@@ -239,15 +244,16 @@ public class OvenJob : Job
 
 	void SetPositionNPC()
 	{
+		ushort[] types = Types;
 		// The NPC stands one block in front of the oven's facing; unknown types make it stand on
 		// the oven itself.
-		if (blockType == BuiltinBlocks.OvenUnlitXP || blockType == BuiltinBlocks.OvenLitXP)
+		if (blockType == types[0] || blockType == types[4])
 			positionNPC = position.Add (1, 0, 0);
-		else if (blockType == BuiltinBlocks.OvenUnlitXN || blockType == BuiltinBlocks.OvenLitXN)
+		else if (blockType == types[1] || blockType == types[5])
 			positionNPC = position.Add (-1, 0, 0);
-		else if (blockType == BuiltinBlocks.OvenUnlitZP || blockType == BuiltinBlocks.OvenLitZP)
+		else if (blockType == types[2] || blockType == types[6])
 			positionNPC = position.Add (0, 0, 1);
-		else if (blockType == BuiltinBlocks.OvenUnlitZN || blockType == BuiltinBlocks.OvenLitZN)
+		else if (blockType == types[3] || blockType == types[7])
 			positionNPC = position.Add (0, 0, -1);
 		else
 			positionNPC = position;
