@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using AI;
+using BlockTypes.Builtin;
+using General.Networking;
+using NPC;
+using Steamworks;
+using Welremex;
+using Welremex.Threading;
+using Xunit;
+using Vector3 = UnityEngine.Vector3;
+
+namespace Server.Tests {
+	/// <summary>
+	/// Zombies and arrows on the started world, in the scene the host program makes, driven as
+	/// UnityWrapper.Update and Unity's physics drive them. All on the ground west of the spawn; each
+	/// test's zombies, colonists, blocks, clock and monster settings are undone when it ends.
+	/// </summary>
+	public class ZombieTests : IDisposable {
+		static Vector3Int BannerSpot { get { return Ground(-26, 8); } }
+		/// <summary> Six blocks east of the banner, in the same chunk. </summary>
+		static Vector3Int ZombieSpot { get { return Ground(-20, 8); } }
+
+		readonly RecordingNetwork network = new RecordingNetwork();
+		readonly List<NetworkID> owners = new List<NetworkID>();
+		readonly List<Vector3Int> placed = new List<Vector3Int>();
+		readonly bool zombiesEnabled;
+		readonly bool monstersDayTime;
+		float skippedHours;
+
+		public ZombieTests() {
+			TestWorld.EnsureStarted();
+			AI.AI.Initialize(); // as UnityWrapper.Start does
+			zombiesEnabled = ServerManager.WorldSettings.ZombiesEnabled;
+			monstersDayTime = ServerManager.WorldSettings.MonstersDayTime;
+			if (UnityWrapper.Instance == null) {
+				// The scene's server with its prototypes; Start would set it first (and read the command line).
+				ServerHost.Program.CreateScene();
+				typeof(UnityWrapper).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0]);
+			}
+			SetNetwork(network);
+		}
+
+		public void Dispose() {
+			foreach (NetworkID owner in owners) {
+				ZombieTracker.KillAllZombies(owner);
+				NPCTracker.RemoveAll(owner);
+				Players.Disconnect(owner);
+			}
+			ZombieTracker.Update(); // drops the ragdolled zombies
+			foreach (Vector3Int position in placed) {
+				ServerManager.TrySetBlock(position, 0, NetworkID.Invalid, true);
+			}
+			ServerManager.WorldSettings.ZombiesEnabled = zombiesEnabled;
+			ServerManager.WorldSettings.MonstersDayTime = monstersDayTime;
+			TimeCycle.AddTime(-skippedHours);
+			SetNetwork(null);
+		}
+
+		static void SetNetwork(NetworkAbstracter value) {
+			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+		}
+
+		/// <summary> A connected player standing at at. </summary>
+		NetworkID Owner(int n, Vector3Int at) {
+			NetworkID id = new NetworkID(new CSteamID(0x0110000100000A00UL + (ulong)n));
+			Players.Connect(id);
+			Players.GetPlayer(id).Position = at.VectorD;
+			owners.Add(id);
+			return id;
+		}
+
+		static Vector3Int Ground(int x, int z) {
+			return new Vector3Int(x, TerrainGenerator.GetHeight(x, z), z);
+		}
+
+		/// <summary> Loads the chunks from min to max (chunk corners; asking for all first) and waits until the path data of those inside the box's border is built. </summary>
+		static void LoadBox(Vector3Int min, Vector3Int max) {
+			List<Vector3Int> inner = new List<Vector3Int>();
+			for (int x = min.x; x <= max.x; x += 16) {
+				for (int y = min.y; y <= max.y; y += 16) {
+					for (int z = min.z; z <= max.z; z += 16) {
+						World.GetOrLoadChunk(new Vector3Int(x, y, z));
+						if (x > min.x && x < max.x && y > min.y && y < max.y && z > min.z && z < max.z) {
+							inner.Add(new Vector3Int(x, y, z));
+						}
+					}
+				}
+			}
+			Run(() => inner.TrueForAll(AI.AI.Loaded));
+		}
+
+		/// <summary> The 27 chunks around at. </summary>
+		static void Ready(Vector3Int at) {
+			LoadBox(at.ToChunk().Add(-16, -16, -16), at.ToChunk().Add(16, 16, 16));
+		}
+
+		/// <summary> Runs the frame's main-thread work until done. </summary>
+		static void Run(Func<bool> done) {
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!done()) {
+				Assert.True(watch.ElapsedMilliseconds < 60000, "timed out");
+				ThreadManager.ExecuteMainThread();
+				Thread.Sleep(20);
+			}
+		}
+
+		static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
+			using (ByteBuilder builder = ByteBuilder.Get()) {
+				builder.Write((ushort)type);
+				write(builder);
+				NetworkWrapper.ProcessMessage(new Message(builder.ToArray(), sender));
+			}
+		}
+
+		void Set(Vector3Int position, ushort type, NetworkID owner) {
+			Assert.True(ServerManager.TrySetBlock(position, type, owner, true));
+			placed.Add(position);
+		}
+
+		/// <summary> A banner at at, a bed beside it and a laborer recruited there. </summary>
+		NPCBase Colonist(NetworkID owner, Vector3Int at) {
+			Set(at, ItemTypes.IndexLookup.GetIndex("banner"), owner);
+			Set(at.Add(0, 0, 2), BuiltinBlocks.BedHeadXP, owner);
+			Process(owner, ServerMessageType.AddLaborer, (b) => { });
+			return Colony.Get(owner).FindLaborer();
+		}
+
+		/// <summary> A zombie at the zombie spot, walking to the banner spot. </summary>
+		static Zombie NewZombie(NetworkID owner) {
+			PathFinder finder = new PathFinder();
+			Assert.True(finder.TryFindPath(ZombieSpot, BannerSpot).IsFullSuccess);
+			return Zombie.New(finder, owner);
+		}
+
+		/// <summary> Calls a Unity message (a private method) on behaviour, as the host or Unity's physics does. </summary>
+		static void Send(UnityEngine.MonoBehaviour behaviour, string message, params object[] args) {
+			behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(behaviour, args);
+		}
+
+		/// <summary> The projectile messages (New, Hit or Discard) sent to id. </summary>
+		List<byte[]> Projectile(NetworkID id, WeaponProjectileMessageType type) {
+			return network.To(id, NetworkMessageTypes.AnimationMessage).FindAll((p) => p[2] == (byte)AnimationMessageType.NPCProjectile && p[3] == (byte)type);
+		}
+
+		void SkipTo(bool day) {
+			while (TimeCycle.IsDay != day) {
+				TimeCycle.AddTime(1f);
+				skippedHours += 1f;
+			}
+		}
+
+		/// <summary> Runs the spawner until it spawned a zombie for owner; returns it. </summary>
+		static Zombie Spawn(NetworkID owner) {
+			Zombie zombie = null;
+			Run(() => {
+				ZombieSpawner.Update();
+				foreach (NPCBodyIdentifier body in UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>()) {
+					if (ZombieTracker.TryGetID(new Vector3Int(body.transform.position).ToChunk(), body.ID, out zombie) && zombie.OriginalGoal == owner) {
+						return true;
+					}
+				}
+				return false;
+			});
+			Assert.Equal(1, ZombieTracker.ZombiesPerPlayer(owner));
+			return zombie;
+		}
+
+		/// <summary> Runs the spawner for 50 frames; returns how many zombies walk to owner's banner then. </summary>
+		static int SpawnerFrames(NetworkID owner) {
+			for (int i = 0; i < 50; i++) {
+				ZombieSpawner.Update();
+				ThreadManager.ExecuteMainThread();
+			}
+			return ZombieTracker.ZombiesPerPlayer(owner);
+		}
+
+		[Fact]
+		public void AtNightWithMonstersOnAZombieSpawnsWithAPathToTheBannerAndByDayOnlyWithMonstersDay() {
+			NetworkID owner = Owner(1, BannerSpot);
+			// Path data from the banner to 75 blocks and more west of it, where zombies spawn; a path search
+			// stops at the first area beside its way without path data, so with a margin of two chunks.
+			LoadBox(new Vector3Int(-160, 0, -48), new Vector3Int(16, 64, 64));
+			Colonist(owner, BannerSpot);
+			ServerManager.WorldSettings.ZombiesEnabled = true;
+			ServerManager.WorldSettings.MonstersDayTime = true;
+			SkipTo(true);
+			Spawn(owner).Ragdoll();
+			ZombieTracker.Update();
+			ServerManager.WorldSettings.MonstersDayTime = false;
+			Assert.Equal(0, SpawnerFrames(owner));
+
+			SkipTo(false);
+			Zombie zombie = Spawn(owner);
+			PathFinder path = (PathFinder)typeof(Zombie).GetField("pathFinder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(zombie);
+			Assert.True(path.IsFromTo(new Vector3Int(zombie.Position), BannerSpot));
+			Assert.True((new Vector3Int(zombie.Position) - BannerSpot).MaxPartAbs >= 75);
+			Assert.Equal(1, SpawnerFrames(owner)); // one zombie per colonist
+		}
+
+		[Fact]
+		public void AZombieWalksToTheColonistItReachesAndKillsItThenHitsThePlayer() {
+			NetworkID owner = Owner(2, BannerSpot);
+			Ready(BannerSpot);
+			NPCBase npc = Colonist(owner, BannerSpot);
+			Players.Player player = Players.GetPlayer(owner);
+			float health = player.Health;
+			ZombieTracker.Update(); // the frame before the zombie's first
+			Zombie zombie = NewZombie(owner);
+			Run(() => {
+				ZombieTracker.Update();
+				return !npc.IsValid;
+			});
+			Assert.True((zombie.Position - BannerSpot.VectorD).magnitude < 2);
+			Assert.False(NPCTracker.Contains(npc.ID));
+			Assert.Equal(0, Colony.Get(owner).FollowerCount);
+			Assert.Equal(health, player.Health);
+
+			Run(() => {
+				ZombieTracker.Update();
+				return player.Health < health;
+			});
+			Assert.Equal(health - 10f, player.Health);
+		}
+
+		[Fact]
+		public void AShotArrowIsAnnouncedAndRagdollsTheZombieWhoseBodyItEnters() {
+			NetworkID owner = Owner(3, BannerSpot);
+			NetworkID other = Owner(4, BannerSpot);
+			Ready(ZombieSpot);
+			Zombie zombie = NewZombie(owner);
+			Vector3 from = ZombieSpot.Add(0, 1, -3).Vector;
+			Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(from); b.Write(Vector3.forward); });
+			Assert.Single(Projectile(owner, WeaponProjectileMessageType.New));
+			Assert.Single(Projectile(other, WeaponProjectileMessageType.New));
+			Arrow arrow = Array.Find(UnityEngine.Object.FindObjectsOfType<Arrow>(), (a) => a.gameObject.activeSelf && a.transform.position == from);
+
+			NPCBodyIdentifier body = Array.Find(UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>(), (b) => b.ID == zombie.ID);
+			Send(arrow, "OnTriggerEnter", body.GetComponent<UnityEngine.Collider>());
+			Assert.False(zombie.IsValid);
+			foreach (NetworkID id in new[] { owner, other }) {
+				Assert.Equal(zombie.ID, BitConverter.ToInt32(network.To(id, (ushort)ClientMessageType.NPCRagdoll)[0], 2));
+				byte[] hit = Projectile(id, WeaponProjectileMessageType.Hit)[0];
+				Assert.Equal(BitConverter.ToInt32(Projectile(id, WeaponProjectileMessageType.New)[0], 4), BitConverter.ToInt32(hit, 4));
+				Assert.Equal(zombie.ID, BitConverter.ToInt32(hit, 8));
+			}
+			Assert.False(arrow.gameObject.activeSelf);
+
+			ZombieTracker.Update();
+			Assert.False(ZombieTracker.Contains(zombie.ID));
+			Assert.False(body.gameObject);
+		}
+
+		[Fact]
+		public void AnArrowInsideASolidBlockIsDiscarded() {
+			NetworkID owner = Owner(5, BannerSpot);
+			TestWorld.Load(BannerSpot.Add(0, -3, 0));
+			TestWorld.Load(BannerSpot.Add(0, 3, 0));
+			Arrow arrow = Arrow.New(BannerSpot.Add(0, 3, 0).Vector, Vector3.forward);
+			Send(arrow, "FixedUpdate");
+			Assert.True(arrow.gameObject.activeSelf);
+			Assert.Empty(Projectile(owner, WeaponProjectileMessageType.Discard));
+
+			arrow.transform.position = BannerSpot.Add(0, -3, 0).Vector; // fallen into the ground
+			Send(arrow, "FixedUpdate");
+			Assert.False(arrow.gameObject.activeSelf);
+			Assert.Single(Projectile(owner, WeaponProjectileMessageType.Discard));
+		}
+	}
+}
