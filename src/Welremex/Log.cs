@@ -15,20 +15,21 @@ namespace Welremex
 
 		public static void AddExternalLog(Action<LogMessage> log) {
 			lock (addLock) {
-				Action<LogMessage>[] logs = new Action<LogMessage>[externalLogs.Length + 1];
-				externalLogs.CopyTo(logs, 0);
-				logs[logs.Length - 1] = log;
-				externalLogs = logs;
+				externalLogs = Append(externalLogs, log);
 			}
 		}
 
 		public static void AddExternalExceptionLog(Action<LogExceptionMessage> log) {
 			lock (addLock) {
-				Action<LogExceptionMessage>[] logs = new Action<LogExceptionMessage>[externalExceptionLogs.Length + 1];
-				externalExceptionLogs.CopyTo(logs, 0);
-				logs[logs.Length - 1] = log;
-				externalExceptionLogs = logs;
+				externalExceptionLogs = Append(externalExceptionLogs, log);
 			}
+		}
+
+		static T[] Append<T>(T[] logs, T log) {
+			T[] result = new T[logs.Length + 1];
+			logs.CopyTo(result, 0);
+			result[logs.Length] = log;
+			return result;
 		}
 
 		public static void Write(string message, params object[] args) {
