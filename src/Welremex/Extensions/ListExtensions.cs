@@ -24,9 +24,6 @@ namespace Welremex.Extensions
 			return sum;
 		}
 
-		/// <summary>
-		/// Sums getter over the elements for which match(element, argument) holds.
-		/// </summary>
 		public static int GetCountWhere<T>(this IList<T> list, Func<T, bool> match) {
 			int count = 0;
 			for (int i = 0; i < list.Count; i++) {
@@ -37,6 +34,9 @@ namespace Welremex.Extensions
 			return count;
 		}
 
+		/// <summary>
+		/// Sums getter over the elements for which match(element, argument) holds.
+		/// </summary>
 		public static int SumWhere<T, TArg>(this IList<T> list, Func<T, TArg, bool> match, TArg argument, Func<T, int> getter) {
 			int sum = 0;
 			for (int i = 0; i < list.Count; i++) {
