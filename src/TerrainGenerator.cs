@@ -70,8 +70,6 @@ public static class TerrainGenerator
 			results.groundHeight = groundHeight;
 			switch (biome) {
 				case TreeType.Temperate:
-					results.treeChance = 0.03;
-					break;
 				case TreeType.Taiga:
 					results.treeChance = 0.03;
 					break;
