@@ -25,10 +25,6 @@ namespace BlockTypes
 			for (int i = 0; i < supportOffsets.Length; i++) {
 				Vector3Int position = torch + supportOffsets[i];
 				ushort type;
-				// The changed block may not be written yet, so its new type is used.
-				if (position == data.changedPosition) {
-					continue;
-				}
 				// A neighbour that cannot be read (not loaded) counts as support.
 				if (!World.TryGetTypeAt(position, out type) || ItemTypes.Solids[type]) {
 					return;
