@@ -83,9 +83,6 @@ namespace General.Settings
 				if (attribute != null && attribute.DefaultValue != null) {
 					field.SetValue(target, FromText(attribute.DefaultValue, field.FieldType));
 				}
-				if (logMissing) {
-					Log.WriteWarning("Setting [{0}] missing in {1}, using {2}", field.Name, file, field.GetValue(target));
-				}
 			}
 			return anyMissing;
 		}
