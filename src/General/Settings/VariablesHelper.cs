@@ -46,24 +46,18 @@ namespace General.Settings
 		public virtual void ReloadSettingsExtension() {
 		}
 
-		/// <summary> Sets rootSettingsNode to the file's root, or to its child subfile; false if that is missing. </summary>
-		protected bool LoadFile(string file, string subfile, bool errorIfMissing) {
+		/// <summary> Sets rootSettingsNode to the file's root, or to its child subfile; null if that is missing. </summary>
+		protected void LoadFile(string file, string subfile, bool errorIfMissing) {
 			rootSettingsNode = null;
 			JSONNode root;
 			if (!JSON.Deserialize(file, out root, errorIfMissing)) {
-				return false;
+				return;
 			}
 			if (subfile == null) {
 				rootSettingsNode = root;
-				return true;
-			}
-			if (root.GetChild(subfile, out rootSettingsNode)) {
-				return true;
-			}
-			if (errorIfMissing) {
+			} else if (!root.GetChild(subfile, out rootSettingsNode) && errorIfMissing) {
 				Log.WriteError("Section [{0}] missing in {1}", subfile, file);
 			}
-			return false;
 		}
 
 		/// <summary>
