@@ -1,8 +1,8 @@
 namespace Welremex.Threading
 {
 	/// <summary>
-	/// A lock held by spinning. Players declares one (its dataLock) but takes no lock with it yet,
-	/// so nothing of it is written beyond the type.
+	/// A lock held by spinning. Players declares one (its dataLock) but never takes it, so it has
+	/// no members.
 	/// </summary>
 	public struct SpinLock
 	{
