@@ -80,7 +80,7 @@ namespace Welremex.JSON
 
 		/// <summary>Reads this value node as T (strings, bools and numbers convert from the stored text).</summary>
 		public T GetAs<T>() {
-			return (T)Convert.ChangeType(valueText, typeof(T), CultureInfo.InvariantCulture);
+			return valueText.ChangeType<T>();
 		}
 
 		/// <summary>Reads child key of this object as T; throws if the child is missing.</summary>
