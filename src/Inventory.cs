@@ -64,21 +64,25 @@ public class Inventory
 		}
 	}
 
+	public static void LoadInitial(bool isNew, string initialSettingsType)
+	{
+		LoadInitial(isNew, initialSettingsType, "InitialInventory", ServerManager.WorldSettings.InitialInventory);
+	}
+
 	/// <summary>
-	/// A new world takes its initial inventory from the "InitialInventory" array of
+	/// A new world fills initial from the array named key of
 	/// gamedata/settings/initialsettings/{type}.json (no type: "normal"); WorldSettings then saves
 	/// it with the world. An existing world keeps the one in its settings.json.
 	/// </summary>
-	public static void LoadInitial(bool isNew, string initialSettingsType)
+	public static void LoadInitial(bool isNew, string initialSettingsType, string key, List<InventoryItem> initial)
 	{
 		if (!isNew)
 		{
 			return;
 		}
-		List<InventoryItem> initial = ServerManager.WorldSettings.InitialInventory;
 		initial.Clear();
 		string file = string.Format("gamedata/settings/initialsettings/{0}.json", initialSettingsType ?? "normal");
-		if (JSON.Deserialize(file, out JSONNode node, true) && node.GetChild("InitialInventory", out JSONNode array))
+		if (JSON.Deserialize(file, out JSONNode node, true) && node.GetChild(key, out JSONNode array))
 		{
 			foreach (JSONNode child in array.LoopArray())
 			{

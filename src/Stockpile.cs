@@ -46,27 +46,9 @@ public class Stockpile
 		return stockpiles.TryGetValue(owner, out stockpile);
 	}
 
-	/// <summary>
-	/// A new world takes its initial stockpile from the "InitialStockpile" array of
-	/// gamedata/settings/initialsettings/{type}.json (no type: "normal"); WorldSettings then saves
-	/// it with the world. An existing world keeps the one in its settings.json.
-	/// </summary>
 	public static void LoadInitial(bool isNew, string initialSettingsType)
 	{
-		if (!isNew)
-		{
-			return;
-		}
-		List<InventoryItem> initial = ServerManager.WorldSettings.InitialStockpile;
-		initial.Clear();
-		string file = string.Format("gamedata/settings/initialsettings/{0}.json", initialSettingsType ?? "normal");
-		if (JSON.Deserialize(file, out JSONNode node, true) && node.GetChild("InitialStockpile", out JSONNode array))
-		{
-			foreach (JSONNode child in array.LoopArray())
-			{
-				initial.Add((InventoryItem)child);
-			}
-		}
+		Inventory.LoadInitial(isNew, initialSettingsType, "InitialStockpile", ServerManager.WorldSettings.InitialStockpile);
 	}
 
 	/// <summary>
