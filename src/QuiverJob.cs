@@ -30,19 +30,7 @@ public class QuiverJob : Job
 	/// The quiver has no facing: the guard stands at the first spot beside it (level or one up)
 	/// where it can stand, else on the block itself.
 	/// </summary>
-	public override Vector3Int JobLocation {
-		get {
-			for (int dy = 0; dy <= 1; dy++) {
-				for (int side = 0; side < 4; side++) {
-					Vector3Int spot = position.Add(side == 0 ? 1 : (side == 1 ? -1 : 0), dy, side == 2 ? 1 : (side == 3 ? -1 : 0));
-					if (AI.AI.CanStandAt(spot)) {
-						return spot;
-					}
-				}
-			}
-			return position;
-		}
-	}
+	public override Vector3Int JobLocation { get { return AI.AI.SpotBeside(position, position); } }
 
 	public override JSONNode GetJSON() {
 		return base.GetJSON().SetChild("position", position);

@@ -76,6 +76,20 @@ namespace AI
 			return GetAssociatedList(position) != null;
 		}
 
+		/// <summary> The first spot beside position (level or one up) where an NPC can stand, else fallback. </summary>
+		public static Vector3Int SpotBeside(Vector3Int position, Vector3Int fallback)
+		{
+			for (int dy = 0; dy <= 1; dy++) {
+				for (int side = 0; side < 4; side++) {
+					Vector3Int spot = position.Add(side == 0 ? 1 : (side == 1 ? -1 : 0), dy, side == 2 ? 1 : (side == 3 ? -1 : 0));
+					if (CanStandAt(spot)) {
+						return spot;
+					}
+				}
+			}
+			return fallback;
+		}
+
 		static void Run()
 		{
 			while (true) {

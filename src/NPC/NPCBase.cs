@@ -206,15 +206,7 @@ namespace NPC
 			if (!crate.IsValid || global::AI.AI.CanStandAt(crate)) {
 				return crate;
 			}
-			for (int dy = 0; dy <= 1; dy++) {
-				for (int side = 0; side < 4; side++) {
-					Vector3Int spot = crate.Add(side == 0 ? 1 : (side == 1 ? -1 : 0), dy, side == 2 ? 1 : (side == 3 ? -1 : 0));
-					if (global::AI.AI.CanStandAt(spot)) {
-						return spot;
-					}
-				}
-			}
-			return crate.Add(0, 1, 0);
+			return global::AI.AI.SpotBeside(crate, crate.Add(0, 1, 0));
 		}
 
 		/// <summary> Finds a path to goal; without one (not loaded, blocked) the NPC walks straight there. </summary>
