@@ -14,13 +14,11 @@ public class QuiverJob : Job
 	static readonly UnityEngine.Vector3 ChestHeight = new UnityEngine.Vector3(0f, 1f, 0f);
 
 	public QuiverJob(Vector3Int position, NetworkID id, int npcID) {
-		this.position = position;
 		InitializeJob(id, position, npcID);
 	}
 
 	public QuiverJob(NetworkID owner, JSONNode node) {
-		position = (Vector3Int)node["position"];
-		InitializeJob(owner, position, node.GetAs<int>("npcID"));
+		InitializeJob(owner, (Vector3Int)node["position"], node.GetAs<int>("npcID"));
 	}
 
 	public override float TimeBetweenJobs { get { return 2f; } }

@@ -17,14 +17,12 @@ public abstract class RecipeJob : Job
 
 	protected RecipeJob(Vector3Int position, NetworkID id, int npcID) {
 		blockInventory = new NPCInventory(100000000);
-		this.position = position;
 		InitializeJob(id, position, npcID);
 	}
 
 	protected RecipeJob(NetworkID owner, JSONNode node) {
-		position = (Vector3Int)node["position"];
 		blockInventory = new NPCInventory(node["inventory"]);
-		InitializeJob(owner, position, node.GetAs<int>("npcID"));
+		InitializeJob(owner, (Vector3Int)node["position"], node.GetAs<int>("npcID"));
 	}
 
 	/// <summary>
