@@ -247,9 +247,7 @@ public class Stockpile
 	/// </summary>
 	public void ClientAdd(ByteReader data)
 	{
-		ushort type = data.ReadU16();
-		int amount = data.ReadS32();
-		Add(type, amount);
+		Add(new InventoryItem(data));
 		SendGrabbing(InventoryItem.Empty);
 	}
 
