@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Welremex;
+using Welremex.Extensions;
 using Welremex.JSON;
 
 /// <summary>
@@ -172,12 +173,7 @@ public class Stockpile
 	/// </summary>
 	public bool TryTransferFuel(float fuel, NPC.NPCInventory inventory)
 	{
-		float total = 0f;
-		for (int i = 0; i < items.Count; i++)
-		{
-			total += ItemTypes.GetFuelValue(items[i].Type) * items[i].Amount;
-		}
-		if (total < fuel)
+		if (items.Sum(InventoryItem.FuncGetFuelValue) < fuel)
 		{
 			return false;
 		}
