@@ -115,26 +115,23 @@ namespace NPC
 
 		/// <summary> Killed: clients ragdoll its body, and the tracker drops it on its next update. </summary>
 		public void Ragdoll() {
-			if (!isValid) {
-				return;
-			}
-			isValid = false;
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)ClientMessageType.NPCRagdoll);
-				builder.Write(id);
-				NetworkWrapper.SendToAll(builder.ToArray());
-			}
+			SetInvalid(ClientMessageType.NPCRagdoll);
 		}
 
 		/// <summary> Destroys the body; clients remove a zombie that was not ragdolled. </summary>
 		public void OnDiscard() {
 			UnityEngine.Object.Destroy(body);
+			SetInvalid(ClientMessageType.NPCRemoval);
+		}
+
+		/// <summary> Only the first call tells the clients (message, id). </summary>
+		void SetInvalid(ClientMessageType message) {
 			if (!isValid) {
 				return;
 			}
 			isValid = false;
 			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)ClientMessageType.NPCRemoval);
+				builder.Write((ushort)message);
 				builder.Write(id);
 				NetworkWrapper.SendToAll(builder.ToArray());
 			}
