@@ -8,7 +8,7 @@ using Vector3Int = Welremex.Vector3Int;
 /// <summary>
 /// The farmers' twin for trees: plants saplings on the field row and cuts the trees they grow
 /// into, carrying the wood (and the saplings the leaves drop) to the stockpile. Trees stand on
-/// every third cell in x and z, so the crowns (one block around the trunk) do not touch.
+/// every third cell in x and z, so the crowns (one block around the trunk) do not overlap.
 /// </summary>
 public class ForesterAreaJob : AreaJob
 {
