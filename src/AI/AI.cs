@@ -109,7 +109,8 @@ namespace AI
 			foreach (KeyValuePair<Vector3Int, ChunkRecord> pair in records) {
 				if (World.GetChunk(pair.Key) != pair.Value.chunk) {
 					(gone ?? (gone = new List<Vector3Int>())).Add(pair.Key);
-					MarkDead(pair.Value.chunk.AssociatedLists);
+					Chunk unloaded = pair.Value.chunk;
+					ThreadManager.InvokeOnMainThread(() => MarkDead(unloaded.AssociatedLists));
 				}
 			}
 			if (gone != null) {
