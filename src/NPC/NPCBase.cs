@@ -268,8 +268,13 @@ namespace NPC
 			}
 		}
 
-		/// <summary> Sends id, type, position and facing to every player. </summary>
 		public void SendUpdate()
+		{
+			SendPosition(id, type, position, direction);
+		}
+
+		/// <summary> Sends id, type, position and facing to every player; zombies use it too. </summary>
+		public static void SendPosition(int id, NPCType type, Vector3Double position, Vector3 direction)
 		{
 			using (ByteBuilder builder = ByteBuilder.Get()) {
 				builder.Write((ushort)ClientMessageType.NPCPosition);

@@ -137,16 +137,8 @@ namespace NPC
 			}
 		}
 
-		/// <summary> Sends id, type, position and facing to every player, as NPCs do. </summary>
 		public void SendUpdate() {
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)ClientMessageType.NPCPosition);
-				builder.Write(id);
-				builder.Write((byte)NPCType.Zombie);
-				builder.Write(position.ToVector3);
-				builder.Write(direction);
-				NetworkWrapper.SendToAll(builder.ToArray());
-			}
+			NPCBase.SendPosition(id, NPCType.Zombie, position, direction);
 		}
 
 		public bool Equals(Zombie a, Zombie b) {
