@@ -1,9 +1,6 @@
-// Stand-in for UnityEngine.ForceMode (Unity's physics is not rebuilt).
+// Stand-in for UnityEngine.ForceMode (Unity's physics is not rebuilt): only the member the server uses.
 namespace UnityEngine {
 	public enum ForceMode {
-		Force,
-		Acceleration,
-		Impulse,
 		VelocityChange
 	}
 }

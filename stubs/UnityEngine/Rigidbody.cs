@@ -3,10 +3,9 @@ namespace UnityEngine {
 	public class Rigidbody : Component {
 		public Vector3 velocity;
 
+		/// <summary> The server only changes the velocity (ForceMode.VelocityChange). </summary>
 		public void AddForce(Vector3 force, ForceMode mode) {
-			if (mode == ForceMode.VelocityChange) {
-				velocity = velocity + force;
-			}
+			velocity = velocity + force;
 		}
 	}
 }
