@@ -3,8 +3,5 @@ namespace UnityEngine {
 	public static class Debug {
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) {
 		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color) {
-		}
 	}
 }
