@@ -8,9 +8,5 @@ namespace UnityEngine {
 		public T GetComponent<T>() where T : class {
 			return gameObject?.GetComponent<T>();
 		}
-
-		public T GetComponentInChildren<T>() where T : class {
-			return gameObject?.GetComponentInChildren<T>();
-		}
 	}
 }
