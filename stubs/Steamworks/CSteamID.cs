@@ -49,13 +49,5 @@ namespace Steamworks
 		public override int GetHashCode() {
 			return m_SteamID.GetHashCode();
 		}
-
-		public static bool operator ==(CSteamID a, CSteamID b) {
-			return a.m_SteamID == b.m_SteamID;
-		}
-
-		public static bool operator !=(CSteamID a, CSteamID b) {
-			return a.m_SteamID != b.m_SteamID;
-		}
 	}
 }
