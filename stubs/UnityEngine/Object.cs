@@ -32,8 +32,6 @@ namespace UnityEngine {
 				go.destroyed = true;
 				GameObject.Live.Remove(go);
 				go.transform.SetParent(null);
-			} else if (obj is Component c) {
-				c.gameObject?.Components.Remove(c);
 			}
 		}
 
