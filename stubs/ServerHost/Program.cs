@@ -90,7 +90,7 @@ namespace ServerHost {
 				}
 				foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" }) {
 					foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
-						if (behaviour.enabled && behaviour.gameObject.activeInHierarchy && started.Contains(behaviour)) {
+						if (behaviour.gameObject.activeInHierarchy && started.Contains(behaviour)) {
 							Send(behaviour, message);
 						}
 					}

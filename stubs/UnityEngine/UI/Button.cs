@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.UI {
-	public class Button : Behaviour {
+	public class Button : MonoBehaviour {
 		public ButtonClickedEvent onClick = new ButtonClickedEvent();
 
 		public class ButtonClickedEvent {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI.InputField (Unity's UI is not rebuilt): holds the field's text.
 namespace UnityEngine.UI {
-	public class InputField : Behaviour {
+	public class InputField : MonoBehaviour {
 		public string text;
 	}
 }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI.Text (Unity's UI is not rebuilt): holds its text, draws nothing.
 namespace UnityEngine.UI {
-	public class Text : Behaviour {
+	public class Text : MonoBehaviour {
 		public string text;
 		public Font font;
 		public Color color;
