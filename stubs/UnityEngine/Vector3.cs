@@ -2,7 +2,7 @@
 using System;
 
 namespace UnityEngine {
-	public struct Vector3 : IEquatable<Vector3> {
+	public struct Vector3 {
 		public float x;
 		public float y;
 		public float z;
@@ -59,12 +59,8 @@ namespace UnityEngine {
 			return !(a == b);
 		}
 
-		public bool Equals(Vector3 other) {
-			return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-		}
-
 		public override bool Equals(object obj) {
-			return obj is Vector3 other && Equals(other);
+			return obj is Vector3 other && x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
 		}
 
 		public override int GetHashCode() {
