@@ -5,7 +5,6 @@ namespace UnityEngine {
 	public class GameObject : Object {
 		internal static readonly List<GameObject> Live = new List<GameObject>();
 		internal readonly List<Component> Components = new List<Component>();
-		internal bool destroyed;
 		bool active = true;
 
 		public GameObject() : this("GameObject") {

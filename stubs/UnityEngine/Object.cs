@@ -29,7 +29,6 @@ namespace UnityEngine {
 
 		public static void Destroy(Object obj) {
 			if (obj is GameObject go) {
-				go.destroyed = true;
 				GameObject.Live.Remove(go);
 				go.transform.SetParent(null);
 			}
@@ -46,10 +45,6 @@ namespace UnityEngine {
 				}
 			}
 			return found.ToArray();
-		}
-
-		public static implicit operator bool(Object obj) {
-			return !ReferenceEquals(obj, null) && !(obj is GameObject go && go.destroyed);
 		}
 	}
 }

@@ -251,7 +251,7 @@ namespace Server.Tests {
 
 			ZombieTracker.Update();
 			Assert.False(ZombieTracker.Contains(zombie.ID));
-			Assert.False(body.gameObject);
+			Assert.DoesNotContain(body, UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>());
 		}
 
 		[Fact]
