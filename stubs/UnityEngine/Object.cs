@@ -5,26 +5,23 @@ namespace UnityEngine {
 	public class Object {
 		public string name;
 
-		/// <summary> Copies the object with copies of its components, as Unity does for a prototype. </summary>
-		public static T Instantiate<T>(T original, Transform parent) where T : Object {
-			if (original is GameObject go) {
-				GameObject copy = new GameObject(go.name);
-				foreach (Component c in go.Components) {
-					if (c is Transform) {
-						continue;
-					}
-					Component clone = (Component)c.MemberwiseClone();
-					copy.Attach(clone);
+		/// <summary>
+		/// Copies the object with copies of its components and of its children, as Unity does for a
+		/// prototype; a UI object's copy keeps a RectTransform.
+		/// </summary>
+		public static GameObject Instantiate(GameObject original, Transform parent = null) {
+			GameObject copy = new GameObject(original.name, original.transform is RectTransform ? new[] { typeof(RectTransform) } : System.Type.EmptyTypes);
+			foreach (Component c in original.Components) {
+				if (!(c is Transform)) {
+					copy.Attach((Component)c.MemberwiseClone());
 				}
-				copy.transform.SetParent(parent);
-				copy.SetActive(go.activeSelf);
-				return copy as T;
 			}
-			return (T)original.MemberwiseClone();
-		}
-
-		public static T Instantiate<T>(T original) where T : Object {
-			return Instantiate(original, null);
+			foreach (Transform child in original.transform.children) {
+				Instantiate(child.gameObject, copy.transform);
+			}
+			copy.transform.SetParent(parent);
+			copy.SetActive(original.activeSelf);
+			return copy;
 		}
 
 		public static void Destroy(Object obj) {
