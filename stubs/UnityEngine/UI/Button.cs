@@ -1,22 +1,20 @@
-// Stand-in for UnityEngine.UI.Button (Unity's UI is not rebuilt): a click runs the listeners added to onClick.
+// Stand-in for UnityEngine.UI.Button (Unity's UI is not rebuilt): a click (onClick.Invoke) runs the listeners added to onClick.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.UI {
 	public class Button : MonoBehaviour {
-		public ButtonClickedEvent onClick = new ButtonClickedEvent();
+		public ButtonClickedEvent onClick;
 
-		public class ButtonClickedEvent {
-			readonly List<Action> listeners = new List<Action>();
+		/// <summary> A value, so that a copy of a button (Object.Instantiate) gets listeners of its own. </summary>
+		public struct ButtonClickedEvent {
+			Action listeners;
 
 			public void AddListener(Action call) {
-				listeners.Add(call);
+				listeners += call;
 			}
 
 			public void Invoke() {
-				foreach (Action call in listeners.ToArray()) {
-					call();
-				}
+				listeners?.Invoke();
 			}
 		}
 	}
