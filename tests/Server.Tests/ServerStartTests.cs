@@ -11,6 +11,7 @@ using Welremex;
 using Welremex.JSON;
 using Xunit;
 using TcpClient = Welremex.Networking.TcpClient;
+using UnityEngine.UI;
 
 namespace Server.Tests {
 	/// <summary>
@@ -186,8 +187,8 @@ namespace Server.Tests {
 		public static void LoadWorld() {
 			Assert.True(JSON.Deserialize("gamedata/savegames/" + NewWorld + "/settings.json", out JSONNode saved, true));
 			OneFrame(window => {
-				window.SetWorldName(NewWorld);
-				window.LoadWorld();
+				window.PopulateWorldList();
+				Array.Find(UnityEngine.Object.FindObjectsOfType<Button>(), (b) => b.gameObject.GetComponentInChildren<Text>().text == "Load " + NewWorld).onClick.Invoke();
 				Assert.Equal(NewWorld, ServerManager.WorldName);
 				Assert.Equal(saved.GetAs<int>("SeedA"), ServerManager.WorldSettings.SeedA);
 			});
