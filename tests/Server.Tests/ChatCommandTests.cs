@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using General.Networking;
 using General.Settings;
 using Steamworks;
@@ -10,40 +9,6 @@ using Welremex.JSON;
 using Xunit;
 
 namespace Server.Tests {
-	/// <summary> Records what the server sends instead of sending it. </summary>
-	class RecordingNetwork : NetworkAbstracter {
-		public readonly List<KeyValuePair<NetworkID, byte[]>> Sent = new List<KeyValuePair<NetworkID, byte[]>>();
-
-		public override void Send(byte[] data) {
-			Sent.Add(new KeyValuePair<NetworkID, byte[]>(NetworkID.Invalid, data));
-		}
-
-		public override void Send(byte[] data, NetworkID id) {
-			Sent.Add(new KeyValuePair<NetworkID, byte[]>(id, data));
-		}
-
-		public List<byte[]> To(NetworkID id, ushort type) {
-			var result = new List<byte[]>();
-			foreach (var item in Sent) {
-				if (item.Key == id && BitConverter.ToUInt16(item.Value, 0) == type) {
-					result.Add(item.Value);
-				}
-			}
-			return result;
-		}
-
-		/// <summary> The chat lines sent to id: type, sender type byte, then the string. </summary>
-		public List<string> ChatTo(NetworkID id) {
-			var lines = new List<string>();
-			foreach (byte[] packet in To(id, (ushort)ClientMessageType.Chat)) {
-				using (ByteReader reader = ByteReader.Get(packet, 3)) {
-					lines.Add(reader.ReadString());
-				}
-			}
-			return lines;
-		}
-	}
-
 	public class ChatCommandTests : IDisposable {
 		static readonly NetworkID Normal = new NetworkID(new CSteamID(0x0110000100000001UL));
 		static readonly NetworkID Other = new NetworkID(new CSteamID(0x0110000100000002UL));
@@ -57,7 +22,7 @@ namespace Server.Tests {
 			TestWorld.EnsureStarted();
 			Permissions.PermissionsManager.Reload();
 			ChatCommands.CommandManager.Initialize();
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
+			TestWorld.SetNetwork(network);
 			foreach (NetworkID id in new[] { NetworkID.LocalHost, Normal, Other }) {
 				if (!Players.GetPlayer(id).IsConnected) {
 					Players.Connect(id);
@@ -68,7 +33,7 @@ namespace Server.Tests {
 		}
 
 		public void Dispose() {
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			TestWorld.SetNetwork(null);
 			foreach (var list in savedLists) {
 				if (list.Value == null) {
 					File.Delete(list.Key);

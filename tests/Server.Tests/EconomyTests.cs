@@ -24,7 +24,7 @@ namespace Server.Tests {
 		public EconomyTests() {
 			TestWorld.EnsureStarted();
 			ChatCommands.CommandManager.Initialize();
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
+			TestWorld.SetNetwork(network);
 		}
 
 		/// <summary> Disconnects the test's players, so no other test's chunks unload for being far from them. </summary>
@@ -32,7 +32,7 @@ namespace Server.Tests {
 			foreach (NetworkID id in connected) {
 				Players.Disconnect(id);
 			}
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			TestWorld.SetNetwork(null);
 		}
 
 		/// <summary> A connected player of its own for each test. </summary>

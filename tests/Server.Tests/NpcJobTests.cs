@@ -27,7 +27,7 @@ namespace Server.Tests {
 		public NpcJobTests() {
 			TestWorld.EnsureStarted();
 			AI.AI.Initialize(); // as UnityWrapper.Start does
-			SetNetwork(network);
+			TestWorld.SetNetwork(network);
 		}
 
 		public void Dispose() {
@@ -35,11 +35,7 @@ namespace Server.Tests {
 				NPCTracker.RemoveAll(owner);
 				Players.Disconnect(owner);
 			}
-			SetNetwork(null);
-		}
-
-		static void SetNetwork(NetworkAbstracter value) {
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+			TestWorld.SetNetwork(null);
 		}
 
 		/// <summary> A connected player standing at at, so the chunks there load. </summary>

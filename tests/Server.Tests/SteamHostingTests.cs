@@ -39,14 +39,13 @@ namespace Server.Tests {
 			var network = new SessionRecordingNetwork();
 			string[] saved = Array.ConvertAll(Lists, list => File.Exists(list) ? File.ReadAllText(list) : null);
 			int maxPlayers = ServerManager.ServerVariables.MaxPlayerCount;
-			FieldInfo instance = typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 			try {
 				TestWorld.EnsureStarted();
 				File.WriteAllText(Lists[0], $"{allowed}\n{blacklisted}\n{tooMany}\n");
 				File.WriteAllText(Lists[1], $"{blacklisted}\n");
 				BlackAndWhitelisting.Reload();
 				ServerManager.ServerVariables.MaxPlayerCount = Players.CountConnected + 1;
-				instance.SetValue(null, network);
+				TestWorld.SetNetwork(network);
 
 				foreach (NetworkID id in new[] { blacklisted, unlisted, allowed, tooMany }) {
 					NetworkWrapper.ProcessMessage(new Message(BitConverter.GetBytes((ushort)ServerMessageType.ConnectionRequest), id));
@@ -60,7 +59,7 @@ namespace Server.Tests {
 				}
 				Assert.Equal(new[] { blacklisted, unlisted, tooMany }, network.Closed);
 			} finally {
-				instance.SetValue(null, null);
+				TestWorld.SetNetwork(null);
 				ServerManager.ServerVariables.MaxPlayerCount = maxPlayers;
 				for (int i = 0; i < Lists.Length; i++) {
 					if (saved[i] == null) {

@@ -1,10 +1,48 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using General.Networking;
 using Welremex;
 using Xunit;
 
 namespace Server.Tests {
+	/// <summary> Records what the server sends instead of sending it. </summary>
+	class RecordingNetwork : NetworkAbstracter {
+		public readonly List<KeyValuePair<NetworkID, byte[]>> Sent = new List<KeyValuePair<NetworkID, byte[]>>();
+
+		public override void Send(byte[] data) {
+			Sent.Add(new KeyValuePair<NetworkID, byte[]>(NetworkID.Invalid, data));
+		}
+
+		public override void Send(byte[] data, NetworkID id) {
+			Sent.Add(new KeyValuePair<NetworkID, byte[]>(id, data));
+		}
+
+		public List<byte[]> To(NetworkID id, ushort type) {
+			var result = new List<byte[]>();
+			foreach (var item in Sent) {
+				if (item.Key == id && BitConverter.ToUInt16(item.Value, 0) == type) {
+					result.Add(item.Value);
+				}
+			}
+			return result;
+		}
+
+		/// <summary> The chat lines sent to id: type, sender type byte, then the string. </summary>
+		public List<string> ChatTo(NetworkID id) {
+			var lines = new List<string>();
+			foreach (byte[] packet in To(id, (ushort)ClientMessageType.Chat)) {
+				using (ByteReader reader = ByteReader.Get(packet, 3)) {
+					lines.Add(reader.ReadString());
+				}
+			}
+			return lines;
+		}
+	}
+
 	/// <summary> The one world the test run starts, as ServerManager.Initialize starts it, and waits on its chunks. </summary>
 	static class TestWorld {
 		const string Name = "testworld";
@@ -35,6 +73,11 @@ namespace Server.Tests {
 				Assert.True(watch.ElapsedMilliseconds < 30000, "chunk did not load");
 				Thread.Sleep(20);
 			}
+		}
+
+		/// <summary> Sets what NetworkWrapper sends through (its private static instance); null for nothing. </summary>
+		public static void SetNetwork(NetworkAbstracter network) {
+			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, network);
 		}
 	}
 }

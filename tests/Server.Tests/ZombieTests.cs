@@ -41,7 +41,7 @@ namespace Server.Tests {
 				ServerHost.Program.CreateScene();
 				typeof(UnityWrapper).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0]);
 			}
-			SetNetwork(network);
+			TestWorld.SetNetwork(network);
 		}
 
 		public void Dispose() {
@@ -57,11 +57,7 @@ namespace Server.Tests {
 			ServerManager.WorldSettings.ZombiesEnabled = zombiesEnabled;
 			ServerManager.WorldSettings.MonstersDayTime = monstersDayTime;
 			TimeCycle.AddTime(-skippedHours);
-			SetNetwork(null);
-		}
-
-		static void SetNetwork(NetworkAbstracter value) {
-			typeof(NetworkWrapper).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+			TestWorld.SetNetwork(null);
 		}
 
 		/// <summary> A connected player standing at at. </summary>
