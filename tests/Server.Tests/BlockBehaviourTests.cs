@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using BlockTypes.Builtin;
 using Welremex;
 using Xunit;
+using static Server.Tests.TestWorld;
 
 namespace Server.Tests {
 	/// <summary>
@@ -18,7 +18,7 @@ namespace Server.Tests {
 
 		/// <summary> Starts the test world, unless another test already did, and connects a player. </summary>
 		static void EnsureWorld() {
-			TestWorld.EnsureStarted();
+			EnsureStarted();
 			lock (typeof(BlockBehaviourTests)) {
 				if (!playerConnected) {
 					Players.Connect(player);
@@ -33,20 +33,6 @@ namespace Server.Tests {
 			return new Vector3Int(spawn.x + 32 * n, spawn.y + 150, spawn.z).ToChunk().Add(4, 4, 4);
 		}
 
-		static ushort TypeAt(Vector3Int position) {
-			ushort type;
-			Assert.True(World.TryGetTypeAt(position, out type));
-			return type;
-		}
-
-		static ushort Index(string name) {
-			return ItemTypes.IndexLookup.GetIndex(name);
-		}
-
-		static void Set(Vector3Int position, ushort type) {
-			Assert.True(ServerManager.TrySetBlock(position, type, NetworkID.Invalid, true));
-		}
-
 		static void MakeNight() {
 			while (TimeCycle.IsDay) {
 				TimeCycle.AddTime(1f);
@@ -58,7 +44,7 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int soil = Area(0);
 			Vector3Int crop = soil.Add(0, 1, 0);
-			TestWorld.Load(soil);
+			Load(soil);
 			Set(soil, BuiltinBlocks.Dirt);
 			// Growth counts only at night; the first update records the time.
 			MakeNight();
@@ -81,7 +67,7 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int soil = Area(1);
 			Vector3Int sapling = soil.Add(0, 1, 0);
-			TestWorld.Load(soil);
+			Load(soil);
 			Set(soil, BuiltinBlocks.Dirt);
 			Set(sapling, BuiltinBlocks.Sapling);
 			Assert.NotNull(UpdatableBlocks.BlockTracker.Get<UpdatableBlocks.Sapling>(sapling));
@@ -102,8 +88,8 @@ namespace Server.Tests {
 			EnsureWorld();
 			Vector3Int logA = Area(2);
 			Vector3Int logB = logA.Add(10, 0, 0);
-			TestWorld.Load(logA);
-			TestWorld.Load(logB);
+			Load(logA);
+			Load(logB);
 			Set(logA, BuiltinBlocks.LogTemperate);
 			Set(logB, BuiltinBlocks.LogTemperate);
 			// A row of leaves from A towards B; the two nearest B stay held by it.
@@ -131,7 +117,7 @@ namespace Server.Tests {
 			ushort stone = Index("stone");
 			ushort water = Index("water");
 			Vector3Int floor = Area(3);
-			TestWorld.Load(floor);
+			Load(floor);
 			for (int x = -1; x <= 1; x++) {
 				Set(floor.Add(x, 0, 0), stone);
 			}
@@ -157,7 +143,7 @@ namespace Server.Tests {
 			ushort stone = Index("stone");
 			ushort torch = Index("torch");
 			Vector3Int below = Area(4);
-			TestWorld.Load(below);
+			Load(below);
 			Vector3Int torchA = below.Add(0, 1, 0);
 			Set(below, stone);
 			Set(torchA, torch);

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using General.Networking;
 using General.Settings;
 using Steamworks;
 using Welremex;
-using Welremex.JSON;
 using Xunit;
 
 namespace Server.Tests {

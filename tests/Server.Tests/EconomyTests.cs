@@ -1,16 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using BlockTypes.Builtin;
-using General.Networking;
 using Steamworks;
 using Welremex;
 using Welremex.JSON;
 using Xunit;
+using static Server.Tests.TestWorld;
 
 namespace Server.Tests {
 	/// <summary>
@@ -22,9 +20,9 @@ namespace Server.Tests {
 		readonly List<NetworkID> connected = new List<NetworkID>();
 
 		public EconomyTests() {
-			TestWorld.EnsureStarted();
+			EnsureStarted();
 			ChatCommands.CommandManager.Initialize();
-			TestWorld.SetNetwork(network);
+			SetNetwork(network);
 		}
 
 		/// <summary> Disconnects the test's players, so no other test's chunks unload for being far from them. </summary>
@@ -32,7 +30,7 @@ namespace Server.Tests {
 			foreach (NetworkID id in connected) {
 				Players.Disconnect(id);
 			}
-			TestWorld.SetNetwork(null);
+			SetNetwork(null);
 		}
 
 		/// <summary> A connected player of its own for each test. </summary>
@@ -41,24 +39,6 @@ namespace Server.Tests {
 			Players.Connect(id);
 			connected.Add(id);
 			return id;
-		}
-
-		static ushort Index(string name) {
-			return ItemTypes.IndexLookup.GetIndex(name);
-		}
-
-		/// <summary> Waits until the chunk of position is loaded; chunks load near a player, so owner stands there. </summary>
-		static void Load(NetworkID owner, Vector3Int position) {
-			Players.GetPlayer(owner).Position = position.VectorD;
-			TestWorld.Load(position);
-		}
-
-		static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)type);
-				write(builder);
-				NetworkWrapper.ProcessMessage(new Message(builder.ToArray(), sender));
-			}
 		}
 
 		byte[] Last(NetworkID id, ushort type) {
@@ -89,14 +69,15 @@ namespace Server.Tests {
 		public void ABannerIsTrackedAndItsPositionSentUntilRemoved() {
 			NetworkID owner = Owner(1);
 			Vector3Int position = new Vector3Int(5000, 400, 5000);
-			Load(owner, position);
-			Assert.True(ServerManager.TrySetBlock(position, Index("banner"), owner, true));
+			Players.GetPlayer(owner).Position = position.VectorD; // chunks load near a player
+			Load(position);
+			Set(position, Index("banner"), owner);
 			Assert.Equal(position, BannerTracker.Get(owner).KeyLocation);
 			using (ByteReader reader = ByteReader.Get(Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
 				Assert.Equal(position, reader.ReadVector3Int());
 			}
 
-			Assert.True(ServerManager.TrySetBlock(position, 0, owner, true));
+			Set(position, 0, owner);
 			Assert.Null(BannerTracker.Get(owner));
 			using (ByteReader reader = ByteReader.Get(Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
 				Assert.Equal(Vector3Int.invalidPos, reader.ReadVector3Int());
@@ -133,11 +114,10 @@ namespace Server.Tests {
 		public void PlacingABedRaisesTheBedCountSentToItsOwner() {
 			NetworkID owner = Owner(3);
 			Vector3Int head = new Vector3Int(5032, 400, 5000);
-			Load(owner, head);
-			Assert.True(ServerManager.TrySetBlock(head, BuiltinBlocks.BedHeadXP, owner, true));
-			ushort foot;
-			Assert.True(World.TryGetTypeAt(head.Add(1, 0, 0), out foot));
-			Assert.Equal(BuiltinBlocks.BedEndXN, foot);
+			Players.GetPlayer(owner).Position = head.VectorD;
+			Load(head);
+			Set(head, BuiltinBlocks.BedHeadXP, owner);
+			Assert.Equal(BuiltinBlocks.BedEndXN, TypeAt(head.Add(1, 0, 0)));
 			Assert.Equal(1, BedBlockTracker.GetCount(owner));
 			Assert.Equal(1, BitConverter.ToInt32(Last(owner, 19), 2));
 		}

@@ -6,13 +6,13 @@ using System.Reflection;
 using System.Threading;
 using AI;
 using BlockTypes.Builtin;
-using General.Networking;
 using NPC;
 using Steamworks;
 using Welremex;
 using Welremex.Threading;
 using Xunit;
 using Bounds = UnityEngine.Bounds;
+using static Server.Tests.TestWorld;
 
 namespace Server.Tests {
 	/// <summary>
@@ -25,9 +25,9 @@ namespace Server.Tests {
 		readonly List<NetworkID> owners = new List<NetworkID>();
 
 		public NpcJobTests() {
-			TestWorld.EnsureStarted();
+			EnsureStarted();
 			AI.AI.Initialize(); // as UnityWrapper.Start does
-			TestWorld.SetNetwork(network);
+			SetNetwork(network);
 		}
 
 		public void Dispose() {
@@ -35,7 +35,7 @@ namespace Server.Tests {
 				NPCTracker.RemoveAll(owner);
 				Players.Disconnect(owner);
 			}
-			TestWorld.SetNetwork(null);
+			SetNetwork(null);
 		}
 
 		/// <summary> A connected player standing at at, so the chunks there load. </summary>
@@ -51,11 +51,6 @@ namespace Server.Tests {
 		static Vector3Int Sky(int n) {
 			Vector3Int spawn = TerrainGenerator.GetSpawnLocation();
 			return new Vector3Int(spawn.x + 32 * n, spawn.y + 100, spawn.z - 64).ToChunk().Add(4, 4, 4);
-		}
-
-		/// <summary> The first free block above the generated ground. </summary>
-		static Vector3Int Ground(int x, int z) {
-			return new Vector3Int(x, TerrainGenerator.GetHeight(x, z), z);
 		}
 
 		/// <summary> Asks for the 27 chunks around at and waits until the path data at at, which needs them all, is built. </summary>
@@ -79,28 +74,6 @@ namespace Server.Tests {
 			}
 		}
 
-		static ushort Index(string name) {
-			return ItemTypes.IndexLookup.GetIndex(name);
-		}
-
-		static ushort TypeAt(Vector3Int position) {
-			ushort type;
-			Assert.True(World.TryGetTypeAt(position, out type));
-			return type;
-		}
-
-		static void Set(Vector3Int position, ushort type, NetworkID owner) {
-			Assert.True(ServerManager.TrySetBlock(position, type, owner, true));
-		}
-
-		static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)type);
-				write(builder);
-				NetworkWrapper.ProcessMessage(new Message(builder.ToArray(), sender));
-			}
-		}
-
 		/// <summary> The client's selection of the box min..max. </summary>
 		static void Select(NetworkID owner, SelectionType type, Vector3Int min, Vector3Int max) {
 			Bounds box = new Bounds();
@@ -112,19 +85,11 @@ namespace Server.Tests {
 			Process(owner, ServerMessageType.SelectionMade, (b) => { b.Write((ushort)type); b.Write(min); });
 		}
 
-		/// <summary> A banner at at, a bed beside it and a laborer recruited there. </summary>
-		static NPCBase Colonist(NetworkID owner, Vector3Int at) {
-			Set(at, Index("banner"), owner);
-			Set(at.Add(0, 0, 2), BuiltinBlocks.BedHeadXP, owner);
-			Process(owner, ServerMessageType.AddLaborer, (b) => { });
-			return Colony.Get(owner).FindLaborer();
-		}
-
 		[Fact]
 		public void RecruitingNeedsABannerAndAFreeBedAndCostsFood() {
 			Vector3Int at = Sky(0);
 			NetworkID owner = Owner(1, at);
-			TestWorld.Load(at);
+			Load(at);
 			Stockpile pile = Stockpile.GetStockPile(owner);
 			float food = pile.TotalFood;
 			Process(owner, ServerMessageType.AddLaborer, (b) => { });
@@ -160,7 +125,7 @@ namespace Server.Tests {
 			Run(() => TypeAt(a) == seed);
 			Assert.Equal(NPCType.WheatFarmer, npc.NPCType);
 			Assert.Equal(0, pile.AmountContained(seed));
-			Set(a, BuiltinBlocks.WheatStage3, NetworkID.Invalid); // ripe, as growth leaves it
+			Set(a, BuiltinBlocks.WheatStage3); // ripe, as growth leaves it
 			Run(() => pile.AmountContained(Index("wheat")) == 1);
 			Assert.Equal(seed, TypeAt(a));
 
@@ -175,11 +140,11 @@ namespace Server.Tests {
 			Vector3Int spawn = TerrainGenerator.GetSpawnLocation();
 			Vector3Int at = new Vector3Int(spawn.x, 0, spawn.z + 64).ToChunk().Add(4, 1, 4);
 			NetworkID owner = Owner(3, at);
-			TestWorld.Load(at);
+			Load(at);
 			Vector3Int mine = at.Add(2, 0, 0);
-			Set(mine.Add(0, -1, 0), BuiltinBlocks.InfiniteStone, NetworkID.Invalid);
+			Set(mine.Add(0, -1, 0), BuiltinBlocks.InfiniteStone);
 			foreach (Vector3Int cell in new[] { at, at.Add(0, 0, 2), at.Add(1, 0, 2) }) {
-				Set(cell, 0, NetworkID.Invalid); // room in the stone for the banner and the bed
+				Set(cell, 0); // room in the stone for the banner and the bed
 			}
 			NPCBase npc = Colonist(owner, at);
 			npc.Inventory.SetCapacity(1); // full after one drop, so it carries each one home
@@ -196,7 +161,7 @@ namespace Server.Tests {
 		public void AnOvenBakesFromTheStockpileUpToTheLimit() {
 			Vector3Int at = Sky(2);
 			NetworkID owner = Owner(4, at);
-			TestWorld.Load(at);
+			Load(at);
 			NPCBase npc = Colonist(owner, at);
 			Stockpile pile = Stockpile.GetStockPile(owner);
 			ushort bread = Index("bread");
@@ -226,18 +191,18 @@ namespace Server.Tests {
 			// A wall across the straight way, seven wide and higher than a step.
 			for (int z = -3; z <= 3; z++) {
 				for (int y = -1; y <= 3; y++) {
-					Set(Ground(start.x + 5, start.z + z).Add(0, y, 0), stone, NetworkID.Invalid);
+					Set(Ground(start.x + 5, start.z + z).Add(0, y, 0), stone);
 				}
 			}
 			// Room to stand at both ends, were a tree there.
 			foreach (Vector3Int end in new[] { start, start.Add(0, 1, 0), goal, goal.Add(0, 1, 0) }) {
-				Set(end, 0, NetworkID.Invalid);
+				Set(end, 0);
 			}
 			// A box of stone around the two free cells of inside.
 			for (int i = 0; i < 36; i++) {
 				Vector3Int cell = inside.Add(i % 3 - 1, i / 9 - 1, i / 3 % 3 - 1);
 				bool free = i % 3 == 1 && i / 3 % 3 == 1 && (i / 9 == 1 || i / 9 == 2);
-				Set(cell, free ? (ushort)0 : stone, NetworkID.Invalid);
+				Set(cell, free ? (ushort)0 : stone);
 			}
 
 			PathFinder finder = new PathFinder();
@@ -263,7 +228,7 @@ namespace Server.Tests {
 			Vector3Int at = Sky(3);
 			NetworkID owner = Owner(6, at);
 			NetworkID other = Owner(7, at);
-			TestWorld.Load(at);
+			Load(at);
 			// In the order of the data: wheat, forestry, mine, flax; the deletion is the next member.
 			SelectionType[] kinds = { SelectionType.WheatFarmer, SelectionType.Forester, SelectionType.Miner, SelectionType.FlaxFarmer };
 			byte[] areaTypes = { 2, 1, 4, 3 };
@@ -302,7 +267,7 @@ namespace Server.Tests {
 		public void ColonistsAndTheirJobsSurviveSaveAndLoad() {
 			Vector3Int at = Sky(4);
 			NetworkID owner = Owner(8, at);
-			TestWorld.Load(at);
+			Load(at);
 			NPCBase npc = Colonist(owner, at);
 			Vector3Int field = at.Add(2, 0, 0);
 			Select(owner, SelectionType.WheatFarmer, field, field);

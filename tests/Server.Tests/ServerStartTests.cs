@@ -6,7 +6,6 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Threading;
-using General.Settings;
 using Welremex;
 using Welremex.JSON;
 using Xunit;

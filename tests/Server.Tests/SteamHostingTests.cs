@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using General.Networking;
 using Steamworks;
 using Xunit;

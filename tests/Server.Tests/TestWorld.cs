@@ -67,12 +67,48 @@ namespace Server.Tests {
 
 		/// <summary> Waits until the chunk of position is loaded and readable; chunks load near a connected player or a banner. </summary>
 		public static void Load(Vector3Int position) {
+			TypeAt(position);
+		}
+
+		/// <summary> The type at position, once its chunk is loaded. </summary>
+		public static ushort TypeAt(Vector3Int position) {
 			Stopwatch watch = Stopwatch.StartNew();
 			ushort type;
 			while (!World.TryGetTypeAt(position, out type)) {
 				Assert.True(watch.ElapsedMilliseconds < 30000, "chunk did not load");
 				Thread.Sleep(20);
 			}
+			return type;
+		}
+
+		public static ushort Index(string name) {
+			return ItemTypes.IndexLookup.GetIndex(name);
+		}
+
+		/// <summary> The first free block above the generated ground. </summary>
+		public static Vector3Int Ground(int x, int z) {
+			return new Vector3Int(x, TerrainGenerator.GetHeight(x, z), z);
+		}
+
+		public static void Set(Vector3Int position, ushort type, NetworkID owner = default) {
+			Assert.True(ServerManager.TrySetBlock(position, type, owner, true));
+		}
+
+		/// <summary> Handles the message a client sends: type, then what write writes. </summary>
+		public static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
+			using (ByteBuilder builder = ByteBuilder.Get()) {
+				builder.Write((ushort)type);
+				write(builder);
+				NetworkWrapper.ProcessMessage(new Message(builder.ToArray(), sender));
+			}
+		}
+
+		/// <summary> A banner at at, a bed beside it and a laborer recruited there. </summary>
+		public static NPC.NPCBase Colonist(NetworkID owner, Vector3Int at) {
+			Set(at, Index("banner"), owner);
+			Set(at.Add(0, 0, 2), BlockTypes.Builtin.BuiltinBlocks.BedHeadXP, owner);
+			Process(owner, ServerMessageType.AddLaborer, (b) => { });
+			return Colony.Get(owner).FindLaborer();
 		}
 
 		/// <summary> Sets what NetworkWrapper sends through (its private static instance); null for nothing. </summary>

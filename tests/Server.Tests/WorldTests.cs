@@ -1,6 +1,7 @@
 using System;
 using Welremex;
 using Xunit;
+using static Server.Tests.TestWorld;
 
 namespace Server.Tests {
 	/// <summary>
@@ -12,20 +13,13 @@ namespace Server.Tests {
 		static readonly NetworkID player = new NetworkID(new Steamworks.CSteamID(0x0110000100000900UL));
 
 		public WorldTests() {
-			TestWorld.EnsureStarted();
+			EnsureStarted();
 			Players.Connect(player);
 			Players.GetPlayer(player).Position = TerrainGenerator.GetSpawnLocation().VectorD;
 		}
 
 		public void Dispose() {
 			Players.Disconnect(player);
-		}
-
-		static ushort TypeAt(Vector3Int position) {
-			TestWorld.Load(position);
-			ushort type;
-			Assert.True(World.TryGetTypeAt(position, out type));
-			return type;
 		}
 
 		/// <summary> The block types of a chunk, by Vector3Byte.Index. </summary>
@@ -39,7 +33,7 @@ namespace Server.Tests {
 
 		/// <summary> The loaded chunk holding a position, once filled. </summary>
 		static Chunk LoadedChunk(Vector3Int position) {
-			TestWorld.Load(position);
+			Load(position);
 			return World.GetChunk(position.ToChunk());
 		}
 
@@ -61,8 +55,8 @@ namespace Server.Tests {
 		[Fact]
 		public void TreesStandOnGeneratedGround() {
 			Vector3Int spawn = TerrainGenerator.GetSpawnLocation();
-			ushort log = ItemTypes.IndexLookup.GetIndex("logtemperate");
-			ushort grass = ItemTypes.IndexLookup.GetIndex("grass");
+			ushort log = Index("logtemperate");
+			ushort grass = Index("grass");
 			int trees = 0;
 			for (int x = -32; x <= 32; x++) {
 				for (int z = -32; z <= 32; z++) {
@@ -89,9 +83,9 @@ namespace Server.Tests {
 			int x = spawn.x - 100;
 			int z = spawn.z;
 			Vector3Int ground = new Vector3Int(x, TerrainGenerator.GetHeight(x, z) - 1, z);
-			ushort stone = ItemTypes.IndexLookup.GetIndex("stone");
+			ushort stone = Index("stone");
 			Chunk chunk = LoadedChunk(ground);
-			Assert.True(ServerManager.TrySetBlock(ground, stone, NetworkID.Invalid, true));
+			Set(ground, stone);
 			Assert.True(chunk.IsDirty);
 
 			// As ServerManager.SaveWorld, without stopping the saver the running world still needs.

@@ -4,14 +4,13 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using AI;
-using BlockTypes.Builtin;
-using General.Networking;
 using NPC;
 using Steamworks;
 using Welremex;
 using Welremex.Threading;
 using Xunit;
 using Vector3 = UnityEngine.Vector3;
+using static Server.Tests.TestWorld;
 
 namespace Server.Tests {
 	/// <summary>
@@ -32,7 +31,7 @@ namespace Server.Tests {
 		float skippedHours;
 
 		public ZombieTests() {
-			TestWorld.EnsureStarted();
+			EnsureStarted();
 			AI.AI.Initialize(); // as UnityWrapper.Start does
 			zombiesEnabled = ServerManager.WorldSettings.ZombiesEnabled;
 			monstersDayTime = ServerManager.WorldSettings.MonstersDayTime;
@@ -41,7 +40,7 @@ namespace Server.Tests {
 				ServerHost.Program.CreateScene();
 				typeof(UnityWrapper).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0]);
 			}
-			TestWorld.SetNetwork(network);
+			SetNetwork(network);
 		}
 
 		public void Dispose() {
@@ -57,7 +56,7 @@ namespace Server.Tests {
 			ServerManager.WorldSettings.ZombiesEnabled = zombiesEnabled;
 			ServerManager.WorldSettings.MonstersDayTime = monstersDayTime;
 			TimeCycle.AddTime(-skippedHours);
-			TestWorld.SetNetwork(null);
+			SetNetwork(null);
 		}
 
 		/// <summary> A connected player standing at at. </summary>
@@ -67,10 +66,6 @@ namespace Server.Tests {
 			Players.GetPlayer(id).Position = at.VectorD;
 			owners.Add(id);
 			return id;
-		}
-
-		static Vector3Int Ground(int x, int z) {
-			return new Vector3Int(x, TerrainGenerator.GetHeight(x, z), z);
 		}
 
 		/// <summary> Loads the chunks from min to max (chunk corners; asking for all first) and waits until the path data of those inside the box's border is built. </summary>
@@ -104,25 +99,11 @@ namespace Server.Tests {
 			}
 		}
 
-		static void Process(NetworkID sender, ServerMessageType type, Action<ByteBuilder> write) {
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write((ushort)type);
-				write(builder);
-				NetworkWrapper.ProcessMessage(new Message(builder.ToArray(), sender));
-			}
-		}
-
-		void Set(Vector3Int position, ushort type, NetworkID owner) {
-			Assert.True(ServerManager.TrySetBlock(position, type, owner, true));
-			placed.Add(position);
-		}
-
-		/// <summary> A banner at at, a bed beside it and a laborer recruited there. </summary>
+		/// <summary> TestWorld's colonist, whose banner and bed go when the test ends. </summary>
 		NPCBase Colonist(NetworkID owner, Vector3Int at) {
-			Set(at, ItemTypes.IndexLookup.GetIndex("banner"), owner);
-			Set(at.Add(0, 0, 2), BuiltinBlocks.BedHeadXP, owner);
-			Process(owner, ServerMessageType.AddLaborer, (b) => { });
-			return Colony.Get(owner).FindLaborer();
+			placed.Add(at);
+			placed.Add(at.Add(0, 0, 2));
+			return TestWorld.Colonist(owner, at);
 		}
 
 		/// <summary> A zombie at the zombie spot, walking to the banner spot. </summary>
@@ -253,8 +234,8 @@ namespace Server.Tests {
 		[Fact]
 		public void AnArrowInsideASolidBlockIsDiscarded() {
 			NetworkID owner = Owner(5, BannerSpot);
-			TestWorld.Load(BannerSpot.Add(0, -3, 0));
-			TestWorld.Load(BannerSpot.Add(0, 3, 0));
+			Load(BannerSpot.Add(0, -3, 0));
+			Load(BannerSpot.Add(0, 3, 0));
 			Arrow arrow = Arrow.New(BannerSpot.Add(0, 3, 0).Vector, Vector3.forward);
 			Send(arrow, "FixedUpdate");
 			Assert.True(arrow.gameObject.activeSelf);
