@@ -1,15 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
-using System.Threading;
 using AI;
 using BlockTypes.Builtin;
 using NPC;
 using Steamworks;
 using Welremex;
-using Welremex.Threading;
 using Xunit;
 using Bounds = UnityEngine.Bounds;
 using static Server.Tests.TestWorld;
@@ -53,25 +50,13 @@ namespace Server.Tests {
 			return new Vector3Int(spawn.x + 32 * n, spawn.y + 100, spawn.z - 64).ToChunk().Add(4, 4, 4);
 		}
 
-		/// <summary> Asks for the 27 chunks around at and waits until the path data at at, which needs them all, is built. </summary>
-		static void Ready(Vector3Int at) {
-			ushort type;
-			for (int i = 0; i < 27; i++) {
-				World.TryGetTypeAt(at.Add(i % 3 * 16 - 16, i / 3 % 3 * 16 - 16, i / 9 * 16 - 16), out type);
-			}
-			Run(() => AI.AI.Loaded(at));
-		}
-
 		/// <summary> Runs the frame's main-thread work, jobs and NPCs, as UnityWrapper.Update does, until done. </summary>
 		static void Run(Func<bool> done) {
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!done()) {
-				Assert.True(watch.ElapsedMilliseconds < 30000, "timed out");
-				ThreadManager.ExecuteMainThread();
+			TestWorld.Run(() => {
 				JobTracker.Update();
 				NPCTracker.Update();
-				Thread.Sleep(20);
-			}
+				return done();
+			});
 		}
 
 		/// <summary> The client's selection of the box min..max. </summary>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using General.Networking;
+using Welremex.Threading;
 using Welremex;
 using Xunit;
 
@@ -109,6 +110,37 @@ namespace Server.Tests {
 			Set(at.Add(0, 0, 2), BlockTypes.Builtin.BuiltinBlocks.BedHeadXP, owner);
 			Process(owner, ServerMessageType.AddLaborer, (b) => { });
 			return Colony.Get(owner).FindLaborer();
+		}
+
+		/// <summary> Loads the chunks from min to max (chunk corners; asking for all first) and waits until the path data of those inside the box's border is built. </summary>
+		public static void LoadBox(Vector3Int min, Vector3Int max) {
+			List<Vector3Int> inner = new List<Vector3Int>();
+			for (int x = min.x; x <= max.x; x += 16) {
+				for (int y = min.y; y <= max.y; y += 16) {
+					for (int z = min.z; z <= max.z; z += 16) {
+						World.GetOrLoadChunk(new Vector3Int(x, y, z));
+						if (x > min.x && x < max.x && y > min.y && y < max.y && z > min.z && z < max.z) {
+							inner.Add(new Vector3Int(x, y, z));
+						}
+					}
+				}
+			}
+			Run(() => inner.TrueForAll(AI.AI.Loaded));
+		}
+
+		/// <summary> Loads the 27 chunks around at and waits until the path data at at is built. </summary>
+		public static void Ready(Vector3Int at) {
+			LoadBox(at.ToChunk().Add(-16, -16, -16), at.ToChunk().Add(16, 16, 16));
+		}
+
+		/// <summary> Runs the work queued for the main thread, as each frame does, until done. </summary>
+		public static void Run(Func<bool> done) {
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!done()) {
+				Assert.True(watch.ElapsedMilliseconds < 60000, "timed out");
+				ThreadManager.ExecuteMainThread();
+				Thread.Sleep(20);
+			}
 		}
 
 		/// <summary> Sets what NetworkWrapper sends through (its private static instance); null for nothing. </summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
-using System.Threading;
 using AI;
 using NPC;
 using Steamworks;
@@ -66,37 +64,6 @@ namespace Server.Tests {
 			Players.GetPlayer(id).Position = at.VectorD;
 			owners.Add(id);
 			return id;
-		}
-
-		/// <summary> Loads the chunks from min to max (chunk corners; asking for all first) and waits until the path data of those inside the box's border is built. </summary>
-		static void LoadBox(Vector3Int min, Vector3Int max) {
-			List<Vector3Int> inner = new List<Vector3Int>();
-			for (int x = min.x; x <= max.x; x += 16) {
-				for (int y = min.y; y <= max.y; y += 16) {
-					for (int z = min.z; z <= max.z; z += 16) {
-						World.GetOrLoadChunk(new Vector3Int(x, y, z));
-						if (x > min.x && x < max.x && y > min.y && y < max.y && z > min.z && z < max.z) {
-							inner.Add(new Vector3Int(x, y, z));
-						}
-					}
-				}
-			}
-			Run(() => inner.TrueForAll(AI.AI.Loaded));
-		}
-
-		/// <summary> The 27 chunks around at. </summary>
-		static void Ready(Vector3Int at) {
-			LoadBox(at.ToChunk().Add(-16, -16, -16), at.ToChunk().Add(16, 16, 16));
-		}
-
-		/// <summary> Runs the frame's main-thread work until done. </summary>
-		static void Run(Func<bool> done) {
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!done()) {
-				Assert.True(watch.ElapsedMilliseconds < 60000, "timed out");
-				ThreadManager.ExecuteMainThread();
-				Thread.Sleep(20);
-			}
 		}
 
 		/// <summary> TestWorld's colonist, whose banner and bed go when the test ends. </summary>
