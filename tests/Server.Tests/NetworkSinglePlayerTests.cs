@@ -28,11 +28,7 @@ namespace Server.Tests {
 				Assert.False(new TcpClient(IPAddress.Loopback, 42060, null).IsConnected);
 
 				network.Send(new byte[] { 1, 2 });
-				for (int i = 0; i < 1000 && !client.PacketWaiting; i++) {
-					Thread.Sleep(1);
-				}
-				Assert.True(client.TryReadPacket(out byte[] data));
-				Assert.Equal(new byte[] { 1, 2 }, data);
+				Assert.Equal(new byte[] { 1, 2 }, TcpClientTests.Read(client));
 			} finally {
 				network.Close();
 				client.Dispose();

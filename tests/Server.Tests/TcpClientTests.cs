@@ -52,7 +52,8 @@ namespace Server.Tests {
 			Assert.False(client.TrySendPacket(new byte[] { 1 }));
 		}
 
-		static byte[] Read(TcpClient client) {
+		/// <summary> The next packet client receives, waiting up to a second for it. </summary>
+		internal static byte[] Read(TcpClient client) {
 			for (int i = 0; i < 1000 && !client.PacketWaiting; i++) {
 				Thread.Sleep(1);
 			}
