@@ -125,26 +125,21 @@ namespace Server.Tests {
 		[Fact]
 		public void EachRecipeFileIsReadAndItsLimitsSent() {
 			NetworkID owner = Owner(4);
-			Assert.Equal(JSON.Deserialize("gamedata/crafting.json").ChildCount, RecipeCraftingStatic.AllRecipes.Length);
-			Assert.Equal(JSON.Deserialize("gamedata/craftingbaking.json").ChildCount, RecipeBaking.AllRecipes.Length);
-			Assert.Equal(JSON.Deserialize("gamedata/craftingsmelting.json").ChildCount, RecipeSmelting.AllRecipes.Length);
-			Assert.Equal(JSON.Deserialize("gamedata/craftingminting.json").ChildCount, RecipeMinting.AllRecipes.Length);
-			Assert.Equal(JSON.Deserialize("gamedata/craftingshopping.json").ChildCount, RecipeShopping.AllRecipes.Length);
-
-			var sends = new KeyValuePair<Action<NetworkID>, int>[] {
-				new KeyValuePair<Action<NetworkID>, int>(RecipeLimits.SendLimitsCrafting, Array.FindAll(RecipeCraftingStatic.AllRecipes, (r) => r.CanNPCCraft).Length),
-				new KeyValuePair<Action<NetworkID>, int>(RecipeLimits.SendLimitsBaking, RecipeBaking.AllRecipes.Length),
-				new KeyValuePair<Action<NetworkID>, int>(RecipeLimits.SendLimitsSmelting, RecipeSmelting.AllRecipes.Length),
-				new KeyValuePair<Action<NetworkID>, int>(RecipeLimits.SendLimitsMinting, RecipeMinting.AllRecipes.Length),
-				new KeyValuePair<Action<NetworkID>, int>(RecipeLimits.SendLimitsShopping, RecipeShopping.AllRecipes.Length),
+			// Of the crafting recipes only those NPCs craft are sent; baking comes last, to be read below.
+			var kinds = new (string file, Recipe[] recipes, int sent, ServerMessageType request)[] {
+				("crafting", RecipeCraftingStatic.AllRecipes, Array.FindAll(RecipeCraftingStatic.AllRecipes, (r) => r.CanNPCCraft).Length, ServerMessageType.RequestCraftingLimits),
+				("craftingsmelting", RecipeSmelting.AllRecipes, RecipeSmelting.AllRecipes.Length, ServerMessageType.RequestSmeltingLimits),
+				("craftingminting", RecipeMinting.AllRecipes, RecipeMinting.AllRecipes.Length, ServerMessageType.RequestMintingLimits),
+				("craftingshopping", RecipeShopping.AllRecipes, RecipeShopping.AllRecipes.Length, ServerMessageType.RequestShoppingLimits),
+				("craftingbaking", RecipeBaking.AllRecipes, RecipeBaking.AllRecipes.Length, ServerMessageType.RequestBakingLimits),
 			};
-			foreach (var send in sends) {
-				send.Key(owner);
-				Assert.Equal(send.Value, BitConverter.ToInt32(Last(owner, 23), 2));
+			foreach (var kind in kinds) {
+				Assert.Equal(JSON.Deserialize("gamedata/" + kind.file + ".json").ChildCount, kind.recipes.Length);
+				Process(owner, kind.request, (b) => { });
+				Assert.Equal(kind.sent, BitConverter.ToInt32(Last(owner, 23), 2));
 			}
 
 			// Baking: wheat 3 gives bread 1, at the default limit.
-			RecipeLimits.SendLimitsBaking(owner);
 			using (ByteReader reader = ByteReader.Get(Last(owner, 23), 6)) {
 				Assert.Equal(1, reader.ReadS32());
 				Assert.Equal(new InventoryItem(Index("wheat"), 3), new InventoryItem(reader));
