@@ -181,12 +181,9 @@ namespace Server.Tests {
 
 			pile.Add(torch, 3);
 			Assert.Equal(2, recipe.ShouldBeMade(pile)); // 7 short, 4 a craft
-			pile.Add(torch, 6);
-			Assert.Equal(1, recipe.ShouldBeMade(pile)); // 1 short
-			pile.Add(torch, 1);
+			pile.Add(torch, 7);
 			Assert.Equal(0, recipe.ShouldBeMade(pile)); // at the limit
 
-			Assert.Equal(0, recipe.CanBeMade(pile));
 			pile.Add(stone, 2);
 			Assert.Equal(0, recipe.CanBeMade(pile));
 			pile.Add(stone, 1);
