@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using General.Settings;
 using Steamworks;
-using Welremex;
 using Xunit;
 
 namespace Server.Tests {
@@ -82,7 +81,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void PrintBiomeSendsBiomeData() {
-			network.Sent.Clear();
 			Assert.True(Run(Normal, "/printbiome"));
 			Assert.Single(network.To(Normal, (ushort)ClientMessageType.ReceiveBiomeData));
 		}
@@ -156,12 +154,7 @@ namespace Server.Tests {
 
 		[Fact]
 		public void APlainChatLineReachesTheOtherPlayers() {
-			using (ByteBuilder builder = ByteBuilder.Get()) {
-				builder.Write("hello there");
-				using (ByteReader reader = ByteReader.Get(builder.ToArray(), 0)) {
-					Welremex.Chatting.Chat.Receive(Normal, reader);
-				}
-			}
+			TestWorld.Process(Normal, ServerMessageType.Chat, (b) => b.Write("hello there"));
 			Assert.Contains("Normal: hello there", network.ChatTo(Other));
 			Assert.Contains("Normal: hello there", network.ChatTo(NetworkID.LocalHost));
 		}

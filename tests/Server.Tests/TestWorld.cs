@@ -12,19 +12,19 @@ using Xunit;
 namespace Server.Tests {
 	/// <summary> Records what the server sends instead of sending it. </summary>
 	class RecordingNetwork : NetworkAbstracter {
-		public readonly List<KeyValuePair<NetworkID, byte[]>> Sent = new List<KeyValuePair<NetworkID, byte[]>>();
+		readonly List<KeyValuePair<NetworkID, byte[]>> sent = new List<KeyValuePair<NetworkID, byte[]>>();
 
 		public override void Send(byte[] data) {
-			Sent.Add(new KeyValuePair<NetworkID, byte[]>(NetworkID.Invalid, data));
+			sent.Add(new KeyValuePair<NetworkID, byte[]>(NetworkID.Invalid, data));
 		}
 
 		public override void Send(byte[] data, NetworkID id) {
-			Sent.Add(new KeyValuePair<NetworkID, byte[]>(id, data));
+			sent.Add(new KeyValuePair<NetworkID, byte[]>(id, data));
 		}
 
 		public List<byte[]> To(NetworkID id, ushort type) {
 			var result = new List<byte[]>();
-			foreach (var item in Sent) {
+			foreach (var item in sent) {
 				if (item.Key == id && BitConverter.ToUInt16(item.Value, 0) == type) {
 					result.Add(item.Value);
 				}
