@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using General.Settings;
 using Steamworks;
@@ -10,12 +9,9 @@ namespace Server.Tests {
 		static readonly NetworkID Normal = new NetworkID(new CSteamID(0x0110000100000001UL));
 		static readonly NetworkID Other = new NetworkID(new CSteamID(0x0110000100000002UL));
 		readonly RecordingNetwork network = new RecordingNetwork();
-		readonly Dictionary<string, string> savedLists = new Dictionary<string, string>();
+		readonly SavedLists lists = new SavedLists();
 
 		public ChatCommandTests() {
-			foreach (string list in new[] { "gamedata/savegames/whitelist.txt", "gamedata/savegames/blacklist.txt" }) {
-				savedLists[list] = File.Exists(list) ? File.ReadAllText(list) : null;
-			}
 			TestWorld.EnsureStarted();
 			Permissions.PermissionsManager.Reload();
 			ChatCommands.CommandManager.Initialize();
@@ -31,13 +27,7 @@ namespace Server.Tests {
 
 		public void Dispose() {
 			TestWorld.SetNetwork(null);
-			foreach (var list in savedLists) {
-				if (list.Value == null) {
-					File.Delete(list.Key);
-				} else {
-					File.WriteAllText(list.Key, list.Value);
-				}
-			}
+			lists.Dispose();
 		}
 
 		bool Run(NetworkID id, string line) {
@@ -134,8 +124,8 @@ namespace Server.Tests {
 
 		[Fact]
 		public void WhitelistAddAndBlacklistRemoveChangeTheListFiles() {
-			File.Delete("gamedata/savegames/whitelist.txt");
-			File.WriteAllText("gamedata/savegames/blacklist.txt", "76561197960265730\n");
+			File.Delete(SavedLists.Files[0]);
+			File.WriteAllText(SavedLists.Files[1], "76561197960265730\n");
 			BlackAndWhitelisting.Reload();
 			Assert.True(BlackAndWhitelisting.IsAllowedWhiteList(76561197960265731));
 			Assert.False(BlackAndWhitelisting.IsAllowedBlackList(76561197960265730));
@@ -145,8 +135,8 @@ namespace Server.Tests {
 
 			Assert.True(Run(NetworkID.Server, "/whitelist add 76561197960265729"));
 			Assert.True(Run(NetworkID.Server, "/blacklist remove 76561197960265730"));
-			Assert.Contains("76561197960265729", File.ReadAllLines("gamedata/savegames/whitelist.txt"));
-			Assert.DoesNotContain("76561197960265730", File.ReadAllLines("gamedata/savegames/blacklist.txt"));
+			Assert.Contains("76561197960265729", File.ReadAllLines(SavedLists.Files[0]));
+			Assert.DoesNotContain("76561197960265730", File.ReadAllLines(SavedLists.Files[1]));
 			BlackAndWhitelisting.Reload();
 			Assert.False(BlackAndWhitelisting.IsAllowedWhiteList(76561197960265731));
 			Assert.True(BlackAndWhitelisting.IsAllowedBlackList(76561197960265730));

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using General.Networking;
@@ -16,8 +15,6 @@ namespace Server.Tests {
 	}
 
 	public class SteamHostingTests {
-		static readonly string[] Lists = { "gamedata/savegames/whitelist.txt", "gamedata/savegames/blacklist.txt" };
-
 		[Fact]
 		public void InitializeNetworkSteamOnlineEndsWithANetworkSteam() {
 			try {
@@ -36,38 +33,31 @@ namespace Server.Tests {
 			var unlisted = new NetworkID(new CSteamID(0x0110000100000013UL));
 			var tooMany = new NetworkID(new CSteamID(0x0110000100000014UL));
 			var network = new SessionRecordingNetwork();
-			string[] saved = Array.ConvertAll(Lists, list => File.Exists(list) ? File.ReadAllText(list) : null);
 			int maxPlayers = ServerManager.ServerVariables.MaxPlayerCount;
-			try {
-				TestWorld.EnsureStarted();
-				File.WriteAllText(Lists[0], $"{allowed}\n{blacklisted}\n{tooMany}\n");
-				File.WriteAllText(Lists[1], $"{blacklisted}\n");
-				BlackAndWhitelisting.Reload();
-				ServerManager.ServerVariables.MaxPlayerCount = Players.CountConnected + 1;
-				TestWorld.SetNetwork(network);
+			using (new SavedLists()) {
+				try {
+					TestWorld.EnsureStarted();
+					File.WriteAllText(SavedLists.Files[0], $"{allowed}\n{blacklisted}\n{tooMany}\n");
+					File.WriteAllText(SavedLists.Files[1], $"{blacklisted}\n");
+					BlackAndWhitelisting.Reload();
+					ServerManager.ServerVariables.MaxPlayerCount = Players.CountConnected + 1;
+					TestWorld.SetNetwork(network);
 
-				foreach (NetworkID id in new[] { blacklisted, unlisted, allowed, tooMany }) {
-					NetworkWrapper.ProcessMessage(new Message(BitConverter.GetBytes((ushort)ServerMessageType.ConnectionRequest), id));
-				}
-
-				Assert.True(Players.GetPlayer(allowed).IsConnected);
-				Assert.Single(network.To(allowed, (ushort)ClientMessageType.ConnectionAccepted));
-				foreach (NetworkID id in new[] { blacklisted, unlisted, tooMany }) {
-					Assert.False(Players.GetPlayer(id).IsConnected);
-					Assert.Single(network.To(id, (ushort)NetworkMessageType.Disconnected));
-				}
-				Assert.Equal(new[] { blacklisted, unlisted, tooMany }, network.Closed);
-			} finally {
-				TestWorld.SetNetwork(null);
-				ServerManager.ServerVariables.MaxPlayerCount = maxPlayers;
-				for (int i = 0; i < Lists.Length; i++) {
-					if (saved[i] == null) {
-						File.Delete(Lists[i]);
-					} else {
-						File.WriteAllText(Lists[i], saved[i]);
+					foreach (NetworkID id in new[] { blacklisted, unlisted, allowed, tooMany }) {
+						TestWorld.Process(id, ServerMessageType.ConnectionRequest, (b) => { });
 					}
+
+					Assert.True(Players.GetPlayer(allowed).IsConnected);
+					Assert.Single(network.To(allowed, (ushort)ClientMessageType.ConnectionAccepted));
+					foreach (NetworkID id in new[] { blacklisted, unlisted, tooMany }) {
+						Assert.False(Players.GetPlayer(id).IsConnected);
+						Assert.Single(network.To(id, (ushort)NetworkMessageType.Disconnected));
+					}
+					Assert.Equal(new[] { blacklisted, unlisted, tooMany }, network.Closed);
+				} finally {
+					TestWorld.SetNetwork(null);
+					ServerManager.ServerVariables.MaxPlayerCount = maxPlayers;
 				}
-				BlackAndWhitelisting.Reload();
 			}
 		}
 	}

@@ -44,6 +44,23 @@ namespace Server.Tests {
 		}
 	}
 
+	/// <summary> The white and black list files as they are now; Dispose puts them back and reloads them. </summary>
+	sealed class SavedLists : IDisposable {
+		public static readonly string[] Files = { "gamedata/savegames/whitelist.txt", "gamedata/savegames/blacklist.txt" };
+		readonly string[] texts = Array.ConvertAll(Files, (file) => File.Exists(file) ? File.ReadAllText(file) : null);
+
+		public void Dispose() {
+			for (int i = 0; i < Files.Length; i++) {
+				if (texts[i] == null) {
+					File.Delete(Files[i]);
+				} else {
+					File.WriteAllText(Files[i], texts[i]);
+				}
+			}
+			BlackAndWhitelisting.Reload();
+		}
+	}
+
 	/// <summary> The one world the test run starts, as ServerManager.Initialize starts it, and waits on its chunks. </summary>
 	static class TestWorld {
 		const string Name = "testworld";
