@@ -14,16 +14,11 @@ namespace Server.Tests {
 	/// </summary>
 	public class BlockBehaviourTests {
 		static readonly NetworkID player = new NetworkID(new Steamworks.CSteamID(76561197960265729UL));
-		static bool playerConnected;
 
-		/// <summary> Starts the test world, unless another test already did, and connects a player. </summary>
-		static void EnsureWorld() {
+		public BlockBehaviourTests() {
 			EnsureStarted();
-			lock (typeof(BlockBehaviourTests)) {
-				if (!playerConnected) {
-					Players.Connect(player);
-					playerConnected = true;
-				}
+			if (!Players.GetPlayer(player).IsConnected) {
+				Players.Connect(player);
 			}
 		}
 
@@ -41,7 +36,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void WheatGrowsToStageTwoThroughTheBlockTracker() {
-			EnsureWorld();
 			Vector3Int soil = Area(0);
 			Vector3Int crop = soil.Add(0, 1, 0);
 			Load(soil);
@@ -64,7 +58,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void SaplingGrowsIntoATree() {
-			EnsureWorld();
 			Vector3Int soil = Area(1);
 			Vector3Int sapling = soil.Add(0, 1, 0);
 			Load(soil);
@@ -85,7 +78,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void RemovingALogDecaysTheLeavesWithNoOtherLogNear() {
-			EnsureWorld();
 			Vector3Int logA = Area(2);
 			Vector3Int logB = logA.Add(10, 0, 0);
 			Load(logA);
@@ -113,7 +105,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void WaterSpreadsIntoAir() {
-			EnsureWorld();
 			ushort stone = Index("stone");
 			ushort water = Index("water");
 			Vector3Int floor = Area(3);
@@ -139,7 +130,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void ATorchFallsWithItsLastSupport() {
-			EnsureWorld();
 			ushort stone = Index("stone");
 			ushort torch = Index("torch");
 			Vector3Int below = Area(4);
@@ -163,7 +153,6 @@ namespace Server.Tests {
 
 		[Fact]
 		public void ASavedWorldKeepsItsIndices() {
-			EnsureWorld();
 			ushort dirt = BuiltinBlocks.Dirt;
 			string other = "blockbehaviourlookup";
 			string lookupFile = "gamedata/savegames/" + other + "/indexlookup.json";
