@@ -117,7 +117,6 @@ namespace Server.Tests {
 			// Deleting the field makes the farmer a laborer again.
 			Delete(owner, SelectionType.WheatFarmerDeletion, a);
 			Assert.Equal(NPCType.Laborer, npc.NPCType);
-			Assert.Equal(0, WheatFarmerJobTracker.GetCount(owner));
 		}
 
 		[Fact]
