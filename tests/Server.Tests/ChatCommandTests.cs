@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using General.Settings;
 using Steamworks;
 using Xunit;
 
@@ -78,23 +77,15 @@ namespace Server.Tests {
 		[Fact]
 		public void ReloadVariablesServerReloadsAChangedSection() {
 			string file = "gamedata/savegames/" + ServerManager.WorldName + "/test.json";
-			File.WriteAllText(file, "{ \"Section\": { \"Value\": 1 } }");
-			var variables = new TestVariables(file);
-			Assert.Equal(1, variables.Value);
-			File.WriteAllText(file, "{ \"Section\": { \"Value\": 5 } }");
+			File.WriteAllText(file, "{ \"Section\": { \"Count\": 1 } }");
+			var variables = new CoreTests.Section(file);
+			Assert.Equal(1, variables.Count);
+			File.WriteAllText(file, "{ \"Section\": { \"Count\": 5 } }");
 
 			Assert.True(Run(Normal, "/reloadvariablesserver"));
-			Assert.Equal(1, variables.Value);
+			Assert.Equal(1, variables.Count);
 			Assert.True(Run(NetworkID.Server, "/reloadvariablesserver"));
-			Assert.Equal(5, variables.Value);
-		}
-
-		[AutoVariable]
-		class TestVariables : VariablesHelper {
-			public int Value;
-
-			public TestVariables(string file) : base(file, "Section") {
-			}
+			Assert.Equal(5, variables.Count);
 		}
 
 		[Fact]

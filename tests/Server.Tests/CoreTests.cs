@@ -33,7 +33,7 @@ namespace Server.Tests {
 		}
 
 		[AutoVariable]
-		class Section : VariablesHelper {
+		internal class Section : VariablesHelper {
 			[AutoVariable("7")]
 			public int Count;
 			[AutoVariable("1.5")]
