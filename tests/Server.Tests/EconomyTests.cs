@@ -41,16 +41,10 @@ namespace Server.Tests {
 			return id;
 		}
 
-		byte[] Last(NetworkID id, ushort type) {
-			List<byte[]> packets = network.To(id, type);
-			Assert.NotEmpty(packets);
-			return packets[packets.Count - 1];
-		}
-
 		/// <summary> The stacks of the last stockpile update sent to id. </summary>
 		List<InventoryItem> LastStockpile(NetworkID id) {
 			var items = new List<InventoryItem>();
-			using (ByteReader reader = ByteReader.Get(Last(id, (ushort)ClientMessageType.StockpileUpdate), 2)) {
+			using (ByteReader reader = ByteReader.Get(network.Last(id, (ushort)ClientMessageType.StockpileUpdate), 2)) {
 				int count = reader.ReadS32();
 				for (int i = 0; i < count; i++) {
 					items.Add(new InventoryItem(reader));
@@ -60,7 +54,7 @@ namespace Server.Tests {
 		}
 
 		InventoryItem LastGrabbed(NetworkID id) {
-			using (ByteReader reader = ByteReader.Get(Last(id, (ushort)ClientMessageType.SetGrabbingItems), 2)) {
+			using (ByteReader reader = ByteReader.Get(network.Last(id, (ushort)ClientMessageType.SetGrabbingItems), 2)) {
 				return new InventoryItem(reader);
 			}
 		}
@@ -73,13 +67,13 @@ namespace Server.Tests {
 			Load(position);
 			Set(position, Index("banner"), owner);
 			Assert.Equal(position, BannerTracker.Get(owner).KeyLocation);
-			using (ByteReader reader = ByteReader.Get(Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
+			using (ByteReader reader = ByteReader.Get(network.Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
 				Assert.Equal(position, reader.ReadVector3Int());
 			}
 
 			Set(position, 0, owner);
 			Assert.Null(BannerTracker.Get(owner));
-			using (ByteReader reader = ByteReader.Get(Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
+			using (ByteReader reader = ByteReader.Get(network.Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
 				Assert.Equal(Vector3Int.invalidPos, reader.ReadVector3Int());
 			}
 		}
@@ -119,7 +113,7 @@ namespace Server.Tests {
 			Set(head, BuiltinBlocks.BedHeadXP, owner);
 			Assert.Equal(BuiltinBlocks.BedEndXN, TypeAt(head.Add(1, 0, 0)));
 			Assert.Equal(1, BedBlockTracker.GetCount(owner));
-			Assert.Equal(1, BitConverter.ToInt32(Last(owner, 19), 2));
+			Assert.Equal(1, BitConverter.ToInt32(network.Last(owner, 19), 2));
 		}
 
 		[Fact]
@@ -136,11 +130,11 @@ namespace Server.Tests {
 			foreach (var kind in kinds) {
 				Assert.Equal(JSON.Deserialize("gamedata/" + kind.file + ".json").ChildCount, kind.recipes.Length);
 				Process(owner, kind.request, (b) => { });
-				Assert.Equal(kind.sent, BitConverter.ToInt32(Last(owner, 23), 2));
+				Assert.Equal(kind.sent, BitConverter.ToInt32(network.Last(owner, 23), 2));
 			}
 
 			// Baking: wheat 3 gives bread 1, at the default limit.
-			using (ByteReader reader = ByteReader.Get(Last(owner, 23), 6)) {
+			using (ByteReader reader = ByteReader.Get(network.Last(owner, 23), 6)) {
 				Assert.Equal(1, reader.ReadS32());
 				Assert.Equal(new InventoryItem(Index("wheat"), 3), new InventoryItem(reader));
 				Assert.Equal(1, reader.ReadS32());

@@ -235,8 +235,7 @@ namespace Server.Tests {
 		/// <summary> Asks for the area data of owner: each kind in turn, a type byte, count areas of 24 bytes. </summary>
 		byte[] AssertAreas(NetworkID owner, byte[] areaTypes, int count) {
 			Process(owner, ServerMessageType.RequestAreaData, (b) => { });
-			List<byte[]> sent = network.To(owner, 14);
-			byte[] packet = sent[sent.Count - 1];
+			byte[] packet = network.Last(owner, 14);
 			int offset = 2;
 			foreach (byte type in areaTypes) {
 				Assert.Equal(type, packet[offset]);

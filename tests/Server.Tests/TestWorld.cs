@@ -32,6 +32,13 @@ namespace Server.Tests {
 			return result;
 		}
 
+		/// <summary> The last message of this type sent to id. </summary>
+		public byte[] Last(NetworkID id, ushort type) {
+			List<byte[]> packets = To(id, type);
+			Assert.NotEmpty(packets);
+			return packets[packets.Count - 1];
+		}
+
 		/// <summary> The chat lines sent to id: type, sender type byte, then the string. </summary>
 		public List<string> ChatTo(NetworkID id) {
 			var lines = new List<string>();
