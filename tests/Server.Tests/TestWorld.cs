@@ -5,8 +5,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using General.Networking;
-using Welremex.Threading;
 using Welremex;
+using Welremex.Threading;
 using Xunit;
 
 namespace Server.Tests {
@@ -68,7 +68,7 @@ namespace Server.Tests {
 		}
 	}
 
-	/// <summary> The one world the test run starts, as ServerManager.Initialize starts it, and waits on its chunks. </summary>
+	/// <summary> The one world the test run starts, as ServerManager.Initialize starts it, and the steps the tests share to drive it. </summary>
 	static class TestWorld {
 		const string Name = "testworld";
 
