@@ -91,11 +91,7 @@ namespace Server.Tests {
 			// As ServerManager.SaveWorld, without stopping the saver the running world still needs.
 			World.SaveAll();
 			ServerManager.fileSaver.QueueJob(FileSaver.JobType.SaveAllRegions, Vector3Int.zero);
-			System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-			while (ServerManager.fileSaver.QueuedJobCount > 0) {
-				Assert.True(watch.ElapsedMilliseconds < 30000, "saving did not finish");
-				System.Threading.Thread.Sleep(10);
-			}
+			Run(() => ServerManager.fileSaver.QueuedJobCount == 0);
 			Assert.False(chunk.IsDirty);
 
 			// The region read anew from its file, as on the next start.
