@@ -187,7 +187,9 @@ namespace Server.Tests {
 			Assert.True(JSON.Deserialize("gamedata/savegames/" + NewWorld + "/settings.json", out JSONNode saved, true));
 			OneFrame(window => {
 				window.PopulateWorldList();
-				Array.Find(UnityEngine.Object.FindObjectsOfType<Button>(), (b) => b.gameObject.GetComponentInChildren<Text>().text == "Load " + NewWorld).onClick.Invoke();
+				Assert.Contains("Load " + NewWorld, Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<Text>(), (t) => t.text));
+				window.SetWorldName(NewWorld);
+				window.LoadWorld();
 				Assert.Equal(NewWorld, ServerManager.WorldName);
 				Assert.Equal(saved.GetAs<int>("SeedA"), ServerManager.WorldSettings.SeedA);
 			});
