@@ -118,6 +118,26 @@ namespace Server.Tests {
 		}
 
 		[Fact]
+		public void BlockTrackerSaveThenLoadKeepsBlocksByPositionAndOwner() {
+			TestWorld.EnsureStarted();
+			NetworkID a = new NetworkID(new Steamworks.CSteamID(0x0110000100000F01UL));
+			NetworkID b = new NetworkID(new Steamworks.CSteamID(0x0110000100000F02UL));
+			var saved = new BlockTracker<TrackedBlock>("coretest", null);
+			saved.Add(new TrackedBlock(new Vector3Int(5, -3, 2), a));
+			saved.Add(new TrackedBlock(new Vector3Int(1, 2, 3), a));
+			saved.Add(new TrackedBlock(new Vector3Int(-7, 0, 0), b));
+			saved.Save();
+
+			var loaded = new BlockTracker<TrackedBlock>("coretest", (owner, node) => new TrackedBlock((Vector3Int)node, owner));
+			loaded.Load();
+			Assert.Equal(3, loaded.Count);
+			Assert.Equal(2, loaded.GetCount(a));
+			Assert.True(loaded.TryGetAt(new Vector3Int(-7, 0, 0), out TrackedBlock block));
+			Assert.Equal(b, block.Owner);
+			Assert.Equal(new Vector3Int(1, 2, 3), loaded.GetByOwner(a).KeyLocation);
+		}
+
+		[Fact]
 		public void ToChunkRoundsDownBelowZero() {
 			Assert.Equal(new Vector3Int(-16, 0, 16), new Vector3Int(-1, 15, 31).ToChunk());
 			Assert.Equal(new Vector3Int(-32, -16, 0), new Vector3Int(-17, -16, 0).ToChunk());
