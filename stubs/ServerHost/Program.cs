@@ -1,10 +1,12 @@
 // Stand-in for the Unity player running the server's scene (Unity is the host and is not rebuilt).
 // It creates the GameObjects the scene holds, calls their Unity messages in Unity's order at
-// Application.targetFrameRate, hands each line typed on standard input to InterfaceScript.EnterText
+// Application.targetFrameRate with Unity's physics step for rigid bodies and their triggers, plainly,
+// hands each line typed on standard input to InterfaceScript.EnterText
 // as the window's console field does, and stops on Application.Quit() or Ctrl+C (as closing the
 // window: OnApplicationQuit).
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
@@ -14,6 +16,10 @@ using UnityEngine.UI;
 namespace ServerHost {
 	public static class Program {
 		static volatile bool windowClosed;
+		static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
+		/// <summary> The colliders each rigid body was inside after the last physics step. </summary>
+		static readonly Dictionary<Rigidbody, HashSet<Collider>> inside = new Dictionary<Rigidbody, HashSet<Collider>>();
+		static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
 
 		public static int Main(string[] args) {
 			Console.CancelKeyPress += (sender, e) => {
@@ -50,6 +56,10 @@ namespace ServerHost {
 			server.ArrowPrototype = new GameObject("Arrow", typeof(Arrow), typeof(Rigidbody), typeof(Collider));
 			server.ArrowPrototype.SetActive(false);
 			server.NPCPrototype = new GameObject("NPC", typeof(NPCBodyIdentifier), typeof(Collider));
+			// An NPC's body: from its feet (the transform) two blocks up, one block wide.
+			Collider body = server.NPCPrototype.GetComponent<Collider>();
+			body.center = new Vector3(0f, 1f, 0f);
+			body.size = new Vector3(1f, 2f, 1f);
 			server.NPCPrototype.SetActive(false);
 			server.Spear = new GameObject("Spear");
 			server.Spear.SetActive(false);
@@ -73,32 +83,18 @@ namespace ServerHost {
 		}
 
 		/// <summary>
-		/// Unity's frame loop: OnEnable and Start once for each behaviour, then FixedUpdate, Update and
-		/// LateUpdate each frame; at the end OnApplicationQuit. betweenFrames runs on the main thread
-		/// after each frame and returns true when the window is closed.
+		/// Unity's frame loop: each frame runs Frame, then betweenFrames on the main thread, which
+		/// returns true when the window is closed; at the end OnApplicationQuit.
 		/// </summary>
 		public static void Run(Func<bool> betweenFrames) {
-			var started = new System.Collections.Generic.HashSet<MonoBehaviour>();
 			Stopwatch clock = Stopwatch.StartNew();
 			double nextFrame = 0;
 			while (!UnityEngine.Application.QuitRequested) {
-				foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
-					if (behaviour.gameObject.activeInHierarchy && started.Add(behaviour)) {
-						Send(behaviour, "OnEnable");
-						Send(behaviour, "Start");
-					}
-				}
-				foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" }) {
-					foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
-						if (behaviour.gameObject.activeInHierarchy && started.Contains(behaviour)) {
-							Send(behaviour, message);
-						}
-					}
-				}
+				Frame();
 				if (betweenFrames()) {
 					break;
 				}
-				nextFrame += 1000.0 / System.Math.Max(1, UnityEngine.Application.targetFrameRate);
+				nextFrame += 1000.0 / FrameRate;
 				int wait = (int)(nextFrame - clock.Elapsed.TotalMilliseconds);
 				if (wait > 0) {
 					Thread.Sleep(wait);
@@ -106,6 +102,60 @@ namespace ServerHost {
 			}
 			foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
 				Send(behaviour, "OnApplicationQuit");
+			}
+		}
+
+		static int FrameRate { get { return System.Math.Max(1, UnityEngine.Application.targetFrameRate); } }
+
+		/// <summary>
+		/// One frame: OnEnable and Start once for each active behaviour, then FixedUpdate, Unity's
+		/// physics step, Update and LateUpdate.
+		/// </summary>
+		public static void Frame() {
+			foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
+				if (behaviour.gameObject.activeInHierarchy && started.Add(behaviour)) {
+					Send(behaviour, "OnEnable");
+					Send(behaviour, "Start");
+				}
+			}
+			SendToStarted("FixedUpdate");
+			PhysicsStep(1f / FrameRate);
+			SendToStarted("Update");
+			SendToStarted("LateUpdate");
+		}
+
+		static void SendToStarted(string message) {
+			foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) {
+				if (behaviour.gameObject.activeInHierarchy && started.Contains(behaviour)) {
+					Send(behaviour, message);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Unity's physics step, plainly: each active rigid body falls under gravity and moves by its
+		/// velocity; when its position enters the box of an active collider without a rigid body, its
+		/// behaviours get OnTriggerEnter with that collider, once per entry.
+		/// </summary>
+		static void PhysicsStep(float deltaTime) {
+			Collider[] colliders = UnityEngine.Object.FindObjectsOfType<Collider>();
+			foreach (Rigidbody body in UnityEngine.Object.FindObjectsOfType<Rigidbody>()) {
+				if (!body.gameObject.activeInHierarchy) {
+					inside.Remove(body);
+					continue;
+				}
+				body.velocity = body.velocity + Gravity * deltaTime;
+				body.transform.position = body.transform.position + body.velocity * deltaTime;
+				inside.TryGetValue(body, out HashSet<Collider> before);
+				HashSet<Collider> now = inside[body] = new HashSet<Collider>();
+				foreach (Collider collider in colliders) {
+					if (body.gameObject.activeInHierarchy && collider.gameObject.activeInHierarchy && collider.GetComponent<Rigidbody>() == null
+						&& collider.bounds.Contains(body.transform.position) && now.Add(collider) && (before == null || !before.Contains(collider))) {
+						foreach (MonoBehaviour behaviour in body.gameObject.GetComponents<MonoBehaviour>()) {
+							Send(behaviour, "OnTriggerEnter", collider);
+						}
+					}
+				}
 			}
 		}
 
@@ -122,11 +172,11 @@ namespace ServerHost {
 			target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 		}
 
-		static void Send(MonoBehaviour behaviour, string message) {
-			MethodInfo method = behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+		static void Send(MonoBehaviour behaviour, string message, params object[] args) {
+			MethodInfo method = behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Array.ConvertAll(args, (arg) => arg.GetType()), null);
 			if (method != null) {
 				try {
-					method.Invoke(behaviour, null);
+					method.Invoke(behaviour, args);
 				} catch (TargetInvocationException e) {
 					Console.Error.WriteLine("{0}.{1}: {2}", behaviour.GetType().Name, message, e.InnerException);
 				}

@@ -18,6 +18,10 @@ namespace UnityEngine {
 
 		public Vector3 max { get { return m_Center + m_Extents; } }
 
+		public bool Contains(Vector3 point) {
+			return point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
+		}
+
 		public void SetMinMax(Vector3 min, Vector3 max) {
 			m_Extents = (max - min) * 0.5f;
 			m_Center = min + m_Extents;

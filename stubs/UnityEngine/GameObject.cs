@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.GameObject (Unity is the host and is not rebuilt): holds components, no rendering.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine {
 	public class GameObject : Object {
@@ -50,6 +51,10 @@ namespace UnityEngine {
 				}
 			}
 			return null;
+		}
+
+		public T[] GetComponents<T>() where T : class {
+			return Components.OfType<T>().ToArray();
 		}
 
 		public T GetComponentInChildren<T>() where T : class {

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Rigidbody (Unity's physics is not rebuilt): it keeps a velocity and moves nothing by itself.
+// Stand-in for UnityEngine.Rigidbody (Unity's physics is not rebuilt): it keeps a velocity; the host
+// program's physics step moves it under gravity.
 namespace UnityEngine {
 	public class Rigidbody : Component {
 		public Vector3 velocity;

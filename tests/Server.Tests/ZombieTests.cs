@@ -35,8 +35,12 @@ namespace Server.Tests {
 			monstersDayTime = ServerManager.WorldSettings.MonstersDayTime;
 			if (UnityWrapper.Instance == null) {
 				// The scene's server with its prototypes; Start would set it first (and read the command line).
-				ServerHost.Program.CreateScene();
-				typeof(UnityWrapper).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0]);
+				// The world is started and updated by the tests, so the server and the window get no Unity
+				// messages: their objects are inactive. The host's frames move the arrows and bodies.
+				ServerHost.Program.CreateScene().gameObject.SetActive(false);
+				UnityWrapper server = UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0];
+				server.gameObject.SetActive(false);
+				typeof(UnityWrapper).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, server);
 			}
 			SetNetwork(network);
 		}
@@ -80,9 +84,12 @@ namespace Server.Tests {
 			return Zombie.New(finder, owner);
 		}
 
-		/// <summary> Calls a Unity message (a private method) on behaviour, as the host or Unity's physics does. </summary>
-		static void Send(UnityEngine.MonoBehaviour behaviour, string message, params object[] args) {
-			behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(behaviour, args);
+		/// <summary> Runs the host's frames (FixedUpdate, Unity's physics step, Update) until done, for at most five seconds of frames. </summary>
+		static void Frames(Func<bool> done) {
+			for (int i = 0; i < 5 * UnityEngine.Application.targetFrameRate && !done(); i++) {
+				ServerHost.Program.Frame();
+			}
+			Assert.True(done());
 		}
 
 		/// <summary> The projectile messages (New, Hit or Discard) sent to id. </summary>
@@ -171,7 +178,7 @@ namespace Server.Tests {
 		}
 
 		[Fact]
-		public void AShotArrowIsAnnouncedAndRagdollsTheZombieWhoseBodyItEnters() {
+		public void AShotArrowFliesAlongTheShotAndRagdollsTheZombieWhoseBodyItEnters() {
 			NetworkID owner = Owner(3, BannerSpot);
 			NetworkID other = Owner(4, BannerSpot);
 			Ready(ZombieSpot);
@@ -182,9 +189,9 @@ namespace Server.Tests {
 			Assert.Single(Projectile(other, WeaponProjectileMessageType.New));
 			Arrow arrow = Array.Find(UnityEngine.Object.FindObjectsOfType<Arrow>(), (a) => a.gameObject.activeSelf && a.transform.position == from);
 
-			NPCBodyIdentifier body = Array.Find(UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>(), (b) => b.ID == zombie.ID);
-			Send(arrow, "OnTriggerEnter", body.GetComponent<UnityEngine.Collider>());
-			Assert.False(zombie.IsValid);
+			ServerHost.Program.Frame();
+			Assert.True(arrow.transform.position.z > from.z && System.Math.Abs(arrow.transform.position.x - from.x) < 1E-3f);
+			Frames(() => !zombie.IsValid);
 			foreach (NetworkID id in new[] { owner, other }) {
 				Assert.Equal(zombie.ID, BitConverter.ToInt32(network.To(id, (ushort)ClientMessageType.NPCRagdoll)[0], 2));
 				byte[] hit = Projectile(id, WeaponProjectileMessageType.Hit)[0];
@@ -193,24 +200,21 @@ namespace Server.Tests {
 			}
 			Assert.False(arrow.gameObject.activeSelf);
 
+			NPCBodyIdentifier body = Array.Find(UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>(), (b) => b.ID == zombie.ID);
 			ZombieTracker.Update();
 			Assert.False(ZombieTracker.Contains(zombie.ID));
 			Assert.DoesNotContain(body, UnityEngine.Object.FindObjectsOfType<NPCBodyIdentifier>());
 		}
 
 		[Fact]
-		public void AnArrowInsideASolidBlockIsDiscarded() {
+		public void AnArrowShotDownAtTheGroundIsDiscardedInIt() {
 			NetworkID owner = Owner(5, BannerSpot);
 			Load(BannerSpot.Add(0, -3, 0));
 			Load(BannerSpot.Add(0, 3, 0));
-			Arrow arrow = Arrow.New(BannerSpot.Add(0, 3, 0).Vector, Vector3.forward);
-			Send(arrow, "FixedUpdate");
-			Assert.True(arrow.gameObject.activeSelf);
+			Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(BannerSpot.Add(0, 3, 0).Vector); b.Write(new Vector3(0f, -1f, 0f)); });
+			ServerHost.Program.Frame();
 			Assert.Empty(Projectile(owner, WeaponProjectileMessageType.Discard));
-
-			arrow.transform.position = BannerSpot.Add(0, -3, 0).Vector; // fallen into the ground
-			Send(arrow, "FixedUpdate");
-			Assert.False(arrow.gameObject.activeSelf);
+			Frames(() => Projectile(owner, WeaponProjectileMessageType.Discard).Count > 0);
 			Assert.Single(Projectile(owner, WeaponProjectileMessageType.Discard));
 		}
 	}
