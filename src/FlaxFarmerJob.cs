@@ -8,8 +8,8 @@ using Vector3Int = Welremex.Vector3Int;
 
 
 /// <summary>
-/// Same flow as WheatFarmerJob, with Flax as both the item planted and the block type harvested.
-/// One cell is handled per cycle.
+/// Same flow as WheatFarmerJob: plants FlaxStage1 (flax seeds) on empty cells of the field row and
+/// harvests FlaxStage2 (ripe flax). One cell is handled per cycle.
 /// </summary>
 public class FlaxFarmerJob : AreaJob
 {
@@ -80,13 +80,13 @@ public class FlaxFarmerJob : AreaJob
                 {
                     if (num == 0)
                     {
-                        // Flax is taken from the NPC's own inventory first and from the colony
+                        // A seed is taken from the NPC's own inventory first and from the colony
                         // stockpile only if that fails.
                         if (!
-                            (state.Inventory.TryGetOneItem(BlockTypes.Builtin.BuiltinBlocks.Flax) ||
-                            usedNPC.Colony.UsedStockpile.TryGetOneItem(BlockTypes.Builtin.BuiltinBlocks.Flax)))
+                            (state.Inventory.TryGetOneItem(BlockTypes.Builtin.BuiltinBlocks.FlaxStage1) ||
+                            usedNPC.Colony.UsedStockpile.TryGetOneItem(BlockTypes.Builtin.BuiltinBlocks.FlaxStage1)))
                         {
-                            state.SetIndicator(NPCIndicatorType.MissingItem, 2f, BlockTypes.Builtin.BuiltinBlocks.Flax);
+                            state.SetIndicator(NPCIndicatorType.MissingItem, 2f, BlockTypes.Builtin.BuiltinBlocks.FlaxStage1);
                             base.OverrideCooldown(2.0);
                             // With nothing to plant, ask to go dump items only if something is
                             // actually carried.
@@ -94,18 +94,18 @@ public class FlaxFarmerJob : AreaJob
                         }
                         else
                         {
-                            ServerManager.TrySetBlockUser(this.positionSub, BlockTypes.Builtin.BuiltinBlocks.Flax, NetworkID.Invalid);
+                            ServerManager.TrySetBlockUser(this.positionSub, BlockTypes.Builtin.BuiltinBlocks.FlaxStage1, NetworkID.Invalid);
                             state.SetCooldown(1.0);
                             base.OverrideCooldown(1.0);
                             shouldDumpInventory = false;
                         }
                     }
-                    else if (num == BlockTypes.Builtin.BuiltinBlocks.Flax)
+                    else if (num == BlockTypes.Builtin.BuiltinBlocks.FlaxStage2)
                     {
-                        // Drops are added only when removing the block succeeded.
+                        // Drops are added only when removing the ripe block succeeded.
                         if (ServerManager.TrySetBlockUser(this.positionSub, 0, NetworkID.Invalid))
                         {
-                            usedNPC.Inventory.Add(ItemTypes.RemovalItems(BlockTypes.Builtin.BuiltinBlocks.Flax));
+                            usedNPC.Inventory.Add(ItemTypes.RemovalItems(BlockTypes.Builtin.BuiltinBlocks.FlaxStage2));
                         }
                         state.SetCooldown(1.0);
                         base.OverrideCooldown(1.0);
@@ -113,7 +113,7 @@ public class FlaxFarmerJob : AreaJob
                     }
                     else
                     {
-                        // Any other block only waits 5 s.
+                        // Any other block, such as growing flax, only waits 5 s.
                         state.SetCooldown(5.0);
                         shouldDumpInventory = (state.Inventory.UsedCapacity > 0f);
                     }
@@ -126,14 +126,14 @@ public class FlaxFarmerJob : AreaJob
     }
 
     /// <summary>
-    /// Serpentine walk over the field row. A Flax cell wins at once, and so does the first empty
-    /// cell when the stockpile holds Flax. Otherwise the first empty cell is used only if no Flax
+    /// Serpentine walk over the field row. A ripe cell wins at once, and so does the first empty
+    /// cell when the stockpile holds seeds. Otherwise the first empty cell is used only if no ripe
     /// cell is found.
     /// </summary>
     public override void CalculateSubPosition()
     {
-        // Only the stockpile is checked here; Flax in the NPC's inventory does not count.
-        bool flag = usedNPC.Colony.UsedStockpile.AmountContained(BlockTypes.Builtin.BuiltinBlocks.Flax) > 0;
+        // Only the stockpile is checked here; seeds in the NPC's inventory do not count.
+        bool flag = usedNPC.Colony.UsedStockpile.AmountContained(BlockTypes.Builtin.BuiltinBlocks.FlaxStage1) > 0;
         bool flag2 = false;
         Vector3Int vector3Int = Vector3Int.invalidPos;
         for (int i = positionMin.x; i <= positionMax.x; i++)
@@ -162,7 +162,7 @@ public class FlaxFarmerJob : AreaJob
                         return;
                     }
                 }
-                if (num == BlockTypes.Builtin.BuiltinBlocks.Flax)
+                if (num == BlockTypes.Builtin.BuiltinBlocks.FlaxStage2)
                 {
                     positionSub = vector3Int2;
                     return;
