@@ -1,6 +1,7 @@
 using General.Networking;
 using Welremex;
 using Welremex.Chatting;
+using Welremex.Threading;
 
 /// <summary>
 /// I didn't feel the networking lib functionality was extensible enough.
@@ -36,6 +37,8 @@ public static class NetworkWrapper
                 break;
             case NetworkType.LAN:
                 instance = new NetworkLocal();
+                // As for Singleplayer, the local player connects on the main thread once the connection is up.
+                if (((NetworkLocal)instance).IsConnected) { ThreadManager.InvokeOnMainThread(() => Players.Connect(NetworkID.LocalHost)); }
                 break;
             case NetworkType.Singleplayer:
                 instance = new NetworkSinglePlayer(() => Players.Connect(NetworkID.LocalHost));

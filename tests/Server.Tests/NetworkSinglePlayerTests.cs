@@ -1,4 +1,6 @@
+using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using General.Networking;
 using Welremex.Threading;
@@ -32,6 +34,29 @@ namespace Server.Tests {
 			} finally {
 				network.Close();
 				client.Dispose();
+			}
+		}
+
+		/// <summary> The window's Singleplayer toggle picks LAN: the server connects out to the game client listening on the game port and serves it as the local player. </summary>
+		[Fact]
+		public void TheLanTypeServesTheClientListeningOnTheGamePortAsTheLocalPlayer() {
+			TestWorld.EnsureStarted();
+			var gameClient = new TcpListener(IPAddress.Loopback, 42060);
+			gameClient.Start();
+			try {
+				ServerManager.InitializeNetwork(NetworkType.LAN);
+				using (var client = new TcpClient(gameClient.AcceptTcpClient(), null)) {
+					Assert.True(client.TrySendPacket(BitConverter.GetBytes((ushort)ServerMessageType.RequestWorld)));
+					byte[] answer = null;
+					TestWorld.Run(() => {
+						NetworkWrapper.Update();
+						return client.PacketWaiting && client.TryReadPacket(out answer) && BitConverter.ToUInt16(answer, 0) == (ushort)ClientMessageType.SetIndexLookup;
+					});
+				}
+			} finally {
+				Players.Disconnect(NetworkID.LocalHost);
+				NetworkWrapper.Close();
+				gameClient.Stop();
 			}
 		}
 	}
