@@ -1,14 +1,15 @@
 // Stand-in for the Unity player running the server's scene (Unity is the host and is not rebuilt).
 // It creates the GameObjects the scene holds, calls their Unity messages in Unity's order at
 // Application.targetFrameRate with Unity's physics step for rigid bodies and their triggers, plainly,
-// hands each line typed on standard input to InterfaceScript.EnterText
-// as the window's console field does, and stops on Application.Quit() or Ctrl+C (as closing the
-// window: OnApplicationQuit).
+// hands each line typed on standard input to InterfaceScript.EnterText as the window's console field
+// does (a line "[Name] value" operates the window's control of that name instead), and stops on
+// Application.Quit() or Ctrl+C (as closing the window: OnApplicationQuit).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
@@ -40,14 +41,42 @@ namespace ServerHost {
 				while (typedLines.TryDequeue(out string line)) {
 					// As in Unity, an exception in a UI callback is logged and the frame loop goes on.
 					try {
-						window.EnterText(line);
+						Match control = Regex.Match(line, @"^\[([^\]]+)\](?: (.*))?$");
+						if (control.Success) {
+							Operate(window, control.Groups[1].Value, control.Groups[2].Value);
+						} else {
+							window.EnterText(line);
+						}
 					} catch (Exception e) {
-						Console.Error.WriteLine("InterfaceScript.EnterText: {0}", e);
+						Console.Error.WriteLine("{0}: {1}", line, e is TargetInvocationException ? e.InnerException : e);
 					}
 				}
 				return windowClosed;
 			});
 			return 0;
+		}
+
+		/// <summary>
+		/// Operates the control named name as the scene wires its event: a public method of the window
+		/// (or of UnityWrapper, the debug buttons) gets nothing for a button, the text for a field and
+		/// true or false for a toggle; otherwise the active button with that label is clicked.
+		/// </summary>
+		static void Operate(InterfaceScript window, string name, string value) {
+			foreach (MonoBehaviour target in new MonoBehaviour[] { window, UnityEngine.Object.FindObjectsOfType<UnityWrapper>()[0] }) {
+				MethodInfo method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
+				if (method != null) {
+					ParameterInfo[] parameters = method.GetParameters();
+					method.Invoke(target, parameters.Length == 0 ? null : new[] { parameters[0].ParameterType == typeof(bool) ? (object)bool.Parse(value) : value });
+					return;
+				}
+			}
+			foreach (Button button in UnityEngine.Object.FindObjectsOfType<Button>()) {
+				if (button.gameObject.activeInHierarchy && button.gameObject.GetComponentInChildren<Text>()?.text == name) {
+					button.onClick.Invoke();
+					return;
+				}
+			}
+			Console.WriteLine("No control of the window is named [{0}].", name);
 		}
 
 		/// <summary> The scene's objects: the server with its prototypes, the window and its log. </summary>

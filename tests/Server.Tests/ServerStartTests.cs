@@ -187,9 +187,8 @@ namespace Server.Tests {
 			Assert.True(JSON.Deserialize("gamedata/savegames/" + NewWorld + "/settings.json", out JSONNode saved, true));
 			OneFrame(window => {
 				window.PopulateWorldList();
-				Assert.Contains("Load " + NewWorld, Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<Text>(), (t) => t.text));
-				window.SetWorldName(NewWorld);
-				window.LoadWorld();
+				Text label = Array.Find(UnityEngine.Object.FindObjectsOfType<Text>(), (t) => t.text == "Load " + NewWorld);
+				label.transform.parent.gameObject.GetComponent<Button>().onClick.Invoke();
 				Assert.Equal(NewWorld, ServerManager.WorldName);
 				Assert.Equal(saved.GetAs<int>("SeedA"), ServerManager.WorldSettings.SeedA);
 			});
