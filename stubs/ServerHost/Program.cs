@@ -178,10 +178,16 @@ namespace ServerHost {
 				inside.TryGetValue(body, out HashSet<Collider> before);
 				HashSet<Collider> now = inside[body] = new HashSet<Collider>();
 				foreach (Collider collider in colliders) {
-					if (body.gameObject.activeInHierarchy && collider.gameObject.activeInHierarchy && collider.GetComponent<Rigidbody>() == null
-						&& collider.bounds.Contains(body.transform.position) && now.Add(collider) && (before == null || !before.Contains(collider))) {
+					if (!collider.gameObject.activeInHierarchy || collider.GetComponent<Rigidbody>() != null || !collider.bounds.Contains(body.transform.position)) {
+						continue;
+					}
+					now.Add(collider);
+					if (before == null || !before.Contains(collider)) {
 						foreach (MonoBehaviour behaviour in body.gameObject.GetComponents<MonoBehaviour>()) {
 							Send(behaviour, "OnTriggerEnter", collider);
+						}
+						if (!body.gameObject.activeInHierarchy) {
+							break; // the trigger put the body away (an arrow back in its pool)
 						}
 					}
 				}
