@@ -84,9 +84,8 @@ public class Arrow : MonoBehaviour
         if (isDestroyed) { return; }
 
         var nPCBodyIdentifier = otherCollider.GetComponent<NPCBodyIdentifier>();
-        NPCBodyIdentifier.BodyType type = nPCBodyIdentifier.type;
 
-        if (type != NPCBodyIdentifier.BodyType.Zombie)
+        if (nPCBodyIdentifier == null || nPCBodyIdentifier.type != NPCBodyIdentifier.BodyType.Zombie)
         {
             Discard();
             return;

@@ -10,8 +10,8 @@ public static class BedBlockTracker
 	static BlockTracker<BedBlock> tracker = new BlockTracker<BedBlock>("bedblock", (owner, node) => node == null ? null : new BedBlock(owner, node));
 
 	/// <summary>
-	/// Setting type 0 always goes through. A nonzero type is refused only when the cell reads as
-	/// occupied, so a failed read still places the block.
+	/// A nonzero type is refused when the cell reads as occupied; any type is refused when the
+	/// cell can't be written (its chunk not loaded).
 	/// </summary>
 	static bool SetBlockHelper(Vector3Int position, ushort newType)
 	{
@@ -19,7 +19,10 @@ public static class BedBlockTracker
 		{
 			return false;
 		}
-		World.TrySetTypeAt(position, newType);
+		if (!World.TrySetTypeAt(position, newType))
+		{
+			return false;
+		}
 		ServerManager.SendBlockChange(position, newType);
 		return true;
 	}

@@ -29,12 +29,14 @@ public class BlockTracker<BlockType> where BlockType : TrackedBlock
 	public IList<BlockType> BorrowedList => ByPosition.Values;
 
 	/// <summary>
-	/// SortedList.Add throws on a duplicate key, so a second block at an occupied position throws.
+	/// SortedList.Add throws on a duplicate key, so a second block at an occupied position throws,
+	/// before its owner's list holds it.
 	/// </summary>
 	public void Add(BlockType block)
 	{
 		NetworkID owner = block.Owner;
 		Vector3Int position = block.KeyLocation;
+		ByPosition.Add(block.KeyLocation, block);
 		if (owner != NetworkID.Invalid)
 		{
 			if (!ByOwnerByPosition.TryGetValue(owner, out var byPosition))
@@ -44,7 +46,6 @@ public class BlockTracker<BlockType> where BlockType : TrackedBlock
 			}
 			byPosition.Add(position, block);
 		}
-		ByPosition.Add(block.KeyLocation, block);
 	}
 
 	/// <summary>

@@ -372,9 +372,8 @@ public class FileSaver
 			type = JobType.CheckRegions
 		};
 		threadedJobs.AddItem(item);
-		// Reschedules itself forever; the setting is named in seconds but multiplied by 0.001
-		// before being passed as the delay.
-		ThreadManager.InvokeOnMainThread(MainThreadQueueJob, variables.SecondsBetweenRegionAutosaveChecks * 0.001);
+		// Reschedules itself forever, SecondsBetweenRegionAutosaveChecks later.
+		ThreadManager.InvokeOnMainThread(MainThreadQueueJob, variables.SecondsBetweenRegionAutosaveChecks);
 	}
 
 	private void ProcessJob(Job job)
@@ -503,8 +502,8 @@ public class FileSaver
 			if (!JSON.Deserialize(text2, out var node, true))
 			{
 				Welremex.Log.Write("Couldn't parse {0} as json.", text2);
-				// One unparsable file stops loading of all remaining player files.
-				break;
+				// An unparsable file is skipped; the other player files still load.
+				continue;
 			}
 			NetworkID id = NetworkID.LocalHost;
 			if (ulong.TryParse(Path.GetFileNameWithoutExtension(text2), out var result))

@@ -198,8 +198,13 @@ public class InterfaceScript : MonoBehaviour
 
 	public void SetMaxPlayerCount(string count)
 	{
-		// int.Parse throws on text that is not a whole number.
-		ServerManager.ServerVariables.MaxPlayerCount = int.Parse(count);
+		// Text that is not a whole number leaves the old value, with a warning.
+		if (!int.TryParse(count, out int max))
+		{
+			Welremex.Log.WriteWarning("Could not parse [{0}] as player count.", count);
+			return;
+		}
+		ServerManager.ServerVariables.MaxPlayerCount = max;
 		ServerManager.ServerVariables.AutoSerialize();
 		Welremex.Log.Write("Set max player count to {0}", count);
 	}

@@ -167,7 +167,7 @@ public static class ItemTypesServer
             } while (action.TryGetParent(out action));
             //didn't find it, remove and add manually
             InvokeOnRemove(position, typeOld);
-            InvokeOnAdd(position, typeNew, owner);
+            OnAdd(position, typeNew, owner);
         }
 
         public void InvokeOnUpdateAdjacent(OnUpdateData data)
@@ -367,6 +367,8 @@ public static class ItemTypesServer
         ItemAction action;
         if (itemActions.TryGetValue(typeOld, out action))
             action.InvokeOnChange(position, typeOld, typeNew, owner);
+        else
+            OnAdd(position, typeNew, owner);
     }
 
 }

@@ -19,8 +19,8 @@ public class MinerAreaJob : Job
     public MinerAreaJob(Bounds box, NetworkID id, int npcID)
     {
         position = new Vector3Int(box.min);
-        // Subtracting position.y lands on height 0 of that column: from (5,12,7) it reads (5,0,7).
-        World.TryGetTypeAt(position.Add(0, -position.y, 0), out typeBelow);
+        // The block directly below: from (5,12,7) it reads (5,11,7).
+        World.TryGetTypeAt(position.Add(0, -1, 0), out typeBelow);
         base.InitializeJob(id, position, npcID);
     }
 
@@ -76,8 +76,11 @@ public class MinerAreaJob : Job
             {
                 num = 3f;
             }
-            // Requires RemovalItems to return at least one drop for typeBelow.
-            state.SetIndicator(NPCIndicatorType.Crafted, num, list[0].item.Type);
+            // A type without drops (such as air) shows no indicator.
+            if (list.Count > 0)
+            {
+                state.SetIndicator(NPCIndicatorType.Crafted, num, list[0].item.Type);
+            }
             base.OverrideCooldown((double)num);
         }
     }

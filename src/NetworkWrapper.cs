@@ -12,6 +12,9 @@ public static class NetworkWrapper
 
     private static NetworkAbstracter instance;
 
+    /// <summary> The widest chunk box a client may request along an axis, in blocks (32 chunks) </summary>
+    private const int MaxChunkBoxSize = 512;
+
     /// <summary> The transport SetType created, or null </summary>
     public static NetworkAbstracter Instance { get { return instance; } }
 
@@ -87,7 +90,10 @@ public static class NetworkWrapper
                 RequestChunkBox(sender, data, true);
                 break;
             case ServerMessageType.QuitServer:
-                General.Application.QueueKill();
+                if (Permissions.PermissionsManager.CheckAndWarnPermission(sender, "quitserver"))
+                {
+                    General.Application.QueueKill();
+                }
                 break;
             case ServerMessageType.RequestWorld:
                 using (ByteBuilder answer = ByteBuilder.Get())
@@ -322,6 +328,11 @@ public static class NetworkWrapper
     {
         Vector3Int start = r.ReadVector3Int();
         Vector3Int end = r.ReadVector3Int();
+        // A box wider than MaxChunkBoxSize blocks along an axis is refused whole.
+        if ((long)end.x - start.x > MaxChunkBoxSize || (long)end.y - start.y > MaxChunkBoxSize || (long)end.z - start.z > MaxChunkBoxSize)
+        {
+            return;
+        }
         Players.Player player = Players.GetPlayer(sender);
         for (int i = start.x; i < end.x; i += 16)
         {

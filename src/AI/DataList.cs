@@ -229,7 +229,7 @@ namespace AI
 						{
 							//IT CAN HAPPEN THAT WE GET THE SAME NEIGHBOUR DATALIST DUE TO THE RESOLVER GIVING UP ON UNRESOLVED NODES.
 							//THIS IS INTENTIONAL. THIS ALSO FILTERS OUT DUPLICATES THIS WAY.
-							if(neighbs[j] == wr) //deal with overlapping lists
+							if(neighbs[j].TryGetValue(out DataList known) && known == neighbour) //deal with overlapping lists
 							{
 								found = true;
 								break;

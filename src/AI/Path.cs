@@ -208,7 +208,7 @@ namespace AI
 			}
 
 			//we're done, last datalist check our goal
-			if(!pathRough[pathRough.Count - 1].TryGetValue(out DataList l))
+			if(!pathRough[pathRough.Count - 1].TryGetValue(out DataList l) || !l.IsAlive)
 			{
 				return overallResult.AddResult(EPrecisePathFindingResult.PathUnloaded, start, default(Vector3Int));
 			}

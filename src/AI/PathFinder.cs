@@ -540,7 +540,7 @@ namespace AI
 
             if (newGoal == Vector3Int.zero || newGoal == Vector3Int.invalidPos)
             {
-                return new PathFindingResult(EPathFindingResult.StartNotLoaded, newGoal);
+                return new PathFindingResult(EPathFindingResult.GoalNotLoaded, newGoal);
             }
 
             start = newStart;

@@ -166,7 +166,7 @@ public static class ChunkManager
 								Thread.Sleep(1);
 							}
 						}
-						if (Application.IsQuiting)
+						if (Application.IsQuiting || Data.World == null)
 						{
 							break;
 						}

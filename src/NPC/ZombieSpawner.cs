@@ -65,7 +65,7 @@ namespace NPC
 
                 if (spawningAllowed)
                 {
-                    int zombieBudget = variables.ZombiesPerNPC * colony.FollowerCount;
+                    int zombieBudget = variables.ZombiesBase + variables.ZombiesPerNPC * colony.FollowerCount;
                     zombieBudget *= multiplier;
                     if (zombieBudget > 0)
                     {

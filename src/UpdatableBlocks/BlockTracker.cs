@@ -53,10 +53,10 @@ namespace UpdatableBlocks
                 {
                     blockQueue.Add(currentBlock.GetNextUpdate(), currentBlock);
                 }
-                else
+                else if (blockTable.TryGetValue(currentBlock.Location, out IUpdatableBlock tracked) && tracked == currentBlock)
                 {
-                    // A block that returns false, or a null entry, is removed from the position
-                    // table. A null entry would throw here when its Location is read.
+                    // A block that returns false leaves the position table, unless a newer block
+                    // took its position. A null entry would throw here when its Location is read.
                     blockTable.Remove(currentBlock.Location);
                 }
             }

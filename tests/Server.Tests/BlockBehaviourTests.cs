@@ -54,6 +54,13 @@ namespace Server.Tests {
 			Thread.Sleep(4100);
 			UpdatableBlocks.BlockTracker.Update();
 			Assert.Equal(BuiltinBlocks.WheatStage2, TypeAt(crop));
+
+			// Harvested and planted again: the new wheat stays tracked when the old one's update comes.
+			Set(crop, 0);
+			Set(crop, BuiltinBlocks.WheatStage1);
+			Thread.Sleep(4100);
+			UpdatableBlocks.BlockTracker.Update();
+			Assert.NotNull(UpdatableBlocks.BlockTracker.Get<UpdatableBlocks.Wheat>(crop));
 		}
 
 		[Fact]

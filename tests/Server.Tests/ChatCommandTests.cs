@@ -58,7 +58,7 @@ namespace Server.Tests {
 		}
 
 		[Fact]
-		public void SetFlightNeedsThePermission() {
+		public void SetFlightAndQuittingTheServerNeedThePermission() {
 			Assert.True(Run(Normal, "/setflight true"));
 			Assert.Empty(network.To(Normal, 30));
 			Assert.Contains("<color=red>You do not have the permission [setflight] to do that.</color>", network.ChatTo(Normal));
@@ -66,6 +66,10 @@ namespace Server.Tests {
 			Assert.True(Run(NetworkID.LocalHost, "/setflight true"));
 			byte[] packet = Assert.Single(network.To(NetworkID.LocalHost, 30));
 			Assert.Equal(1, packet[2]);
+
+			TestWorld.Process(Normal, ServerMessageType.QuitServer, (b) => { });
+			Assert.False(General.Application.IsQuitQueued);
+			Assert.Contains("<color=red>You do not have the permission [quitserver] to do that.</color>", network.ChatTo(Normal));
 		}
 
 		[Fact]

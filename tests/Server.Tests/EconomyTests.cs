@@ -76,6 +76,12 @@ namespace Server.Tests {
 			using (ByteReader reader = ByteReader.Get(network.Last(owner, (ushort)ColonyChangeMessageType.BANNER_UPDATE), 2)) {
 				Assert.Equal(Vector3Int.invalidPos, reader.ReadVector3Int());
 			}
+
+			// Placed over stone (a type without handlers), it is tracked too.
+			Set(position, Index("stone"), owner);
+			Set(position, Index("banner"), owner);
+			Assert.Equal(position, BannerTracker.Get(owner).KeyLocation);
+			Set(position, 0, owner);
 		}
 
 		[Fact]
@@ -114,6 +120,12 @@ namespace Server.Tests {
 			Assert.Equal(BuiltinBlocks.BedEndXN, TypeAt(head.Add(1, 0, 0)));
 			Assert.Equal(1, BedBlockTracker.GetCount(owner));
 			Assert.Equal(1, BitConverter.ToInt32(network.Last(owner, 19), 2));
+
+			// A bed put in a crate's place is the bed tracker's.
+			Vector3Int crate = head.Add(0, 0, 2);
+			Set(crate, Index("crate"), owner);
+			Set(crate, BuiltinBlocks.BedHeadXP, owner);
+			Assert.Equal(2, BedBlockTracker.GetCount(owner));
 		}
 
 		[Fact]
@@ -214,6 +226,7 @@ namespace Server.Tests {
 			saver.SaveData(Players.GetPlayer(saved));
 			ulong loadedSteamID = 0x0110000100000600UL;
 			File.Move(players + saved.steamID.m_SteamID + ".json", players + loadedSteamID + ".json");
+			File.WriteAllText(players + "Player.json", "{ \"position\": "); // a broken file beside it (cut off) is skipped
 			typeof(FileSaver).GetMethod("InitializePlayerData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(saver, null);
 			Directory.Delete("gamedata/savegames/" + world, true);
 

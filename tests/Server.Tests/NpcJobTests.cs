@@ -122,11 +122,12 @@ namespace Server.Tests {
 		[Fact]
 		public void AMinerTakesItsPickaxeAndBringsInTheDropsOfTheTypeBelow() {
 			Vector3Int spawn = TerrainGenerator.GetSpawnLocation();
-			Vector3Int at = new Vector3Int(spawn.x, 0, spawn.z + 64).ToChunk().Add(4, 1, 4);
+			Vector3Int at = new Vector3Int(spawn.x, 0, spawn.z + 64).ToChunk().Add(4, 2, 4);
 			NetworkID owner = Owner(3, at);
 			Load(at);
 			Vector3Int mine = at.Add(2, 0, 0);
 			Set(mine.Add(0, -1, 0), BuiltinBlocks.InfiniteStone);
+			Set(mine.Add(0, -2, 0), BuiltinBlocks.Dirt); // the world's floor below it is another type
 			foreach (Vector3Int cell in new[] { at, at.Add(0, 0, 2), at.Add(1, 0, 2) }) {
 				Set(cell, 0); // room in the stone for the banner and the bed
 			}
@@ -139,6 +140,14 @@ namespace Server.Tests {
 			Run(() => pile.AmountContained(Index("stone")) > 0);
 			Assert.Equal(NPCType.Miner, npc.NPCType);
 			Assert.Equal(0, pile.AmountContained(BuiltinBlocks.PickAxe));
+
+			// Over air (a type without drops) a cycle gives nothing and ends as any other.
+			Load(Sky(9));
+			Bounds overAir = new Bounds();
+			overAir.SetMinMax(Sky(9).Vector, Sky(9).Vector);
+			NPCBase.NPCState state = new NPCBase.NPCState { Inventory = new NPCInventory(1f) };
+			new MinerAreaJob(overAir, owner, 0).Do(ref state);
+			Assert.True(state.JobIsDone);
 		}
 
 		[Fact]

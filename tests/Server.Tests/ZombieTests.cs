@@ -207,15 +207,27 @@ namespace Server.Tests {
 		}
 
 		[Fact]
-		public void AnArrowShotDownAtTheGroundIsDiscardedInIt() {
+		public void AnArrowShotDownIsDiscardedInTheGroundOrInABodyThatIsNoZombie() {
 			NetworkID owner = Owner(5, BannerSpot);
 			Load(BannerSpot.Add(0, -3, 0));
 			Load(BannerSpot.Add(0, 3, 0));
-			Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(BannerSpot.Add(0, 3, 0).Vector); b.Write(new Vector3(0f, -1f, 0f)); });
+			Vector3 from = BannerSpot.Add(0, 3, 0).Vector;
+			Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(from); b.Write(new Vector3(0f, -1f, 0f)); });
 			ServerHost.Program.Frame();
 			Assert.Empty(Projectile(owner, WeaponProjectileMessageType.Discard));
 			Frames(() => Projectile(owner, WeaponProjectileMessageType.Discard).Count > 0);
 			Assert.Single(Projectile(owner, WeaponProjectileMessageType.Discard));
+
+			UnityEngine.GameObject post = new UnityEngine.GameObject("post", typeof(UnityEngine.Collider));
+			post.transform.position = BannerSpot.Add(0, 1, 0).Vector;
+			try {
+				Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(from); b.Write(new Vector3(0f, -1f, 0f)); });
+				Arrow arrow = Array.Find(UnityEngine.Object.FindObjectsOfType<Arrow>(), (a) => a.gameObject.activeSelf && a.transform.position == from);
+				Frames(() => Projectile(owner, WeaponProjectileMessageType.Discard).Count > 1);
+				Assert.True(arrow.transform.position.y > BannerSpot.y + 0.5f); // in the post, above the ground
+			} finally {
+				UnityEngine.Object.Destroy(post);
+			}
 		}
 	}
 }

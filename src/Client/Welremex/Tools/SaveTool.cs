@@ -76,8 +76,9 @@ namespace Welremex.Tools
         {
           GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
 
-          // Set mesh
+          // Set mesh and material
           mesh = go.GetComponent<MeshFilter>().mesh;
+          material = go.GetComponent<MeshRenderer>().material;
           UnityEngine.Object.Destroy(go);
         }
       
@@ -97,7 +98,7 @@ namespace Welremex.Tools
                 if (type != 0)
                 {
                   Matrix4x4 matrix = Matrix4x4.TRS(FloatingOrigin.RealToFake(new Vector3Int(x, y, z)).Vector, Quaternion.identity, Vector3.one * 1.1f);
-                  Graphics.DrawMesh(mesh, matrix, null, 0);
+                  Graphics.DrawMesh(mesh, matrix, material, 0);
                 }
               }
             }

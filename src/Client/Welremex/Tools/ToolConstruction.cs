@@ -134,6 +134,9 @@ namespace Welremex.Tools
       }
       else if (!(currentAreaType == AreaType.None) & selectionMinimum.IsValid)
       {
+        // isValid is true only for a box that has been accepted and overlaps no existing area;
+        // right-click commits only then.
+        isValid = false;
         if (!locationHit.IsValid)
         {
           ManagementObject.ShowSelectionSize(false);
@@ -152,9 +155,6 @@ namespace Welremex.Tools
         int zSize = Mathf.RoundToInt(bounds.size.z) + 1;
         if (selection.SetBounds(bounds))
         {
-          // isValid is true only for a box that has been accepted and overlaps no existing area;
-          // right-click commits only then.
-          isValid = false;
           if (AreaTracker.Intersects(bounds))
           {
             SetSelection(Color.red, xSize, ySize, zSize, "Covers existing area");

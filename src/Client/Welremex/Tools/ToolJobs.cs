@@ -152,6 +152,9 @@ namespace Welremex.Tools
             }
             if (ToolJobs.currentAreaType != AreaType.None && ToolJobs.selectionMinimum.IsValid)
             {
+                // Reset before checking, so any early return leaves the selection unusable for
+                // OnRightClick.
+                ToolJobs.isValid = false;
                 if (!location.IsValid)
                 {
                     ManagementObject.ShowSelectionSize(false);
@@ -168,9 +171,6 @@ namespace Welremex.Tools
                 int num2 = Mathf.RoundToInt(bounds.size.z) + 1;
                 if (ToolJobs.selection.SetBounds(bounds))
                 {
-                    // Reset before checking, so any early return leaves the selection unusable for
-                    // OnRightClick.
-                    ToolJobs.isValid = false;
                     if (!ToolJobs.selection.Is2D)
                     {
                         ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notflat"));
@@ -193,7 +193,7 @@ namespace Welremex.Tools
                         ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.coversarea"));
                         return;
                     }
-                    if ((ToolJobs.currentAreaType == AreaType.Forestry && num < 3) || num2 < 3)
+                    if (ToolJobs.currentAreaType == AreaType.Forestry && (num < 3 || num2 < 3))
                     {
                         ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toonarrow"));
                         return;
