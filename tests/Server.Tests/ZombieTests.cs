@@ -212,7 +212,8 @@ namespace Server.Tests {
 			Load(BannerSpot.Add(0, -3, 0));
 			Load(BannerSpot.Add(0, 3, 0));
 			Vector3 from = BannerSpot.Add(0, 3, 0).Vector;
-			Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(from); b.Write(new Vector3(0f, -1f, 0f)); });
+			Action<ByteBuilder> shotDown = (b) => { b.Write(from); b.Write(new Vector3(0f, -1f, 0f)); };
+			Process(owner, ServerMessageType.NewProjectile, shotDown);
 			ServerHost.Program.Frame();
 			Assert.Empty(Projectile(owner, WeaponProjectileMessageType.Discard));
 			Frames(() => Projectile(owner, WeaponProjectileMessageType.Discard).Count > 0);
@@ -221,7 +222,7 @@ namespace Server.Tests {
 			UnityEngine.GameObject post = new UnityEngine.GameObject("post", typeof(UnityEngine.Collider));
 			post.transform.position = BannerSpot.Add(0, 1, 0).Vector;
 			try {
-				Process(owner, ServerMessageType.NewProjectile, (b) => { b.Write(from); b.Write(new Vector3(0f, -1f, 0f)); });
+				Process(owner, ServerMessageType.NewProjectile, shotDown);
 				Arrow arrow = Array.Find(UnityEngine.Object.FindObjectsOfType<Arrow>(), (a) => a.gameObject.activeSelf && a.transform.position == from);
 				Frames(() => Projectile(owner, WeaponProjectileMessageType.Discard).Count > 1);
 				Assert.True(arrow.transform.position.y > BannerSpot.y + 0.5f); // in the post, above the ground
