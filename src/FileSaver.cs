@@ -219,43 +219,43 @@ public class FileSaver
 		public static byte[] CompressRawToRLE(ushort[] raw)
 		{
 			using ByteBuilder byteBuilder = ByteBuilder.Get();
-			ushort num = 1;
-			ushort num2 = raw[0];
+			ushort runLength = 1;
+			ushort runValue = raw[0];
 			for (int i = 1; i < raw.Length; i++)
 			{
-				if (raw[i] != num2)
+				if (raw[i] != runValue)
 				{
-					byteBuilder.Write(num);
-					byteBuilder.Write(num2);
-					num2 = raw[i];
-					num = 1;
+					byteBuilder.Write(runLength);
+					byteBuilder.Write(runValue);
+					runValue = raw[i];
+					runLength = 1;
 				}
 				else
 				{
-					num++;
+					runLength++;
 				}
 			}
-			byteBuilder.Write(num);
-			byteBuilder.Write(num2);
+			byteBuilder.Write(runLength);
+			byteBuilder.Write(runValue);
 			return byteBuilder.ToArray();
 		}
 
 		public static void DecompressRLEToRaw(byte[] encoded, ushort[] raw)
 		{
 			using ByteReader byteReader = ByteReader.Get(encoded, 0);
-			ushort num = byteReader.ReadU16();
-			ushort val = byteReader.ReadU16();
+			ushort runLength = byteReader.ReadU16();
+			ushort runValue = byteReader.ReadU16();
 			// Always fills exactly 4096 entries regardless of the encoded length, so raw must hold
 			// 4096 and the runs must cover them.
 			for (int i = 0; i < 4096; i++)
 			{
-				if (num <= 0)
+				if (runLength <= 0)
 				{
-					num = byteReader.ReadU16();
-					val = byteReader.ReadU16();
+					runLength = byteReader.ReadU16();
+					runValue = byteReader.ReadU16();
 				}
-				raw[i] = val;
-				num--;
+				raw[i] = runValue;
+				runLength--;
 			}
 		}
 	}
@@ -320,13 +320,13 @@ public class FileSaver
 	{
 		// Logs on the first wait and then about every 25 polls of 2 ms while jobs remain, then
 		// stops the worker.
-		int num = 0;
+		int pollsUntilLog = 0;
 		while (threadedJobs.QueuedItems > 0)
 		{
-			if (num-- < 0)
+			if (pollsUntilLog-- < 0)
 			{
 				Welremex.Log.Write("[Closing] Waiting for {0} file saving jobs...", threadedJobs.QueuedItems);
-				num += 25;
+				pollsUntilLog += 25;
 			}
 			System.Threading.Thread.Sleep(2);
 		}
@@ -338,31 +338,31 @@ public class FileSaver
 		Welremex.Log.Write("Saving data for ID: {0}", player.ID.ToStringReadable());
 		// The local host player saves as Player.json; others save under their numeric Steam ID,
 		// which the loader parses back.
-		string text = ((player.ID.type == NetworkID.IDType.LocalHost) ? "Player" : player.ID.steamID.m_SteamID.ToString());
-		JSONNode jSONNode = new JSONNode(NodeType.Object);
-		jSONNode["position"] = player.Position;
-		if (Inventory.TryGetInventory(player.ID, out var i))
+		string fileName = ((player.ID.type == NetworkID.IDType.LocalHost) ? "Player" : player.ID.steamID.m_SteamID.ToString());
+		JSONNode node = new JSONNode(NodeType.Object);
+		node["position"] = player.Position;
+		if (Inventory.TryGetInventory(player.ID, out var inventory))
 		{
-			JSONNode jSONNode2 = new JSONNode(NodeType.Array);
-			i.SaveJSON(jSONNode2);
-			jSONNode["inventory"] = jSONNode2;
+			JSONNode inventoryNode = new JSONNode(NodeType.Array);
+			inventory.SaveJSON(inventoryNode);
+			node["inventory"] = inventoryNode;
 		}
 		if (Stockpile.TryGetStockpile(player.ID, out var stockpile))
 		{
-			JSONNode jSONNode3 = new JSONNode(NodeType.Array);
-			stockpile.SerializeToJSON(jSONNode3);
-			jSONNode["stockpile"] = jSONNode3;
+			JSONNode stockpileNode = new JSONNode(NodeType.Array);
+			stockpile.SerializeToJSON(stockpileNode);
+			node["stockpile"] = stockpileNode;
 		}
-		jSONNode.SetAs("health", player.Health);
+		node.SetAs("health", player.Health);
 		if (RecipeLimits.ShouldSaveFor(player.ID))
 		{
-			jSONNode["recipeLimits"] = RecipeLimits.GetJSONArray(player.ID);
+			node["recipeLimits"] = RecipeLimits.GetJSONArray(player.ID);
 		}
 		if (player.Name != null)
 		{
-			jSONNode.SetAs("name", player.Name);
+			node.SetAs("name", player.Name);
 		}
-		JSON.Serialize($"gamedata/savegames/{worldName}/players/{text}.json", jSONNode);
+		JSON.Serialize($"gamedata/savegames/{worldName}/players/{fileName}.json", node);
 	}
 
 	private void MainThreadQueueJob()
@@ -382,37 +382,37 @@ public class FileSaver
 		{
 		case JobType.FillChunk:
 		{
-			Chunk chunk3 = World.GetChunk(job.chunkPosition);
-			if (chunk3 == null)
+			Chunk chunk = World.GetChunk(job.chunkPosition);
+			if (chunk == null)
 			{
 				break;
 			}
 			// Chunks are filled only if a banner keeps them or the nearest player is within 320
 			// blocks on every axis; otherwise they are unloaded without loading data.
-			if (BannerTracker.ShouldKeepChunk(chunk3.Position) || (Players.TryFindClosest(chunk3.Position.VectorD, out var closest) && (chunk3.Position - closest.VoxelPosition).MaxPartAbs <= 320))
+			if (BannerTracker.ShouldKeepChunk(chunk.Position) || (Players.TryFindClosest(chunk.Position.VectorD, out var closest) && (chunk.Position - closest.VoxelPosition).MaxPartAbs <= 320))
 			{
-				chunk3.LockWriteData();
+				chunk.LockWriteData();
 				try
 				{
-					if (GetAppropriateRegion(chunk3.Position).FillChunk(chunk3))
+					if (GetAppropriateRegion(chunk.Position).FillChunk(chunk))
 					{
-						chunk3.OnCompleteData();
+						chunk.OnCompleteData();
 					}
 					else
 					{
 						// No saved data for this chunk, so it is handed to the terrain generator
 						// instead.
-						TerrainGenerator.QueueChunk(chunk3.Position);
+						TerrainGenerator.QueueChunk(chunk.Position);
 					}
 				}
 				finally
 				{
-					chunk3.UnlockWriteData();
+					chunk.UnlockWriteData();
 				}
 			}
 			else
 			{
-				World.Unload(chunk3.Position);
+				World.Unload(chunk.Position);
 			}
 			break;
 		}
@@ -463,11 +463,11 @@ public class FileSaver
 		}
 		case JobType.SaveAllRegions:
 		{
-			foreach (KeyValuePair<Vector3Int, FileRegion> loadedRegion2 in LoadedRegions)
+			foreach (KeyValuePair<Vector3Int, FileRegion> loadedRegion in LoadedRegions)
 			{
-				if (loadedRegion2.Value.IsDirty)
+				if (loadedRegion.Value.IsDirty)
 				{
-					loadedRegion2.Value.SaveToDisk();
+					loadedRegion.Value.SaveToDisk();
 				}
 			}
 			break;
@@ -494,47 +494,47 @@ public class FileSaver
 
 	private void InitializePlayerData()
 	{
-		string text = $"gamedata/savegames/{worldName}/players/";
-		Directory.CreateDirectory(text);
-		string[] files = Directory.GetFiles(text, "*.json");
-		foreach (string text2 in files)
+		string directory = $"gamedata/savegames/{worldName}/players/";
+		Directory.CreateDirectory(directory);
+		string[] files = Directory.GetFiles(directory, "*.json");
+		foreach (string file in files)
 		{
-			if (!JSON.Deserialize(text2, out var node, true))
+			if (!JSON.Deserialize(file, out var node, true))
 			{
-				Welremex.Log.Write("Couldn't parse {0} as json.", text2);
+				Welremex.Log.Write("Couldn't parse {0} as json.", file);
 				// An unparsable file is skipped; the other player files still load.
 				continue;
 			}
 			NetworkID id = NetworkID.LocalHost;
-			if (ulong.TryParse(Path.GetFileNameWithoutExtension(text2), out var result))
+			if (ulong.TryParse(Path.GetFileNameWithoutExtension(file), out var steamID))
 			{
-				id = new NetworkID(new CSteamID(result));
+				id = new NetworkID(new CSteamID(steamID));
 			}
 			// Health stays NaN when the file has no health entry.
-			float num = float.NaN;
-			JSONNode node2 = null;
+			float health = float.NaN;
+			JSONNode child = null;
 			JSONNode value;
-			if (node.GetChild("health", out var aNode))
+			if (node.GetChild("health", out var healthNode))
 			{
-				num = aNode.GetAs<float>();
+				health = healthNode.GetAs<float>();
 			}
-			string text3 = null;
+			string name = null;
 			if (node.GetChild("name", out value))
 			{
-				text3 = value.GetAs<string>();
+				name = value.GetAs<string>();
 			}
-			Players.LoadPlayer(id, node["position"].ToVector3(), num, text3);
-			if (node.GetChild("inventory", out node2))
+			Players.LoadPlayer(id, node["position"].ToVector3(), health, name);
+			if (node.GetChild("inventory", out child))
 			{
-				Inventory.Load(id, node2);
+				Inventory.Load(id, child);
 			}
-			if (node.GetChild("stockpile", out node2))
+			if (node.GetChild("stockpile", out child))
 			{
-				Stockpile.Load(id, node2);
+				Stockpile.Load(id, child);
 			}
-			if (node.GetChild("recipeLimits", out node2))
+			if (node.GetChild("recipeLimits", out child))
 			{
-				RecipeLimits.LoadJSONArray(id, node2);
+				RecipeLimits.LoadJSONArray(id, child);
 			}
 		}
 	}
