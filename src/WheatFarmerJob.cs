@@ -72,10 +72,10 @@ public class WheatFarmerJob : AreaJob
             state.JobIsDone = true;
             if (this.positionSub.IsValid)
             {
-                ushort num;
-                if (World.TryGetTypeAt(this.positionSub, out num))
+                ushort type;
+                if (World.TryGetTypeAt(this.positionSub, out type))
                 {
-                    if (num == 0)
+                    if (type == 0)
                     {
                         // A seed is taken from the NPC's own inventory first and from the colony
                         // stockpile only if that fails.
@@ -97,7 +97,7 @@ public class WheatFarmerJob : AreaJob
                             shouldDumpInventory = false;
                         }
                     }
-                    else if (num == BlockTypes.Builtin.BuiltinBlocks.WheatStage3)
+                    else if (type == BlockTypes.Builtin.BuiltinBlocks.WheatStage3)
                     {
                         // Drops are added only when removing the ripe block succeeded.
                         if (ServerManager.TrySetBlockUser(this.positionSub, 0, NetworkID.Invalid))
@@ -130,46 +130,46 @@ public class WheatFarmerJob : AreaJob
     public override void CalculateSubPosition()
     {
         // Only the stockpile is checked here; seeds in the NPC's inventory do not count.
-        bool flag = usedNPC.Colony.UsedStockpile.AmountContained(BlockTypes.Builtin.BuiltinBlocks.WheatStage1) > 0;
-        bool flag2 = false;
-        Vector3Int vector3Int = Vector3Int.invalidPos;
+        bool stockpileHasSeeds = usedNPC.Colony.UsedStockpile.AmountContained(BlockTypes.Builtin.BuiltinBlocks.WheatStage1) > 0;
+        bool reverseZ = false;
+        Vector3Int firstEmpty = Vector3Int.invalidPos;
         for (int i = positionMin.x; i <= positionMax.x; i++)
         {
             // z direction flips per column. For x 0..1 and z 0..2 the order is (0,0) (0,1) (0,2)
             // (1,2) (1,1) (1,0).
-            for (int j = flag2 ? positionMax.z : positionMin.z; flag2 ? (j >= positionMin.z) : (j <= positionMax.z); j = (flag2 ? (j - 1) : (j + 1)))
+            for (int j = reverseZ ? positionMax.z : positionMin.z; reverseZ ? (j >= positionMin.z) : (j <= positionMax.z); j = (reverseZ ? (j - 1) : (j + 1)))
             {
-                Vector3Int vector3Int2 = new Vector3Int(i, positionMin.y, j);
-                ushort num;
+                Vector3Int cell = new Vector3Int(i, positionMin.y, j);
+                ushort type;
                 // One unloaded or unreadable cell aborts the whole scan and leaves positionSub as
                 // it was.
-                if (!(AI.AI.Loaded(vector3Int2) && World.TryGetTypeAt(vector3Int2, out num)))
+                if (!(AI.AI.Loaded(cell) && World.TryGetTypeAt(cell, out type)))
                 {
                     return;
                 }
-                if (num == 0)
+                if (type == 0)
                 {
-                    if (!flag && !vector3Int.IsValid)
+                    if (!stockpileHasSeeds && !firstEmpty.IsValid)
                     {
-                        vector3Int = vector3Int2;
+                        firstEmpty = cell;
                     }
-                    if (flag)
+                    if (stockpileHasSeeds)
                     {
-                        positionSub = vector3Int2;
+                        positionSub = cell;
                         return;
                     }
                 }
-                if (num == BlockTypes.Builtin.BuiltinBlocks.WheatStage3)
+                if (type == BlockTypes.Builtin.BuiltinBlocks.WheatStage3)
                 {
-                    positionSub = vector3Int2;
+                    positionSub = cell;
                     return;
                 }
             }
-            flag2 = !flag2;
+            reverseZ = !reverseZ;
         }
-        if (vector3Int.IsValid)
+        if (firstEmpty.IsValid)
         {
-            positionSub = vector3Int;
+            positionSub = firstEmpty;
             return;
         }
         // With nothing to plant or harvest, a random cell still gives the NPC somewhere to stand.
