@@ -26,16 +26,16 @@ public static class Structures
         }
         // Each child supplies a position via the Vector3Int conversion and a type name under "t",
         // which is mapped to a block index.
-        StructureBlock[] array = new StructureBlock[jsonNode.ChildCount];
+        StructureBlock[] blocks = new StructureBlock[jsonNode.ChildCount];
         for (int i = 0; i < jsonNode.ChildCount; i++)
         {
-            array[i] = new StructureBlock
+            blocks[i] = new StructureBlock
             {
                 position = (Vector3Int) jsonNode[i],
                 type = IndexLookup.GetIndex(jsonNode[i].GetAs<string>("t"))
             };
         }
-        return array;
+        return blocks;
     }
 
     public static void AddToChunk(Chunk c)
@@ -65,16 +65,16 @@ public static class Structures
             public TreeConfig(string jsonPath)
             {
                 blocks = ReadStructure(jsonPath);
-                Vector3Int vector3Int = Vector3Int.maximum;
-                Vector3Int vector3Int2 = Vector3Int.minimum;
+                Vector3Int min = Vector3Int.maximum;
+                Vector3Int max = Vector3Int.minimum;
                 // Throws if ReadStructure returned null after a failed load. With an empty tree
                 // file the bounds stay inverted (maximum to minimum).
                 for (int i = 0; i < blocks.Length; i++)
                 {
-                    vector3Int = Vector3Int.Min(vector3Int, blocks[i].position);
-                    vector3Int2 = Vector3Int.Max(vector3Int2, blocks[i].position);
+                    min = Vector3Int.Min(min, blocks[i].position);
+                    max = Vector3Int.Max(max, blocks[i].position);
                 }
-                blockLimits = new BoundsInt(vector3Int, vector3Int2);
+                blockLimits = new BoundsInt(min, max);
             }
         }
 
@@ -93,9 +93,9 @@ public static class Structures
                 public TreeConfigChance(JSONNode node, ref double summedChance, double density)
                 {
                     tree = treeStorage[node["tree"].GetAs<string>()];
-                    double num = node["chance"].GetAs<double>() * density;
-                    chance = num + summedChance;
-                    summedChance += num;
+                    double weightedChance = node["chance"].GetAs<double>() * density;
+                    chance = weightedChance + summedChance;
+                    summedChance += weightedChance;
                 }
             }
 
@@ -196,11 +196,11 @@ public static class Structures
                 if (bounds.Contains(structureBlock.position))
                 {
                     Vector3Byte vector3Byte = structureBlock.position.ToChunkLocal();
-                    ushort num = data[vector3Byte.Index];
+                    ushort type = data[vector3Byte.Index];
                     // Only air (type 0) or leaf-derived blocks are replaced, so terrain and other
                     // solids stay intact while overlapping canopies may overwrite each other's
                     // leaves.
-                    if (num == 0 || ItemTypesServer.TypeHasParentOfType(num, BlockTypes.Builtin.BuiltinBlocks.Leaves))
+                    if (type == 0 || ItemTypesServer.TypeHasParentOfType(type, BlockTypes.Builtin.BuiltinBlocks.Leaves))
                     {
                         c.SetTypeAtSilent(vector3Byte, structureBlock.type);
                     }
@@ -212,8 +212,8 @@ public static class Structures
         {
             // The cache is keyed by chunk-aligned xz, the same key AddToChunk uses, so both share
             // cached columns.
-            var postition2 = position.ToChunk().xz;
-            var column = GetTreeColumn(postition2);
+            var columnPosition = position.ToChunk().xz;
+            var column = GetTreeColumn(columnPosition);
             if (column.BlocksToAdd == null)
             {
                 return position;
@@ -289,10 +289,10 @@ public static class Structures
         {
             // The scan reaches one maximum tree footprint beyond the column on each side, so trees
             // rooted in neighbouring columns whose crowns overhang this one are still found.
-            Vector2Int pos = column - maximumTreeSize.Size.xz;
-            Vector2Int pos2 = column + maximumTreeSize.Size.xz + new Vector2Int(16, 16);
-            Vector2Int vector2Int = pos.ToChunk();
-            Vector2Int vector2Int2 = pos2.ToChunk();
+            Vector2Int first = column - maximumTreeSize.Size.xz;
+            Vector2Int last = column + maximumTreeSize.Size.xz + new Vector2Int(16, 16);
+            Vector2Int firstChunk = first.ToChunk();
+            Vector2Int lastChunk = last.ToChunk();
             // The box spans one 16x16 column and effectively every height, so only the horizontal
             // position limits which tree blocks are kept.
             BoundsInt box = new BoundsInt(
@@ -300,9 +300,9 @@ public static class Structures
             // columnTreesCache is a single shared list reused on every call, so building two
             // columns at once would mix their blocks.
             columnTreesCache.Clear();
-            for (int c_x = vector2Int.x; c_x <= vector2Int2.x; c_x += 16)
+            for (int c_x = firstChunk.x; c_x <= lastChunk.x; c_x += 16)
             {
-                for (int c_z = vector2Int.y; c_z <= vector2Int2.y; c_z += 16)
+                for (int c_z = firstChunk.y; c_z <= lastChunk.y; c_z += 16)
                 {
                     GeneratorResultsBare[] resultsArray = TerrainGenerator.GetResultsArray(c_x, c_z);
 
@@ -364,15 +364,15 @@ public static class Structures
             // Bounds are taken from the kept blocks only, not the whole trees, so the intersection
             // checks above stay tight.
             result.BlocksToAdd = columnTreesCache.ToArray();
-            Vector3Int vector3Int = Vector3Int.maximum;
-            Vector3Int vector3Int2 = Vector3Int.minimum;
+            Vector3Int min = Vector3Int.maximum;
+            Vector3Int max = Vector3Int.minimum;
             for (int k = 0; k < result.BlocksToAdd.Length; k++)
             {
                 StructureBlock structureBlock = result.BlocksToAdd[k];
-                vector3Int = Vector3Int.Min(vector3Int, structureBlock.position);
-                vector3Int2 = Vector3Int.Max(vector3Int2, structureBlock.position);
+                min = Vector3Int.Min(min, structureBlock.position);
+                max = Vector3Int.Max(max, structureBlock.position);
             }
-            result.BlocksToAddBounds = new BoundsInt(vector3Int, vector3Int2);
+            result.BlocksToAddBounds = new BoundsInt(min, max);
             return result;
         }
 
