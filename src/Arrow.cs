@@ -101,14 +101,14 @@ public class Arrow : MonoBehaviour
             Discard();
             return;
         }
-        Vector3 vector3 = otherCollider.ClosestPointOnBounds(_transform.localPosition);
+        Vector3 hitPoint = otherCollider.ClosestPointOnBounds(_transform.localPosition);
 
         // Clients receive the hit point relative to the zombie so the arrow can stay attached
         // while it moves.
-        OnStick(nPCBodyIdentifier.ID, vector3 - position); // Sync vector3 minus position since it is local to the entity.
+        OnStick(nPCBodyIdentifier.ID, hitPoint - position); // Sync hitPoint minus position since it is local to the entity.
 
         zombie.Ragdoll();
-        ServerManager.SendAudio(vector3, "fleshHit");
+        ServerManager.SendAudio(hitPoint, "fleshHit");
     }
 
     private void OnStick(int targetID, Vector3 localPosition)

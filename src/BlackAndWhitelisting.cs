@@ -28,39 +28,39 @@ public static class BlackAndWhitelisting
 		{
 			return;
 		}
-		string text = "gamedata/savegames/whitelist.txt";
-		string text2 = "gamedata/savegames/blacklist.txt";
+		string whitelistPath = "gamedata/savegames/whitelist.txt";
+		string blacklistPath = "gamedata/savegames/blacklist.txt";
 		Whitelisted.Clear();
 		Blacklisted.Clear();
-		if (File.Exists(text))
+		if (File.Exists(whitelistPath))
 		{
-			string[] array = File.ReadAllLines(text);
-			for (int i = 0; i < array.Length; i++)
+			string[] lines = File.ReadAllLines(whitelistPath);
+			for (int i = 0; i < lines.Length; i++)
 			{
-				if (ulong.TryParse(array[i], out var result))
+				if (ulong.TryParse(lines[i], out var id))
 				{
-					Whitelisted.Add(result);
+					Whitelisted.Add(id);
 				}
 			}
 		}
 		else
 		{
-			File.WriteAllText(text, whiteListDefault);
+			File.WriteAllText(whitelistPath, whiteListDefault);
 		}
-		if (File.Exists(text2))
+		if (File.Exists(blacklistPath))
 		{
-			string[] array = File.ReadAllLines(text2);
-			for (int i = 0; i < array.Length; i++)
+			string[] lines = File.ReadAllLines(blacklistPath);
+			for (int i = 0; i < lines.Length; i++)
 			{
-				if (ulong.TryParse(array[i], out var result2))
+				if (ulong.TryParse(lines[i], out var id))
 				{
-					Blacklisted.Add(result2);
+					Blacklisted.Add(id);
 				}
 			}
 		}
 		else
 		{
-			File.WriteAllText(text2, blackListDefault);
+			File.WriteAllText(blacklistPath, blackListDefault);
 		}
 	}
 

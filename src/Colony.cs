@@ -268,13 +268,13 @@ public class Colony
     }
     public static Colony Get(NetworkID owner)
     {
-        Colony val;
-        if (!collection.TryGetValue(owner, out val))
+        Colony colony;
+        if (!collection.TryGetValue(owner, out colony))
         {
-            val = new Colony(owner);
-            collection[owner] = val;
+            colony = new Colony(owner);
+            collection[owner] = colony;
         }
-        return val;
+        return colony;
     }
 
     public static void SendLaborerCount(NetworkID owner)
@@ -313,13 +313,13 @@ public class Colony
         {
             using (ByteBuilder netWriter = ByteBuilder.Get())
             {
-                ServerManager.Variables thing = ServerManager.ServerVariables;
+                ServerManager.Variables variables = ServerManager.ServerVariables;
                 Colony colony = Colony.Get(owner);
                 netWriter.Write((ushort)22);
                 // Daily base usage: 10 followers at 0.5 per hour gives 120. The siege multiplier
                 // goes separately so the client applies it.
-                netWriter.Write((float) colony.followers.Count * 24f * thing.NPCFoodUsePerHour);
-                netWriter.Write((float)(colony.inSiegeMode ? thing.NPCfoodUseMultiplierSiegeMode : 1f));
+                netWriter.Write(colony.followers.Count * 24f * variables.NPCFoodUsePerHour);
+                netWriter.Write(colony.inSiegeMode ? variables.NPCfoodUseMultiplierSiegeMode : 1f);
                 NetworkWrapper.Send(netWriter.ToArray(), player);
             }
         }

@@ -67,9 +67,9 @@ public class InterfaceScript : MonoBehaviour
 		// Text that runs as a chat command is not also broadcast.
 		if (!string.IsNullOrEmpty(text) && !ChatCommands.CommandManager.TryDoCommand(NetworkID.Server, text))
 		{
-			string text2 = $"Server: {text}";
-			Chat.SendToAll(text2, ChatSenderType.Server);
-			Welremex.Log.Write(text2);
+			string message = $"Server: {text}";
+			Chat.SendToAll(message, ChatSenderType.Server);
+			Welremex.Log.Write(message);
 		}
 	}
 
@@ -166,26 +166,26 @@ public class InterfaceScript : MonoBehaviour
 		{
 			return;
 		}
-		float num = -12.5f;
-		List<string> list = new List<string>(Directory.GetDirectories("gamedata/savegames/"));
+		float y = -12.5f;
+		List<string> worlds = new List<string>(Directory.GetDirectories("gamedata/savegames/"));
 		// Sorts by settings.json write time as formatted text, newest first; the format is
 		// year-first so text order matches time order to the minute.
-		list.Sort(delegate(string a, string b)
+		worlds.Sort(delegate(string a, string b)
 		{
-			string strB2 = File.GetLastWriteTime(a + "/settings.json").ToString("yyyy-MM-dd - HH:mm");
-			string strB = File.GetLastWriteTime(b + "/settings.json").ToString("yyyy-MM-dd - HH:mm");
-			return string.Compare(strB, strB2, ignoreCase: true);
+			string timeA = File.GetLastWriteTime(a + "/settings.json").ToString("yyyy-MM-dd - HH:mm");
+			string timeB = File.GetLastWriteTime(b + "/settings.json").ToString("yyyy-MM-dd - HH:mm");
+			return string.Compare(timeB, timeA, ignoreCase: true);
 		});
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < worlds.Count; i++)
 		{
-			string name = Path.GetFileName(list[i]);
+			string name = Path.GetFileName(worlds[i]);
 			GameObject gameObject = UnityEngine.Object.Instantiate(LoadWorldPrototype, LoadWorldParent.transform);
-			((RectTransform)gameObject.transform).anchoredPosition = new Vector2(150f, num);
-			num -= 30f;
-			Text componentInChildren = gameObject.GetComponentInChildren<Text>();
-			componentInChildren.text = "Load " + name;
-			Button component = gameObject.GetComponent<Button>();
-			component.onClick.AddListener(delegate
+			((RectTransform)gameObject.transform).anchoredPosition = new Vector2(150f, y);
+			y -= 30f;
+			Text label = gameObject.GetComponentInChildren<Text>();
+			label.text = "Load " + name;
+			Button button = gameObject.GetComponent<Button>();
+			button.onClick.AddListener(delegate
 			{
 				worldName = name;
 				LoadWorld();

@@ -193,7 +193,7 @@ public static class ItemTypesServer
         bool TryGetParent(out ItemAction action)
         {
             action = this;
-            return typeMain != (ushort)0 && itemActions.TryGetValue(typeMain, out action);
+            return typeMain != 0 && itemActions.TryGetValue(typeMain, out action);
         }
 
         /// <summary>
@@ -354,12 +354,12 @@ public static class ItemTypesServer
     {
         // Type 0 means an empty position. Going to 0 runs only the old type's remove handler, and
         // coming from 0 runs only the new type's add handler.
-        if (typeNew == (ushort)0)
+        if (typeNew == 0)
         {
             OnRemove(position, typeOld);
             return;
         }
-        if (typeOld == (ushort)0)
+        if (typeOld == 0)
         {
             OnAdd(position, typeNew, owner);
             return;

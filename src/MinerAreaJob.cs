@@ -65,23 +65,23 @@ public class MinerAreaJob : Job
         if (base.CheckTime())
         {
             ServerManager.SendAudio(position.Vector, "stoneDelete");
-            List<ItemTypes.ItemTypeDrops> list = ItemTypes.RemovalItems(this.typeBelow);
+            List<ItemTypes.ItemTypeDrops> drops = ItemTypes.RemovalItems(this.typeBelow);
             // Drops go straight into the NPC's inventory; no block is removed.
-            state.Inventory.Add(list);
+            state.Inventory.Add(drops);
             state.JobIsDone = true;
             // 8 s per cycle, or 3 s for InfiniteStone. The same value sets both the indicator time
             // and the cooldown.
-            float num = 8f;
+            float cooldown = 8f;
             if (this.typeBelow == BlockTypes.Builtin.BuiltinBlocks.InfiniteStone)
             {
-                num = 3f;
+                cooldown = 3f;
             }
             // A type without drops (such as air) shows no indicator.
-            if (list.Count > 0)
+            if (drops.Count > 0)
             {
-                state.SetIndicator(NPCIndicatorType.Crafted, num, list[0].item.Type);
+                state.SetIndicator(NPCIndicatorType.Crafted, cooldown, drops[0].item.Type);
             }
-            base.OverrideCooldown((double)num);
+            base.OverrideCooldown(cooldown);
         }
     }
 

@@ -66,10 +66,10 @@ public static class NetworkWrapper
     /// <param name="message">The message from an outside source to process</param>
     public static void ProcessMessage(Message message)
     {
-        using (ByteReader message2 = ByteReader.Get(message.Packet, 0))
+        using (ByteReader reader = ByteReader.Get(message.Packet, 0))
         {
-            ServerMessageType type = (ServerMessageType)message2.ReadU16();
-            ProcessMessage(type, message.Sender, message2);
+            ServerMessageType type = (ServerMessageType)reader.ReadU16();
+            ProcessMessage(type, message.Sender, reader);
         }
     }
 
