@@ -83,9 +83,9 @@ public class Arrow : MonoBehaviour
     {
         if (isDestroyed) { return; }
 
-        var nPCBodyIdentifier = otherCollider.GetComponent<NPCBodyIdentifier>();
+        var body = otherCollider.GetComponent<NPCBodyIdentifier>();
 
-        if (nPCBodyIdentifier == null || nPCBodyIdentifier.type != NPCBodyIdentifier.BodyType.Zombie)
+        if (body == null || body.type != NPCBodyIdentifier.BodyType.Zombie)
         {
             Discard();
             return;
@@ -96,7 +96,7 @@ public class Arrow : MonoBehaviour
         NPC.Zombie zombie;
         // The zombie is looked up by the chunk of the collider's position plus the body id; an
         // unknown or invalid zombie discards the arrow.
-        if (!NPC.ZombieTracker.TryGetID(new Welremex.Vector3Int(position).ToChunk(), nPCBodyIdentifier.ID, out zombie) || !zombie.IsValid)
+        if (!NPC.ZombieTracker.TryGetID(new Welremex.Vector3Int(position).ToChunk(), body.ID, out zombie) || !zombie.IsValid)
         {
             Discard();
             return;
@@ -105,7 +105,7 @@ public class Arrow : MonoBehaviour
 
         // Clients receive the hit point relative to the zombie so the arrow can stay attached
         // while it moves.
-        OnStick(nPCBodyIdentifier.ID, hitPoint - position); // Sync hitPoint minus position since it is local to the entity.
+        OnStick(body.ID, hitPoint - position); // Sync hitPoint minus position since it is local to the entity.
 
         zombie.Ragdoll();
         ServerManager.SendAudio(hitPoint, "fleshHit");

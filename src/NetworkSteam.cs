@@ -47,8 +47,8 @@ public class NetworkSteam : NetworkAbstracter {
 		Log.Write("Steam server listening on game port {0}", GamePort);
 	}
 
-    public NetworkSteam(gameserveritem_t steamID) {
-        this.serverDescription = steamID;
+    public NetworkSteam(gameserveritem_t serverDescription) {
+        this.serverDescription = serverDescription;
         // The state must be non-None before the thread starts, since ReceivePackets exits on None.
         gameServerConnection = ConnectionState.Authorizing;
 
