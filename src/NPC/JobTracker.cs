@@ -80,7 +80,7 @@ namespace NPC
             double t = Time.SecondsSinceStartDouble;
             // Runs at most once every TIMETOWAIT seconds (3) across all owners. Because
             // lastCheckTime starts at 0, nothing runs until 3 seconds after start.
-            if (t - lastCheckTime < JobTracker.JobFinder.TIMETOWAIT)
+            if (t - lastCheckTime < JobFinder.TIMETOWAIT)
                 return;
             lastCheckTime = t;
             // Keys to drop are gathered first and removed after the loop, since removing from a
@@ -121,8 +121,7 @@ namespace NPC
             {
                 get
                 {
-                    List<Job> list = this.openJobs;
-                    return list != null ? list.Count : 0;
+                    return this.openJobs != null ? this.openJobs.Count : 0;
                 }
             }
 
@@ -154,7 +153,7 @@ namespace NPC
 
             public void Update()
             {
-                int num = 0;
+                int jobIndex = 0;
                 if (this.openJobs == null || this.openJobs.Count == 0)
                     return;
                 if (this.colony.LaborerCount < this.openJobs.Count)
@@ -173,12 +172,12 @@ namespace NPC
                 if (this.colony.LaborerCount == 0)
                     return;
                 NPCBase laborer = this.colony.FindLaborer();
-                // num only advances past a job whose recruit item the stockpile cannot supply.
+                // jobIndex only advances past a job whose recruit item the stockpile cannot supply.
                 // Taking or dropping a job shifts the rest down, so the same index is read again.
                 // The loop ends when FindLaborer returns null.
-                while (num < this.openJobs.Count && laborer != null)
+                while (jobIndex < this.openJobs.Count && laborer != null)
                 {
-                    Job openJob = this.openJobs[num];
+                    Job openJob = this.openJobs[jobIndex];
                     if (openJob.UsedNPC == null)
                     {
                         InventoryItem npcRecruitItem = openJob.NPCRecruitItem;
@@ -190,16 +189,16 @@ namespace NPC
                             // reported even if it equals the last one sent.
                             this.warnedJobDeficit = -1;
                             this.warnedJobs[openJob.NeedsNPCType] = -1;
-                            laborer.TakeJob(this.openJobs[num]);
-                            this.openJobs.RemoveAt(num);
+                            laborer.TakeJob(this.openJobs[jobIndex]);
+                            this.openJobs.RemoveAt(jobIndex);
                             laborer = this.colony.FindLaborer();
                             this.colony.SendUpdate();
                         }
                         else
-                            ++num;
+                            ++jobIndex;
                     }
                     else
-                        this.openJobs.RemoveAt(num);
+                        this.openJobs.RemoveAt(jobIndex);
                 }
                 if (this.colony.LaborerCount <= 0 || this.openJobs.Count <= 0)
                     return;
@@ -210,15 +209,15 @@ namespace NPC
                     Job openJob = this.openJobs[i];
                     if (openJob.NPCRecruitItem != InventoryItem.Empty)
                     {
-                        int num1 = 0;
-                        this.warnedJobsNew.TryGetValue(openJob.NeedsNPCType, out num1);
-                        this.warnedJobsNew[openJob.NeedsNPCType] = num1 + 1;
+                        int missingCount = 0;
+                        this.warnedJobsNew.TryGetValue(openJob.NeedsNPCType, out missingCount);
+                        this.warnedJobsNew[openJob.NeedsNPCType] = missingCount + 1;
                         // Each job needing an item marks a different laborer in turn for 3
                         // seconds, the same span as TIMETOWAIT. The mark is skipped when
                         // FindLaborer returns null.
-                        NPCBase laborer1 = this.colony.FindLaborer(index++);
-                        if (laborer1 != null)
-                            laborer1.SetIndicatorState(NPCIndicatorType.Question, 3f, openJob.NPCRecruitItem.Type);
+                        NPCBase markedLaborer = this.colony.FindLaborer(index++);
+                        if (markedLaborer != null)
+                            markedLaborer.SetIndicatorState(NPCIndicatorType.Question, 3f, openJob.NPCRecruitItem.Type);
                     }
                 }
                 for (int i = 0; i < this.openJobs.Count; ++i)
@@ -227,26 +226,26 @@ namespace NPC
                     InventoryItem npcRecruitItem = this.openJobs[i].NPCRecruitItem;
                     if (npcRecruitItem != InventoryItem.Empty)
                     {
-                        int num2 = 0;
-                        int num3 = 0;
-                        if (this.warnedJobsNew.TryGetValue(needsNpcType, out num2))
+                        int missingCount = 0;
+                        int warnedCount = 0;
+                        if (this.warnedJobsNew.TryGetValue(needsNpcType, out missingCount))
                         {
-                            this.warnedJobs.TryGetValue(needsNpcType, out num3);
+                            this.warnedJobs.TryGetValue(needsNpcType, out warnedCount);
                             // Each type is reported once per pass, because removing it from
                             // warnedJobsNew makes its other jobs skip this block. The message
                             // names the item of the first such job found. While the owner is
                             // offline, warnedJobs stays unchanged, so the count is still sent on a
                             // later pass once they are connected.
-                            if (num3 != num2 && this.colony.Owner.IsConnected)
+                            if (warnedCount != missingCount && this.colony.Owner.IsConnected)
                             {
-                                this.warnedJobs[needsNpcType] = num2;
+                                this.warnedJobs[needsNpcType] = missingCount;
                                 this.warnedJobsNew.Remove(needsNpcType);
-                                if (num2 > 0)
+                                if (missingCount > 0)
                                 {
-                                    if (num2 == 1)
+                                    if (missingCount == 1)
                                         Chat.Send(this.colony.Owner.ID, string.Format("<color=red>1 Job ({0}) is missing item {1}.</color>", needsNpcType, ItemTypes.GetNamePrintable(npcRecruitItem.Type)), ChatSenderType.Server);
                                     else
-                                        Chat.Send(this.colony.Owner.ID, string.Format("<color=red>{0} Jobs ({1}) are missing item {2}.</color>", num2, needsNpcType, ItemTypes.GetNamePrintable(npcRecruitItem.Type)), ChatSenderType.Server);
+                                        Chat.Send(this.colony.Owner.ID, string.Format("<color=red>{0} Jobs ({1}) are missing item {2}.</color>", missingCount, needsNpcType, ItemTypes.GetNamePrintable(npcRecruitItem.Type)), ChatSenderType.Server);
                                 }
                             }
                         }
