@@ -8,7 +8,7 @@ namespace NPC
   public static class NPCTracker
   {
     /// <summary>
-    /// The interval is in milliseconds and matches the literal 160 in SendUpdates.
+    /// Milliseconds between two rounds of SendUpdates.
     /// </summary>
     private const int TimeBetweenUpdate = 160;
     private static Dictionary<Welremex.Vector3Int, List<NPCBase>> npcListByChunk = new Dictionary<Welremex.Vector3Int, List<NPCBase>>();
@@ -32,14 +32,14 @@ namespace NPC
         {
           NetworkID owner;
           NetworkID.TryParse(keyValuePair.Key, out owner);
-          foreach (JSONNode node1 in keyValuePair.Value.LoopArray())
-            new NPCBase(owner, node1);
+          foreach (JSONNode npcNode in keyValuePair.Value.LoopArray())
+            new NPCBase(owner, npcNode);
         }
         Log.Write("[Initializing] Loaded {0} NPC's", npcAll.Count);
       }
       // The quit hook is registered even when no save file existed, so a new world still gets
       // saved.
-      General.Application.OnQuit(0, new Action(NPCTracker.Save), "Saving npcs");
+      General.Application.OnQuit(0, Save, "Saving npcs");
     }
     public static void Save()
     {
@@ -148,15 +148,15 @@ namespace NPC
       // Only NPCs strictly closer than range count, and the nearest valid one wins. For example,
       // range 5 compares squared distances against 25 and shrinks the bound with each closer hit.
       result = null;
-      Welremex.Vector3Int vector3Int1 = new Welremex.Vector3Int(posStart);
-      Welremex.Vector3Int vector3Int2 = (vector3Int1 - Welremex.Vector3Int.one * range).ToChunk();
-      Welremex.Vector3Int vector3Int3 = (vector3Int1 + Welremex.Vector3Int.one * range).ToChunk();
-      double num1 = range * range;
-      for (int x = vector3Int2.x; x <= vector3Int3.x; x += 16)
+      Welremex.Vector3Int startBlock = new Welremex.Vector3Int(posStart);
+      Welremex.Vector3Int chunkMin = (startBlock - Welremex.Vector3Int.one * range).ToChunk();
+      Welremex.Vector3Int chunkMax = (startBlock + Welremex.Vector3Int.one * range).ToChunk();
+      double closestSqDistance = range * range;
+      for (int x = chunkMin.x; x <= chunkMax.x; x += 16)
       {
-        for (int y = vector3Int2.y; y <= vector3Int3.y; y += 16)
+        for (int y = chunkMin.y; y <= chunkMax.y; y += 16)
         {
-          for (int z = vector3Int2.z; z <= vector3Int3.z; z += 16)
+          for (int z = chunkMin.z; z <= chunkMax.z; z += 16)
           {
             List<NPCBase> npcBaseList;
             if (npcListByChunk.TryGetValue(new Welremex.Vector3Int(x, y, z), out npcBaseList))
@@ -171,11 +171,11 @@ namespace NPC
                   if (npcBase.IsValid)
                   {
                     Welremex.Vector3Double position = npcBase.Position;
-                    double num2 = (posStart - position).sqrMagnitude;
-                    if (num2 < num1)
+                    double sqDistance = (posStart - position).sqrMagnitude;
+                    if (sqDistance < closestSqDistance)
                     {
                       result = npcBase;
-                      num1 = num2;
+                      closestSqDistance = sqDistance;
                     }
                   }
                 }
@@ -234,7 +234,7 @@ namespace NPC
       // Nothing is sent while no player is connected. Otherwise sends are limited to once per 160
       // ms.
       if (Players.CountConnected <= 0 || TimeToUpdate >= Welremex.Time.MillisecondsSinceStart) return;
-      TimeToUpdate = Welremex.Time.MillisecondsSinceStart + 160L;
+      TimeToUpdate = Welremex.Time.MillisecondsSinceStart + TimeBetweenUpdate;
       foreach (NPCBase npcBase in npcAll.Values)
         npcBase.SendUpdate();
     }
