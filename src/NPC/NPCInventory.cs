@@ -44,14 +44,14 @@ namespace NPC
     /// <summary>
     /// Returns the total amount of all items.
     /// </summary>
-    public int Count { get { return ((IList<InventoryItem>)this.inventory).Sum<InventoryItem>(InventoryItem.FuncGetAmount); } }
+    public int Count { get { return this.inventory.Sum(InventoryItem.FuncGetAmount); } }
 
     /// <summary>
     /// Returns sum of the fuel value of all items.
     /// </summary>
-    public float TotalFuel { get { return ((IList<InventoryItem>)this.inventory).Sum<InventoryItem>(InventoryItem.FuncGetFuelValue); } }
+    public float TotalFuel { get { return this.inventory.Sum(InventoryItem.FuncGetFuelValue); } }
 
-    private void RecalculateUsedCapacity() { this.usedCapacity = ((IList<InventoryItem>)this.inventory).Sum<InventoryItem>(InventoryItem.FuncGetWeight); }
+    private void RecalculateUsedCapacity() { this.usedCapacity = this.inventory.Sum(InventoryItem.FuncGetWeight); }
     #endregion Creation / Refresh / Capacity
 
     #region Usage
@@ -79,21 +79,21 @@ namespace NPC
     {
       // Fuel is taken from a single stack only: the one FindIndexWhereMax picks by
       // FuncGetFuelValue.
-      int index = this.inventory.FindIndexWhereMax<InventoryItem>(InventoryItem.FuncGetFuelValue);
+      int index = this.inventory.FindIndexWhereMax(InventoryItem.FuncGetFuelValue);
       if (index < 0) return;
       InventoryItem inventoryItem = this.inventory[index];
-      float fuelValue1 = ItemTypes.GetFuelValue(inventoryItem.Type);
-      if (fuelValue1 > 0f)
+      float unitFuelValue = ItemTypes.GetFuelValue(inventoryItem.Type);
+      if (unitFuelValue > 0f)
       {
         // Unit count is requested fuel divided by the per-unit fuel value, rounded, and at least
         // 1. For example, 10 requested at 3 per unit takes 3 units. 1 requested at 5 per unit
         // still takes 1.
-        int num = Welremex.Math.Max(1, Welremex.Math.RoundToInt(fuelValue / fuelValue1));
+        int units = Welremex.Math.Max(1, Welremex.Math.RoundToInt(fuelValue / unitFuelValue));
         // When the count covers the whole stack, the stack is removed.
-        if (num >= inventoryItem.Amount)
+        if (units >= inventoryItem.Amount)
           this.inventory.RemoveAt(index);
         else
-          this.inventory[index] = inventoryItem - num;
+          this.inventory[index] = inventoryItem - units;
       }
       this.RecalculateUsedCapacity();
     }
@@ -143,7 +143,7 @@ namespace NPC
     {
       // Items with type 0 or an amount below 1 are ignored, so no empty stacks get stored.
       if (item.Type == 0 || item.Amount < 1) return;
-      int index = this.inventory.FindIndexWhere<InventoryItem, InventoryItem>(InventoryItem.FuncTypeEquals, item);
+      int index = this.inventory.FindIndexWhere(InventoryItem.FuncTypeEquals, item);
       if (index >= 0)
         this.inventory[index] = this.inventory[index] + item.Amount;
       else
@@ -152,7 +152,7 @@ namespace NPC
     }
     public bool TryGetOneItem(ushort type)
     {
-      int index = this.inventory.FindIndexWhere<InventoryItem, InventoryItem>(InventoryItem.FuncTypeEquals, new InventoryItem(type, 1));
+      int index = this.inventory.FindIndexWhere(InventoryItem.FuncTypeEquals, new InventoryItem(type, 1));
       // Returns false only when no stack of this type exists.
       if (index < 0) return false;
       InventoryItem inventoryItem = this.inventory[index];
@@ -184,16 +184,16 @@ namespace NPC
     #region Saveing / Loading
     public Welremex.JSON.JSONNode GetJSON()
     {
-      Welremex.JSON.JSONNode jsonNode = new Welremex.JSON.JSONNode(Welremex.JSON.NodeType.Object).SetAs<float>("capacity", this.capacity);
-      int num = 0;
+      Welremex.JSON.JSONNode jsonNode = new Welremex.JSON.JSONNode(Welremex.JSON.NodeType.Object).SetAs("capacity", this.capacity);
+      int written = 0;
       for (int index = 0; index < this.inventory.Count; ++index)
       {
-        // Empty entries are skipped, and num counts only the written ones, so keys stay
+        // Empty entries are skipped and not counted in written, so keys stay
         // consecutive for the loading constructor.
         if (this.inventory[index].Type != 0 && this.inventory[index].Amount > 0)
         {
-          jsonNode[num.ToString()] = this.inventory[index].GetJSON();
-          ++num;
+          jsonNode[written.ToString()] = this.inventory[index].GetJSON();
+          ++written;
         }
       }
       return jsonNode;
@@ -204,7 +204,7 @@ namespace NPC
     #region Misc
     public int GetAmount(ushort type)
     {
-      return ((IList<InventoryItem>)this.inventory).SumWhere<InventoryItem, InventoryItem>(InventoryItem.FuncTypeEquals, new InventoryItem(type, 1), InventoryItem.FuncGetAmount);
+      return this.inventory.SumWhere(InventoryItem.FuncTypeEquals, new InventoryItem(type, 1), InventoryItem.FuncGetAmount);
     }
     public void Dump(NPCInventory other)
     {
@@ -215,7 +215,7 @@ namespace NPC
     }
     public int TryDump(Stockpile pile)
     {
-      bool flag = false;
+      bool movedAny = false;
       // Moves stacks from the end of the list. Returns 0 if the pile accepts nothing, 1 if only
       // some stacks fit, and 2 if everything was moved.
       while (this.inventory.Count > 0)
@@ -223,12 +223,12 @@ namespace NPC
         InventoryItem inventoryItem = this.inventory[this.inventory.Count - 1];
         if (!pile.Add(inventoryItem.Type, inventoryItem.Amount))
         {
-          if (!flag) return 0;
+          if (!movedAny) return 0;
           this.RecalculateUsedCapacity();
           return 1;
         }
         this.inventory.RemoveAt(this.inventory.Count - 1);
-        flag = true;
+        movedAny = true;
       }
       this.RecalculateUsedCapacity();
       return 2;
