@@ -6,7 +6,7 @@ using Welremex.JSON;
 namespace UpdatableBlocks
 {
     /// <summary>
-    /// A tracked flax block that turns into FlaxStage2 after more than 14 seconds of night growth;
+    /// A tracked flax block that turns into FlaxStage2 after more than 14 hours of night growth;
     /// it has no random growth multiplier.
     /// </summary>
     public class Flax : IUpdatableBlock
@@ -62,21 +62,21 @@ namespace UpdatableBlocks
         /// </summary>
         private void AccumalateGrowth()
         {
-            // TotalTime is in seconds even though the field is named in hours.
-            double currentTotalSecondsSinceStart = TimeCycle.TotalTime;
+            // TotalTime counts in-game hours.
+            double currentTotalHours = TimeCycle.TotalTime;
             bool isNight = !TimeCycle.IsDay;
             // The first call only records the time. Growth is counted only while it is night.
             if (lastUpdateTimecycleHours >= 0 && isNight) //if last update is negative we might as well not care until this has been updated once. Also only when flax can grow
             {
-                float secondsCalculation = (float)(currentTotalSecondsSinceStart - lastUpdateTimecycleHours);
+                float hoursPassed = (float)(currentTotalHours - lastUpdateTimecycleHours);
                 // A gap of a full day or more, for example after a reload, adds nothing, so a long
                 // absence does not complete growth in one step.
-                if (secondsCalculation < TimeCycle.DayLength) //this check makes sure that the server hasn't been restarted with some flax..
+                if (hoursPassed < TimeCycle.DayLength) //this check makes sure that the server hasn't been restarted with some flax..
                 {
-                    growthAccumulated += secondsCalculation;
+                    growthAccumulated += hoursPassed;
                 }
             }
-            lastUpdateTimecycleHours = currentTotalSecondsSinceStart;
+            lastUpdateTimecycleHours = currentTotalHours;
         }
 
         private void RefreshType()

@@ -144,16 +144,16 @@ namespace UpdatableBlocks
 
         private void AccumalateGrowth()
         {
-            double currentTotalSecondsSinceStart = TimeCycle.TotalTime;
+            double currentTotalHours = TimeCycle.TotalTime;
             if (lastUpdateTimecycleHours < 0)
             {
-                lastUpdateTimecycleHours = currentTotalSecondsSinceStart;
+                lastUpdateTimecycleHours = currentTotalHours;
                 return;
             }
             // Unlike flax and wheat, saplings grow both day and night, and a long gap is not
             // capped.
-            growthAccumulated += (float)(currentTotalSecondsSinceStart - lastUpdateTimecycleHours) * growthMultiplier;
-            lastUpdateTimecycleHours = currentTotalSecondsSinceStart;
+            growthAccumulated += (float)(currentTotalHours - lastUpdateTimecycleHours) * growthMultiplier;
+            lastUpdateTimecycleHours = currentTotalHours;
         }
 
         private void RefreshType()

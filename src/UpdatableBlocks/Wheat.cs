@@ -86,20 +86,20 @@ namespace UpdatableBlocks
         /// </summary>
         private void AccumalateGrowth()
         {
-            double currentTotalSecondsSinceStart = TimeCycle.TotalTime;
+            double currentTotalHours = TimeCycle.TotalTime;
             bool isNight = !TimeCycle.IsDay;
             // Growth counts only at night, and only after a first update has recorded the time.
             if (lastUpdateTimecycleHours >= 0 && isNight) //if last update is negative we might as well not care until this has been updated once. Also only when crops can grow
             {
-                float secondsCalculation = (float)(currentTotalSecondsSinceStart - lastUpdateTimecycleHours);
+                float hoursPassed = (float)(currentTotalHours - lastUpdateTimecycleHours);
                 // Gaps of a day or longer are ignored, so a restart does not jump a crop forward.
-                if (secondsCalculation < TimeCycle.DayLength) //this check makes sure that the server hasn't been restarted with some crops..
+                if (hoursPassed < TimeCycle.DayLength) //this check makes sure that the server hasn't been restarted with some crops..
                 {
-                    // For example, 10 night seconds at a multiplier of 1.2 add 12 growth.
-                    growthAccumulated += secondsCalculation * this.growthMultiplier;
+                    // For example, 10 night hours at a multiplier of 1.2 add 12 growth.
+                    growthAccumulated += hoursPassed * this.growthMultiplier;
                 }
             }
-            lastUpdateTimecycleHours = currentTotalSecondsSinceStart;
+            lastUpdateTimecycleHours = currentTotalHours;
         }
 
         private void RefreshType()
