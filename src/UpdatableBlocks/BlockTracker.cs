@@ -164,11 +164,11 @@ namespace UpdatableBlocks
         static public T Get<T>(Welremex.Vector3Int location)
             where T : IUpdatableBlock
         {
-            IUpdatableBlock item;
-            IUpdatableBlock item2 = ((blockTable.TryGetValue(location, out item)) ? item : null);
+            IUpdatableBlock block;
+            blockTable.TryGetValue(location, out block);
             // Returns null when nothing is tracked there; a block of another type throws an
             // InvalidCastException.
-            return (T)(object)item2;
+            return (T)block;
         }
     }
 }
