@@ -150,7 +150,7 @@ namespace UpdatableBlocks
                     node["flax"] = treeNode;
                 }
                 treeNode.Add(new JSONNode(NodeType.Object)
-                    .SetChild("location", (JSONNode)this.Location)
+                    .SetChild("location", this.Location)
                     .SetAs("growth", growthAccumulated)
                     );
             }

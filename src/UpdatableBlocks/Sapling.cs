@@ -222,7 +222,7 @@ namespace UpdatableBlocks
                     node.SetChild("sappling", treeNode);
                 }
                 treeNode.Add(new JSONNode(NodeType.Object)
-                    .SetChild("position", (JSONNode)this.Location)
+                    .SetChild("position", this.Location)
                     .SetAs("growth", growthAccumulated)
                     );
             }

@@ -192,7 +192,7 @@ namespace UpdatableBlocks
                     node["wheat"] = wheatNode;
                 }
                 wheatNode.Add(new JSONNode(NodeType.Object)
-                    .SetChild("location", (JSONNode)this.Location)
+                    .SetChild("location", this.Location)
                     .SetAs("growth", growthAccumulated)
                     );
             }
