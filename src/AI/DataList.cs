@@ -74,7 +74,7 @@ namespace AI
 				{
 					// Counts slots that are not Invalid, so a real node at Vector3Byte.minimum
 					// would be dropped from the count.
-					return (int)(this.pos1 == DataListNode.Invalid ? 0 : 1) +
+					return (this.pos1 == DataListNode.Invalid ? 0 : 1) +
 								  (this.pos2 == DataListNode.Invalid ? 0 : 1) +
 								  (this.pos3 == DataListNode.Invalid ? 0 : 1) +
 								  (this.pos4 == DataListNode.Invalid ? 0 : 1);
@@ -336,7 +336,7 @@ namespace AI
 			if (resolvedConnections != null)
 			{
 				// Must reassign, since a small store returns a new large store here.
-				this.Data = this.Data.SetConnections(resolvedConnections); ;
+				this.Data = this.Data.SetConnections(resolvedConnections);
 				ResolveNeighbours();
 			}
 

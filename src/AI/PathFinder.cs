@@ -894,7 +894,7 @@ namespace AI
             DataList.DataListNodeConnections connectionMask)
         {
             offset += data.nodeCurrent.position;
-            if ((byte) (data.connections & connectionMask) == (byte) connectionToCheck &&
+            if ((data.connections & connectionMask) == connectionToCheck &&
                 !data.nodeListPossible.Contains(offset) && !data.nodeListChecked.Contains(offset))
             {
                 // Distance is weighted 1.5 against steps, which steers the search toward the goal
