@@ -37,10 +37,10 @@ namespace NPC
         /// <returns>Number of zommies</returns>
         public static int ZombiesPerPlayer(NetworkID id)
         {
-            int removed;
-            if (zombiesPerPlayer.TryGetValue(id, out removed))
+            int count;
+            if (zombiesPerPlayer.TryGetValue(id, out count))
             {
-                return removed;
+                return count;
             }
             return 0;
         }
@@ -116,7 +116,7 @@ namespace NPC
         public static void UpdateZombieChunk(Vector3Int oldChunk, Vector3Int newChunk, int ID)
         {
             List<Zombie> zombies;
-            bool discard = zombiesByChunk.TryGetValue(oldChunk, out zombies);
+            zombiesByChunk.TryGetValue(oldChunk, out zombies);
 
             Zombie zombie = null;
             for (int index = 0; index < zombies.Count; index++)
