@@ -196,20 +196,20 @@ namespace NPC
     public static void Update()
     {
       // The first call only records the start times and updates no NPC.
-      if (NPCTracker.TimeLastUpdateReal < 0.0)
+      if (TimeLastUpdateReal < 0.0)
       {
-        NPCTracker.TimeLastUpdateReal = Welremex.Time.SecondsSinceStartDouble;
-        NPCTracker.TimeLastUpdateIngameHours = TimeCycle.TotalTime;
+        TimeLastUpdateReal = Welremex.Time.SecondsSinceStartDouble;
+        TimeLastUpdateIngameHours = TimeCycle.TotalTime;
       }
       else
       {
-        NPCTracker.UpdateTimeReal = (float)(Welremex.Time.SecondsSinceStartDouble - NPCTracker.TimeLastUpdateReal);
-        NPCTracker.UpdateTimeIngameHours = Welremex.Math.Max(0.0f, (float)(TimeCycle.TotalTime - NPCTracker.TimeLastUpdateIngameHours));
-        NPCTracker.TimeLastUpdateReal = Welremex.Time.SecondsSinceStartDouble;
-        NPCTracker.TimeLastUpdateIngameHours = TimeCycle.TotalTime;
+        UpdateTimeReal = (float)(Welremex.Time.SecondsSinceStartDouble - TimeLastUpdateReal);
+        UpdateTimeIngameHours = Welremex.Math.Max(0.0f, (float)(TimeCycle.TotalTime - TimeLastUpdateIngameHours));
+        TimeLastUpdateReal = Welremex.Time.SecondsSinceStartDouble;
+        TimeLastUpdateIngameHours = TimeCycle.TotalTime;
         // If more than one in-game hour passed, no NPC is updated this tick. The times were
         // already reset, so the next call measures from now.
-        if (NPCTracker.UpdateTimeIngameHours > 1f) return;
+        if (UpdateTimeIngameHours > 1f) return;
         foreach (NPCBase npcBase in npcAll.Values)
         {
           // An NPC whose Update returns false is treated as dead and removed after the loop, since
