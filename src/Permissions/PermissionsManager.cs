@@ -25,9 +25,9 @@ namespace Permissions
                 this.str = str;
             }
 
-            public static implicit operator Permission(string obj)
+            public static implicit operator Permission(string str)
             {
-                return new Permission(obj);
+                return new Permission(str);
             }
 
             /// <summary>
