@@ -98,23 +98,23 @@ namespace Welremex.Tools
         /// </summary>
         private static void SetSelection(Color color, int x, int z, string text)
         {
-            string text2;
+            string toolName;
             switch (ToolJobs.currentAreaType)
             {
                 case AreaType.Forestry:
-                    text2 = Locale.GetTranslation("popup.tooljob.forestertool");
+                    toolName = Locale.GetTranslation("popup.tooljob.forestertool");
                     break;
                 case AreaType.WheatFarm:
-                    text2 = Locale.GetTranslation("popup.tooljob.wheatfarmertool");
+                    toolName = Locale.GetTranslation("popup.tooljob.wheatfarmertool");
                     break;
                 case AreaType.Mine:
-                    text2 = Locale.GetTranslation("popup.tooljob.minertool");
+                    toolName = Locale.GetTranslation("popup.tooljob.minertool");
                     break;
                 case AreaType.FlaxFarm:
-                    text2 = Locale.GetTranslation("popup.tooljob.flaxfarmertool");
+                    toolName = Locale.GetTranslation("popup.tooljob.flaxfarmertool");
                     break;
                 default:
-                    text2 = Locale.GetTranslation("popup.tooljob.notool");
+                    toolName = Locale.GetTranslation("popup.tooljob.notool");
                     break;
             }
             if (ToolJobs.selection != null)
@@ -123,13 +123,13 @@ namespace Welremex.Tools
             }
             if (x * z == 0)
             {
-                ManagementObject.SetSelectionText(text2);
+                ManagementObject.SetSelectionText(toolName);
             }
             else
             {
                 ManagementObject.SetSelectionText(string.Format("{0}\n{1} x {2} ({3})\n{4}", new object[]
                 {
-                    text2,
+                    toolName,
                     x,
                     z,
                     x * z,
@@ -167,63 +167,63 @@ namespace Welremex.Tools
                 bounds.SetMinMax(Vector3Int.Min(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector, Vector3Int.Max(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector);
                 // Corners are inclusive block positions, so add one. From x 10 to x 14 the size is
                 // 4, which is 5 blocks wide.
-                int num = Mathf.RoundToInt(bounds.size.x) + 1;
-                int num2 = Mathf.RoundToInt(bounds.size.z) + 1;
+                int xSize = Mathf.RoundToInt(bounds.size.x) + 1;
+                int zSize = Mathf.RoundToInt(bounds.size.z) + 1;
                 if (ToolJobs.selection.SetBounds(bounds))
                 {
                     if (!ToolJobs.selection.Is2D)
                     {
-                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notflat"));
+                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
                         return;
                     }
                     // The area must be between 20 and 100 blocks inclusive. 4 x 5 and 10 x 10 are
                     // accepted; 3 x 6 and 10 x 11 are not.
-                    if (num * num2 < 20)
+                    if (xSize * zSize < 20)
                     {
-                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toosmall"));
+                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toosmall"));
                         return;
                     }
-                    if (num * num2 > 100)
+                    if (xSize * zSize > 100)
                     {
-                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toolarge"));
+                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toolarge"));
                         return;
                     }
                     if (AreaTracker.Intersects(bounds))
                     {
-                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.coversarea"));
+                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.coversarea"));
                         return;
                     }
-                    if (ToolJobs.currentAreaType == AreaType.Forestry && (num < 3 || num2 < 3))
+                    if (ToolJobs.currentAreaType == AreaType.Forestry && (xSize < 3 || zSize < 3))
                     {
-                        ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.toonarrow"));
+                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toonarrow"));
                         return;
                     }
-                    Vector3Int vector3Int = new Vector3Int(bounds.min);
-                    Vector3Int vector3Int2 = new Vector3Int(bounds.max);
+                    Vector3Int min = new Vector3Int(bounds.min);
+                    Vector3Int max = new Vector3Int(bounds.max);
                     // The layer below the selection must be fertile ground under every column. A
                     // type of 0 there is reported as not flat, and any other infertile type as not
                     // arable.
-                    int y = vector3Int.y - 1;
-                    for (int i = vector3Int.x; i <= vector3Int2.x; i++)
+                    int y = min.y - 1;
+                    for (int i = min.x; i <= max.x; i++)
                     {
-                        for (int j = vector3Int.z; j <= vector3Int2.z; j++)
+                        for (int j = min.z; j <= max.z; j++)
                         {
                             ushort type;
                             if (!Data.World.TryGetTypeAt(new Vector3Int(i, y, j), out type) || !ItemTypes.IsFertile(type))
                             {
                                 if (type != 0)
                                 {
-                                    ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notarable"));
+                                    ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notarable"));
                                 }
                                 else
                                 {
-                                    ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.notflat"));
+                                    ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
                                 }
                                 return;
                             }
                             // If a block type cannot be read, return without a new colour or text.
                             // isValid stays false.
-                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, vector3Int.y, j), out type))
+                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, min.y, j), out type))
                             {
                                 return;
                             }
@@ -246,22 +246,22 @@ namespace Welremex.Tools
                             }
                             if (!isFree)
                             {
-                                ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
                                 return;
                             }
                             // The layer above the selection must be air in every column.
-                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, vector3Int.y + 1, j), out type))
+                            if (!Data.World.TryGetTypeAt(new Vector3Int(i, min.y + 1, j), out type))
                             {
                                 return;
                             }
                             if (type != 0)
                             {
-                                ToolJobs.SetSelection(Color.red, num, num2, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
                                 return;
                             }
                         }
                     }
-                    ToolJobs.SetSelection(Color.green, num, num2, string.Empty);
+                    ToolJobs.SetSelection(Color.green, xSize, zSize, string.Empty);
                     ToolJobs.isValid = true;
                 }
             }
@@ -271,7 +271,7 @@ namespace Welremex.Tools
         {
             // True when right click was also handled on the previous rendered frame. A held button
             // therefore acts only once, on its first frame.
-            bool flag = ToolJobs.LastHeldToolJobFrame + 1 == UnityEngine.Time.renderedFrameCount;
+            bool heldLastFrame = ToolJobs.LastHeldToolJobFrame + 1 == UnityEngine.Time.renderedFrameCount;
             ToolJobs.LastHeldToolJobFrame = UnityEngine.Time.renderedFrameCount;
             switch (ToolJobs.currentAreaType)
             {
@@ -283,7 +283,7 @@ namespace Welremex.Tools
                 case AreaType.WheatFarm:
                 case AreaType.FlaxFarm:
                     {
-                        if (flag)
+                        if (heldLastFrame)
                         {
                             return;
                         }
@@ -337,7 +337,7 @@ namespace Welremex.Tools
                         break;
                     }
                 case AreaType.Mine:
-                    if (flag)
+                    if (heldLastFrame)
                     {
                         return;
                     }
@@ -345,16 +345,16 @@ namespace Welremex.Tools
                     // build position has y equal to 1 and no area exists yet.
                     if (locationBuild.y == 1 && !AreaTracker.IsArea(locationBuild))
                     {
-                        Bounds bounds2 = new Bounds(locationBuild.Vector, Vector3.zero);
-                        using (ByteBuilder byteBuilder2 = ByteBuilder.Get())
+                        Bounds mineBounds = new Bounds(locationBuild.Vector, Vector3.zero);
+                        using (ByteBuilder byteBuilder = ByteBuilder.Get())
                         {
-                            byteBuilder2.Write((ushort)10);
-                            byteBuilder2.Write((ushort)SelectionType.Miner);
-                            byteBuilder2.Write(bounds2.center);
-                            byteBuilder2.Write(bounds2.size);
-                            ClientWrapper.Send(byteBuilder2.ToArray());
+                            byteBuilder.Write((ushort)10);
+                            byteBuilder.Write((ushort)SelectionType.Miner);
+                            byteBuilder.Write(mineBounds.center);
+                            byteBuilder.Write(mineBounds.size);
+                            ClientWrapper.Send(byteBuilder.ToArray());
                         }
-                        AreaTracker.Add(AreaType.Mine, new Area(AreaType.Mine, bounds2));
+                        AreaTracker.Add(AreaType.Mine, new Area(AreaType.Mine, mineBounds));
                         ManagementObject.ShowSelectionSize(false);
                         return;
                     }
