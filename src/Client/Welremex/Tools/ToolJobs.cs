@@ -24,11 +24,11 @@ namespace Welremex.Tools
         /// </summary>
         public static void Reset()
         {
-            ToolJobs.currentAreaType = AreaType.None;
-            ToolJobs.selectionMinimum = Vector3Int.invalidPos;
-            ToolJobs.selectionMaximum = Vector3Int.invalidPos;
-            ToolJobs.selection = null;
-            ToolJobs.isValid = false;
+            currentAreaType = AreaType.None;
+            selectionMinimum = Vector3Int.invalidPos;
+            selectionMaximum = Vector3Int.invalidPos;
+            selection = null;
+            isValid = false;
         }
 
         /// <summary>
@@ -37,14 +37,14 @@ namespace Welremex.Tools
         /// </summary>
         public static void OnLeftClick(bool didHitVoxel, Vector3Int locationAim, Vector3Int locationBuild)
         {
-            if (ToolJobs.selectionMinimum.IsValid)
+            if (selectionMinimum.IsValid)
             {
-                ToolJobs.ClearSelection();
+                ClearSelection();
                 return;
             }
             // Clicks within 0.25 s of the last clear are ignored. This stops one burst of clicks
             // from cancelling a selection and then opening a popup.
-            if (Time.SecondsSinceStartDouble - ToolJobs.lastClear < 0.25)
+            if (Time.SecondsSinceStartDouble - lastClear < 0.25)
             {
                 return;
             }
@@ -74,21 +74,21 @@ namespace Welremex.Tools
         /// </summary>
         public static void ClearSelection()
         {
-            ToolJobs.lastClear = Time.SecondsSinceStartDouble;
-            ToolJobs.isValid = false;
-            ToolJobs.selectionMinimum = Vector3Int.invalidPos;
+            lastClear = Time.SecondsSinceStartDouble;
+            isValid = false;
+            selectionMinimum = Vector3Int.invalidPos;
             ManagementObject.ShowSelectionSize(false);
-            if (ToolJobs.selection != null)
+            if (selection != null)
             {
-                ToolJobs.selection.SetActive(false);
+                selection.SetActive(false);
             }
         }
 
         private static void CheckSelection()
         {
-            if (ToolJobs.selection == null)
+            if (selection == null)
             {
-                ToolJobs.selection = Selection.New(SelectionType.TwoD);
+                selection = Selection.New(SelectionType.TwoD);
             }
         }
 
@@ -99,7 +99,7 @@ namespace Welremex.Tools
         private static void SetSelection(Color color, int x, int z, string text)
         {
             string toolName;
-            switch (ToolJobs.currentAreaType)
+            switch (currentAreaType)
             {
                 case AreaType.Forestry:
                     toolName = Locale.GetTranslation("popup.tooljob.forestertool");
@@ -117,9 +117,9 @@ namespace Welremex.Tools
                     toolName = Locale.GetTranslation("popup.tooljob.notool");
                     break;
             }
-            if (ToolJobs.selection != null)
+            if (selection != null)
             {
-                ToolJobs.selection.SetColor(color);
+                selection.SetColor(color);
             }
             if (x * z == 0)
             {
@@ -145,57 +145,57 @@ namespace Welremex.Tools
         /// </summary>
         public static void OnHover(Vector3Int location)
         {
-            if (!ToolJobs.selectionMinimum.IsValid)
+            if (!selectionMinimum.IsValid)
             {
-                ToolJobs.SetSelection(Color.white, 0, 0, string.Empty);
+                SetSelection(Color.white, 0, 0, string.Empty);
                 return;
             }
-            if (ToolJobs.currentAreaType != AreaType.None && ToolJobs.selectionMinimum.IsValid)
+            if (currentAreaType != AreaType.None && selectionMinimum.IsValid)
             {
                 // Reset before checking, so any early return leaves the selection unusable for
                 // OnRightClick.
-                ToolJobs.isValid = false;
+                isValid = false;
                 if (!location.IsValid)
                 {
                     ManagementObject.ShowSelectionSize(false);
                     return;
                 }
-                ToolJobs.CheckSelection();
+                CheckSelection();
                 Bounds bounds = default(Bounds);
-                ToolJobs.selectionMaximum = location;
+                selectionMaximum = location;
                 // Min and Max let the two corners be picked in any order.
-                bounds.SetMinMax(Vector3Int.Min(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector, Vector3Int.Max(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector);
+                bounds.SetMinMax(Vector3Int.Min(selectionMinimum, selectionMaximum).Vector, Vector3Int.Max(selectionMinimum, selectionMaximum).Vector);
                 // Corners are inclusive block positions, so add one. From x 10 to x 14 the size is
                 // 4, which is 5 blocks wide.
                 int xSize = Mathf.RoundToInt(bounds.size.x) + 1;
                 int zSize = Mathf.RoundToInt(bounds.size.z) + 1;
-                if (ToolJobs.selection.SetBounds(bounds))
+                if (selection.SetBounds(bounds))
                 {
-                    if (!ToolJobs.selection.Is2D)
+                    if (!selection.Is2D)
                     {
-                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
+                        SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
                         return;
                     }
                     // The area must be between 20 and 100 blocks inclusive. 4 x 5 and 10 x 10 are
                     // accepted; 3 x 6 and 10 x 11 are not.
                     if (xSize * zSize < 20)
                     {
-                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toosmall"));
+                        SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toosmall"));
                         return;
                     }
                     if (xSize * zSize > 100)
                     {
-                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toolarge"));
+                        SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toolarge"));
                         return;
                     }
                     if (AreaTracker.Intersects(bounds))
                     {
-                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.coversarea"));
+                        SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.coversarea"));
                         return;
                     }
-                    if (ToolJobs.currentAreaType == AreaType.Forestry && (xSize < 3 || zSize < 3))
+                    if (currentAreaType == AreaType.Forestry && (xSize < 3 || zSize < 3))
                     {
-                        ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toonarrow"));
+                        SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.toonarrow"));
                         return;
                     }
                     Vector3Int min = new Vector3Int(bounds.min);
@@ -213,11 +213,11 @@ namespace Welremex.Tools
                             {
                                 if (type != 0)
                                 {
-                                    ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notarable"));
+                                    SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notarable"));
                                 }
                                 else
                                 {
-                                    ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
+                                    SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.notflat"));
                                 }
                                 return;
                             }
@@ -230,7 +230,7 @@ namespace Welremex.Tools
                             bool isFree;
                             // The selection layer itself may hold only air, or the crop stages of
                             // the chosen farm type. Forestry needs air.
-                            switch (ToolJobs.currentAreaType)
+                            switch (currentAreaType)
                             {
                                 case AreaType.Forestry:
                                     isFree = type == 0;
@@ -246,7 +246,7 @@ namespace Welremex.Tools
                             }
                             if (!isFree)
                             {
-                                ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
                                 return;
                             }
                             // The layer above the selection must be air in every column.
@@ -256,13 +256,13 @@ namespace Welremex.Tools
                             }
                             if (type != 0)
                             {
-                                ToolJobs.SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
+                                SetSelection(Color.red, xSize, zSize, Locale.GetTranslation("popup.tooljob.occupiedblocks"));
                                 return;
                             }
                         }
                     }
-                    ToolJobs.SetSelection(Color.green, xSize, zSize, string.Empty);
-                    ToolJobs.isValid = true;
+                    SetSelection(Color.green, xSize, zSize, string.Empty);
+                    isValid = true;
                 }
             }
         }
@@ -271,9 +271,9 @@ namespace Welremex.Tools
         {
             // True when right click was also handled on the previous rendered frame. A held button
             // therefore acts only once, on its first frame.
-            bool heldLastFrame = ToolJobs.LastHeldToolJobFrame + 1 == UnityEngine.Time.renderedFrameCount;
-            ToolJobs.LastHeldToolJobFrame = UnityEngine.Time.renderedFrameCount;
-            switch (ToolJobs.currentAreaType)
+            bool heldLastFrame = LastHeldToolJobFrame + 1 == UnityEngine.Time.renderedFrameCount;
+            LastHeldToolJobFrame = UnityEngine.Time.renderedFrameCount;
+            switch (currentAreaType)
             {
                 case AreaType.None:
                     ManagementObject.ShowSelectionSize(false);
@@ -287,24 +287,24 @@ namespace Welremex.Tools
                         {
                             return;
                         }
-                        ToolJobs.CheckSelection();
+                        CheckSelection();
                         // The first right click fixes one corner, and a second one on a valid
                         // selection submits it. Position zero and positions inside existing areas
                         // cannot start a selection.
-                        if (!ToolJobs.selectionMinimum.IsValid)
+                        if (!selectionMinimum.IsValid)
                         {
                             if (locationBuild.IsValid && locationBuild != Vector3Int.zero && !AreaTracker.IsArea(locationBuild))
                             {
-                                ToolJobs.selectionMinimum = locationBuild;
+                                selectionMinimum = locationBuild;
                                 return;
                             }
                         }
-                        else if (ToolJobs.isValid)
+                        else if (isValid)
                         {
                             Bounds bounds = default(Bounds);
-                            bounds.SetMinMax(Vector3Int.Min(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector, Vector3Int.Max(ToolJobs.selectionMinimum, ToolJobs.selectionMaximum).Vector);
+                            bounds.SetMinMax(Vector3Int.Min(selectionMinimum, selectionMaximum).Vector, Vector3Int.Max(selectionMinimum, selectionMaximum).Vector);
                             SelectionType selectionType;
-                            switch (ToolJobs.currentAreaType)
+                            switch (currentAreaType)
                             {
                                 case AreaType.Forestry:
                                     selectionType = SelectionType.Forester;
@@ -330,8 +330,8 @@ namespace Welremex.Tools
                             }
                             // Added locally at once, so AreaTracker.Intersects turns new
                             // overlapping selections red.
-                            AreaTracker.Add(ToolJobs.currentAreaType, new Area(ToolJobs.currentAreaType, bounds));
-                            ToolJobs.ClearSelection();
+                            AreaTracker.Add(currentAreaType, new Area(currentAreaType, bounds));
+                            ClearSelection();
                             return;
                         }
                         break;
@@ -373,7 +373,7 @@ namespace Welremex.Tools
         /// </summary>
         public static void SetAreaType(AreaType type)
         {
-            ToolJobs.currentAreaType = type;
+            currentAreaType = type;
         }
 
         private static AreaType currentAreaType = AreaType.None;
