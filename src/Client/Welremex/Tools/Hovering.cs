@@ -12,7 +12,7 @@ namespace Welremex.Tools
       VoxelPhysics.VoxelRayCastHit hit;
       if (PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Voxels | VoxelPhysics.RayCastType.HitNonSolidVoxel, out hit))
       {
-        Hovering.OnHover(Inventory.GetSelectedType(), hit);
+        OnHover(Inventory.GetSelectedType(), hit);
       }
     }
     private static void OnHover(ushort type, VoxelPhysics.VoxelRayCastHit hit)
@@ -37,16 +37,16 @@ namespace Welremex.Tools
         {
           SaveTool.SetHover(hit.voxelBuild);
         }
-        Vector3Int vector3Int = hit.voxelBuild;
-        bool flag;
+        Vector3Int buildPosition = hit.voxelBuild;
+        bool isSolidBelow;
         // Rotation preview needs to know whether the block below the build position is solid; if
         // that block is not loaded the preview is skipped and an error is logged.
-        if (Data.World.TryIsSolid(vector3Int.Add(0, -1, 0), out flag))
+        if (Data.World.TryIsSolid(buildPosition.Add(0, -1, 0), out isSolidBelow))
         {
-          if (ItemTypesClient.Rotatable[(int)type])
+          if (ItemTypesClient.Rotatable[type])
           {
             // Items that need a base only show the preview when standing on a solid block.
-            if (!ItemTypes.NeedsBase(type) || flag)
+            if (!ItemTypes.NeedsBase(type) || isSolidBelow)
             {
               Rotating.OnHoverRotatable(type, hit);
             }
@@ -54,7 +54,7 @@ namespace Welremex.Tools
         }
         else
         {
-          Log.WriteError<Vector3Int>("OnHover checking needsBase ran into unloaded block @ {0}", vector3Int.Add(0, -1, 0));
+          Log.WriteError<Vector3Int>("OnHover checking needsBase ran into unloaded block @ {0}", buildPosition.Add(0, -1, 0));
         }
       }
     }
