@@ -32,7 +32,7 @@ namespace ColonySurvival.Client
         }
         public static void Update()
         {
-            double secondsSinceStartDouble = Welremex.Time.SecondsSinceStartDouble;
+            double now = Welremex.Time.SecondsSinceStartDouble;
             int i = 0;
             while (i < trackedTransforms.Count)
             {
@@ -45,7 +45,7 @@ namespace ColonySurvival.Client
                 {
                     // Destroys the transform's parent object, so the tracked transform must have a
                     // parent.
-                    if (secondsSinceStartDouble - ragdollTransform.creationTime > 15.0)
+                    if (now - ragdollTransform.creationTime > 15.0)
                     {
                         UnityEngine.Object.Destroy(ragdollTransform.transform.parent.gameObject);
                         trackedTransforms.RemoveAt(i);
@@ -63,7 +63,7 @@ namespace ColonySurvival.Client
         /// </summary>
         private static void OnShift(Welremex.Vector3Int shift)
         {
-            Vector3 vector = shift.Vector;
+            Vector3 offset = shift.Vector;
             int i = 0;
             while (i < trackedTransforms.Count)
             {
@@ -74,7 +74,7 @@ namespace ColonySurvival.Client
                 }
                 else
                 {
-                    ragdollTransform.transform.position -= vector;
+                    ragdollTransform.transform.position -= offset;
                     i++;
                 }
             }
