@@ -18,10 +18,10 @@ namespace ColonySurvival.Client.Physics
         {
             public Transform transform;
             public int range;
-            public ColliderSource(Transform transf, int r)
+            public ColliderSource(Transform transform, int range)
             {
-                this.transform = transf;
-                this.range = r;
+                this.transform = transform;
+                this.range = range;
             }
         }
         private struct ColliderBlock
@@ -37,25 +37,25 @@ namespace ColonySurvival.Client.Physics
                 this.gameObject = new GameObject();
                 this.gameObject.AddComponent<BoxCollider>();
                 this.gameObject.transform.position = FloatingOrigin.RealToFake(location).Vector;
-                if (ColliderGeneration.colliderParent == null)
+                if (colliderParent == null)
                 {
-                    ColliderGeneration.colliderParent = new GameObject("ColliderParent").transform;
+                    colliderParent = new GameObject("ColliderParent").transform;
                 }
-                this.gameObject.transform.parent = ColliderGeneration.colliderParent;
+                this.gameObject.transform.parent = colliderParent;
                 // Colliders go on layer 11 under one shared parent, which is created the first
                 // time a block is made.
                 this.gameObject.layer = 11;
-                this.update = ColliderGeneration.currentUpdate;
+                this.update = currentUpdate;
             }
         }
         private const double updateInterval = 0.05;
         private static double lastUpdate;
         static ColliderGeneration()
         {
-            ColliderGeneration.trackedColliders = new List<ColliderSource>(10);
-            ColliderGeneration.madeBlocks = new Dictionary<Welremex.Vector3Int, ColliderBlock>(128);
-            ColliderGeneration.blockDeletionBuffer = new Stack<Welremex.Vector3Int>(16);
-            ColliderGeneration.currentUpdate = 1;
+            trackedColliders = new List<ColliderSource>(10);
+            madeBlocks = new Dictionary<Welremex.Vector3Int, ColliderBlock>(128);
+            blockDeletionBuffer = new Stack<Welremex.Vector3Int>(16);
+            currentUpdate = 1;
             // Colliders sit in fake (origin-relative) space, so each origin shift moves them back
             // by the shift to keep them on their voxels.
             FloatingOrigin.OnOriginShift += OnShift;
@@ -70,20 +70,20 @@ namespace ColonySurvival.Client.Physics
         }
         private static void OnShift(Welremex.Vector3Int shift)
         {
-            Vector3 vector = shift.Vector;
-            foreach (ColliderBlock current in ColliderGeneration.madeBlocks.Values)
+            Vector3 offset = shift.Vector;
+            foreach (ColliderBlock block in madeBlocks.Values)
             {
-                current.gameObject.transform.position -= vector;
+                block.gameObject.transform.position -= offset;
             }
         }
         public static void Update()
         {
-            double secondsSinceStartDouble = Welremex.Time.SecondsSinceStartDouble;
+            double now = Welremex.Time.SecondsSinceStartDouble;
             // Rebuilds at most once every 0.05 seconds, about 20 times per second, however often
             // FixedUpdate runs.
-            if (secondsSinceStartDouble - lastUpdate > updateInterval)
+            if (now - lastUpdate > updateInterval)
             {
-                lastUpdate = secondsSinceStartDouble;
+                lastUpdate = now;
                 UpdateInternal();
             }
         }
@@ -107,13 +107,13 @@ namespace ColonySurvival.Client.Physics
                 {
                     i++;
                     Welremex.Vector3Int center = new Welremex.Vector3Int(FloatingOrigin.FakeToReal(c.transform.position));
-                    for (int j = -c.range; j <= c.range; j++)
+                    for (int x = -c.range; x <= c.range; x++)
                     {
-                        for (int k = -c.range; k <= c.range; k++)
+                        for (int y = -c.range; y <= c.range; y++)
                         {
-                            for (int l = -c.range; l <= c.range; l++)
+                            for (int z = -c.range; z <= c.range; z++)
                             {
-                                Welremex.Vector3Int position = center.Add(j, k, l);
+                                Welremex.Vector3Int position = center.Add(x, y, z);
                                 bool isSolid;
                                 // Voxels whose solidity cannot be read, for example in unloaded
                                 // chunks, get no collider.
@@ -126,40 +126,40 @@ namespace ColonySurvival.Client.Physics
                     }
                 }
             }
-            foreach (KeyValuePair<Welremex.Vector3Int, ColliderBlock> current in ColliderGeneration.madeBlocks)
+            foreach (KeyValuePair<Welremex.Vector3Int, ColliderBlock> pair in madeBlocks)
             {
-                if (current.Value.update != currentUpdate)
+                if (pair.Value.update != currentUpdate)
                 {
-                    ColliderGeneration.blockDeletionBuffer.Push(current.Key);
+                    blockDeletionBuffer.Push(pair.Key);
                 }
             }
             // Keys are gathered first and removed afterwards, because a Dictionary cannot be
             // changed while it is being enumerated.
-            while (ColliderGeneration.blockDeletionBuffer.Count > 0)
+            while (blockDeletionBuffer.Count > 0)
             {
-                Welremex.Vector3Int location = ColliderGeneration.blockDeletionBuffer.Pop();
+                Welremex.Vector3Int location = blockDeletionBuffer.Pop();
                 ColliderBlock colliderBlock;
-                if (ColliderGeneration.madeBlocks.TryGetValue(location, out colliderBlock))
+                if (madeBlocks.TryGetValue(location, out colliderBlock))
                 {
                     UnityEngine.Object.Destroy(colliderBlock.gameObject);
-                    ColliderGeneration.madeBlocks.Remove(location);
+                    madeBlocks.Remove(location);
                 }
             }
         }
         private static void CreateOrMarkBlock(Welremex.Vector3Int position)
         {
-            ColliderBlock value;
-            if (ColliderGeneration.madeBlocks.TryGetValue(position, out value))
+            ColliderBlock block;
+            if (madeBlocks.TryGetValue(position, out block))
             {
                 // ColliderBlock is a struct, so the changed copy has to be written back to the
                 // dictionary below.
-                value.update = ColliderGeneration.currentUpdate;
+                block.update = currentUpdate;
             }
             else
             {
-                value = new ColliderBlock(position);
+                block = new ColliderBlock(position);
             }
-            ColliderGeneration.madeBlocks[position] = value;
+            madeBlocks[position] = block;
         }
     }
 }
