@@ -101,17 +101,17 @@ public static class LightWrappers
 
   public static void AddTorch(Vector3Int position, ushort type)
   {
-    LightWrappers.Torch.Add(position, type);
+    Torch.Add(position, type);
   }
 
   public static void AddFurnace(Vector3Int position, ushort type)
   {
-    LightWrappers.Furnace.Add(position, type);
+    Furnace.Add(position, type);
   }
 
   public static void AddOven(Vector3Int position, ushort type)
   {
-    LightWrappers.Oven.Add(position, type);
+    Oven.Add(position, type);
   }
 
   /// <summary>
@@ -120,12 +120,12 @@ public static class LightWrappers
   /// </summary>
   public static void Remove(Vector3Int position, ushort type)
   {
-    int findIndexWhere = wrapperList.FindIndexWhere(LightPositionEquals, position);
-    if (findIndexWhere >= 0)
+    int index = wrapperList.FindIndexWhere(LightPositionEquals, position);
+    if (index >= 0)
     {
-      LightWrapper wrapper = wrapperList[findIndexWhere];
+      LightWrapper wrapper = wrapperList[index];
       wrapper.Destroy();
-      wrapperList.RemoveAt(findIndexWhere);
+      wrapperList.RemoveAt(index);
     }
   }
   
@@ -257,8 +257,8 @@ public static class LightWrappers
     
     public static void Add(Vector3Int position, ushort type)
     {
-      int findIndexWhere = wrapperList.FindIndexWhere(LightPositionEquals, position);
-      if (findIndexWhere < 0)
+      int index = wrapperList.FindIndexWhere(LightPositionEquals, position);
+      if (index < 0)
       {
         // Wall-less TorchYP torches sit lower (0.16) than other torches (0.3) above the block
         // corner.
@@ -333,8 +333,8 @@ public static class LightWrappers
     /// </summary>
     public static void Add(Vector3Int position, ushort type)
     {
-      int findIndexWhere = wrapperList.FindIndexWhere(LightPositionEquals, position);
-      if (findIndexWhere < 0)
+      int index = wrapperList.FindIndexWhere(LightPositionEquals, position);
+      if (index < 0)
       {
         CustomLight light = CustomLight.Create(
           position, 
@@ -412,8 +412,8 @@ public static class LightWrappers
     
     public static void Add(Vector3Int position, ushort type)
     {
-      int findIndexWhere = wrapperList.FindIndexWhere(LightPositionEquals, position);
-      if (findIndexWhere < 0)
+      int index = wrapperList.FindIndexWhere(LightPositionEquals, position);
+      if (index < 0)
       {
         Vector3 offset = Vector3.zero;
         if (type == BlockTypes.Builtin.BuiltinBlocks.OvenLitXP)
