@@ -47,13 +47,13 @@ public class ChunkMesh
         {
             // Voxels are laid out x-major: index = x*256 + y*16 + z, so +256 steps in x, +16 in y
             // and +1 in z; for example (1,2,3) is 291.
-            selfBuffer = new BufferData[16 * 16 * 16];
-            chunkXP = new BufferData[16 * 16];
-            chunkXM = new BufferData[16 * 16];
-            chunkYP = new BufferData[16 * 16];
-            chunkYM = new BufferData[16 * 16];
-            chunkZP = new BufferData[16 * 16];
-            chunkZM = new BufferData[16 * 16];
+            selfBuffer = new BufferData[ChunkSize * ChunkSquared];
+            chunkXP = new BufferData[ChunkSquared];
+            chunkXM = new BufferData[ChunkSquared];
+            chunkYP = new BufferData[ChunkSquared];
+            chunkYM = new BufferData[ChunkSquared];
+            chunkZP = new BufferData[ChunkSquared];
+            chunkZM = new BufferData[ChunkSquared];
         }
     }
 
