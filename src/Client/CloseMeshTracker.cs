@@ -24,9 +24,9 @@ public class CloseMeshTracker
 			{
 				if (Data.World != null)
 				{
-					foreach (Welremex.Vector3Int v1 in closeMeshes)
+					foreach (Welremex.Vector3Int chunkPosition in closeMeshes)
 					{
-						Chunk c = Data.World.GetChunk(v1);
+						Chunk c = Data.World.GetChunk(chunkPosition);
 						if (c != null)
 						{
 							c.SetCloseMeshState(false);
