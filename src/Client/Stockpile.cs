@@ -69,9 +69,9 @@ public static class Stockpile
 		}
 	}
 
-    public static void Add(InventoryItem a)
+    public static void Add(InventoryItem item)
     {
-        Add(a.Type, a.Amount);
+        Add(item.Type, item.Amount);
     }
 
     public static InventoryItem GetAt(int index)
