@@ -132,14 +132,14 @@ namespace Welremex.Tools
         {
           for (int z = pos1.z + 1; z < pos2.z; z++)
           {
-            Vector3Int v3int = new Vector3Int(x, y, z);
+            Vector3Int blockPosition = new Vector3Int(x, y, z);
             ushort type;
             // Blocks in unloaded chunks and air (type 0) are skipped.
-            if (Data.World.TryGetTypeAt(v3int, out type))
+            if (Data.World.TryGetTypeAt(blockPosition, out type))
             {
               if (type != 0)
               {
-                storage.Add(GetNode(v3int - center, type));
+                storage.Add(GetNode(blockPosition - center, type));
               }
             }
           }
