@@ -130,13 +130,13 @@ public class World {
         if (position.y < 0) {
             return false;
         }
-        Chunk ch = GetChunk(position.ToChunk());
-        if (ch == null) {
+        Chunk chunk = GetChunk(position.ToChunk());
+        if (chunk == null) {
             return false;
         }
         // The remesh is only buffered. ClientWrapper.Update flushes it once after draining the
         // message queue.
-        ChunkManager.AddToMakingBuffered(ch);
+        ChunkManager.AddToMakingBuffered(chunk);
         return true;
     }
 
