@@ -36,8 +36,8 @@ namespace ColonySurvival.Client
             int i = 0;
             while (i < trackedTransforms.Count)
             {
-                RagdollItem ragdollTransform = trackedTransforms[i];
-                if (ragdollTransform.transform == null)
+                RagdollItem ragdoll = trackedTransforms[i];
+                if (ragdoll.transform == null)
                 {
                     trackedTransforms.RemoveAt(i);
                 }
@@ -45,9 +45,9 @@ namespace ColonySurvival.Client
                 {
                     // Destroys the transform's parent object, so the tracked transform must have a
                     // parent.
-                    if (now - ragdollTransform.creationTime > 15.0)
+                    if (now - ragdoll.creationTime > 15.0)
                     {
-                        UnityEngine.Object.Destroy(ragdollTransform.transform.parent.gameObject);
+                        UnityEngine.Object.Destroy(ragdoll.transform.parent.gameObject);
                         trackedTransforms.RemoveAt(i);
                     }
                     else
@@ -67,14 +67,14 @@ namespace ColonySurvival.Client
             int i = 0;
             while (i < trackedTransforms.Count)
             {
-                RagdollItem ragdollTransform = trackedTransforms[i];
-                if (ragdollTransform.transform == null)
+                RagdollItem ragdoll = trackedTransforms[i];
+                if (ragdoll.transform == null)
                 {
                     trackedTransforms.RemoveAt(i);
                 }
                 else
                 {
-                    ragdollTransform.transform.position -= offset;
+                    ragdoll.transform.position -= offset;
                     i++;
                 }
             }
