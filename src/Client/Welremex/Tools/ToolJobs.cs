@@ -161,7 +161,7 @@ namespace Welremex.Tools
                     return;
                 }
                 CheckSelection();
-                Bounds bounds = default(Bounds);
+                Bounds bounds = new Bounds();
                 selectionMaximum = location;
                 // Min and Max let the two corners be picked in any order.
                 bounds.SetMinMax(Vector3Int.Min(selectionMinimum, selectionMaximum).Vector, Vector3Int.Max(selectionMinimum, selectionMaximum).Vector);
@@ -301,7 +301,7 @@ namespace Welremex.Tools
                         }
                         else if (isValid)
                         {
-                            Bounds bounds = default(Bounds);
+                            Bounds bounds = new Bounds();
                             bounds.SetMinMax(Vector3Int.Min(selectionMinimum, selectionMaximum).Vector, Vector3Int.Max(selectionMinimum, selectionMaximum).Vector);
                             SelectionType selectionType;
                             switch (currentAreaType)
