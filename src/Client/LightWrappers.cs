@@ -91,9 +91,9 @@ public static class LightWrappers
   /// <summary>
   /// Linear rolloff keeps the crackle at full volume within 2 units and fades it to silence at 8.
   /// </summary>
-  private static void AddTorchLoop(GameObject obj, float volume)
+  private static void AddTorchLoop(GameObject gameObject, float volume)
   {
-    AudioSource source = AudioManager.Loop("torch", obj, volume);
+    AudioSource source = AudioManager.Loop("torch", gameObject, volume);
     source.rolloffMode = AudioRolloffMode.Linear;
     source.maxDistance = 8;
     source.minDistance = 2;
