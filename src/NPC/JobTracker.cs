@@ -121,7 +121,7 @@ namespace NPC
             {
                 get
                 {
-                    return this.openJobs != null ? this.openJobs.Count : 0;
+                    return this.openJobs?.Count ?? 0;
                 }
             }
 
