@@ -300,8 +300,8 @@ namespace AI
 		}
 
 		/// <summary>
-		/// On the main thread: the chunk takes its new lists, the old ones die, and the lists around
-		/// it link to the new ones.
+		/// On the main thread: the chunk takes its new lists, the old ones die, and the new lists and
+		/// the lists around them link to each other.
 		/// </summary>
 		static void Publish(Chunk chunk, DataList[] lists, DataList[] distinctLists, bool resolved)
 		{
@@ -317,6 +317,11 @@ namespace AI
 			listsByChunk.AddOrUpdate(chunk, distinctLists);
 			chunk.AssociatedLists = lists;
 			chunk.AIState = resolved ? ChunkState.DynamicDone : ChunkState.StaticDone;
+			// They were resolved against what the chunks around had published; a neighbour built in the
+			// same scan may have published its lists since.
+			for (int i = 0; i < distinctLists.Length; i++) {
+				distinctLists[i].ResolveNeighbours();
+			}
 			ForEachNeighbour(chunk.Position, (position) => {
 				Chunk neighbour = World.GetChunk(position);
 				DataList[] neighbourLists;

@@ -217,6 +217,37 @@ namespace Server.Tests {
 		}
 
 		[Fact]
+		public void PathsCrossAChunkBorderWhereBothChunksGotANewFloor() {
+			// Air on both sides of the border, so neither chunk had a region there before. The near
+			// chunk loads last, so it is built and handed over after all the chunks around it.
+			Vector3Int at = Sky(6), near = at.Add(8, 0, 1), far = at.Add(15, 0, 1);
+			Vector3Int last = near.ToChunk();
+			Owner(9, at);
+			List<Chunk> others = new List<Chunk>();
+			for (int i = 0; i < 36; i++) {
+				Vector3Int position = last.Add(i % 4 * 16 - 16, i / 4 % 3 * 16 - 16, i / 12 * 16 - 16);
+				if (position != last) {
+					others.Add(World.GetOrLoadChunk(position));
+				}
+			}
+			Run(() => others.TrueForAll((chunk) => chunk.AIState != ChunkState.None));
+			LoadBox(last.Add(-16, -16, -16), last.Add(32, 16, 16));
+			Run(() => !AI.AI.IsBusy());
+			ushort stone = Index("stone");
+			for (int x = 8; x < 16; x++) {
+				for (int z = 0; z < 3; z++) {
+					Set(at.Add(x, -1, z), stone);
+				}
+			}
+			// A long frame: the AI thread builds both chunks before the main thread hands over either.
+			System.Threading.Thread.Sleep(1500);
+			Run(() => AI.AI.CanStandAt(near) && AI.AI.CanStandAt(far) && !AI.AI.IsBusy());
+			PathFinder finder = new PathFinder();
+			Assert.True(finder.TryFindPath(near, far).IsFullSuccess);
+			Assert.True(finder.TryFindPath(far, near).IsFullSuccess);
+		}
+
+		[Fact]
 		public void AreaDataListsEachKindOfAreaOfItsOwnerUntilDeleted() {
 			Vector3Int at = Sky(3);
 			NetworkID owner = Owner(6, at);
